@@ -48,7 +48,7 @@ public static partial class CashFlow
 			};
 			// Each expense is saved quietly and without validation. The calls are wrapped by
 			// IcCalistir.
-			IcCalistir(() => app.Kaydet("gider", veri, secenek: new KaydetSecenek { Sessiz = true, Denetim = false }));
+			IcCalistir(() => app.Kaydet("gider", veri, sessiz: new KaydetSecenek { Sessiz = true, Denetim = false }));
 		}
 	}
 
@@ -298,22 +298,21 @@ public static partial class CashFlow
 		// tahmini gelir: satılanların cirosu + satılmamışların liste fiyatı (+ taahhüt bedeli)
 		var tahmini = ss.Ondalik("ciro") + satilmamisListe
 			+ (p.Metin("model") == "taahhut" ? p.Ondalik("sozlesme_bedeli") : 0);
-		return new ProjeOzeti
-		{
-			Butce = a.Butce, Gerceklesen = a.Gerceklesen, GerceklesenArsaHaric = gArsaHaric, Tahmini = a.Tahmini, Ilerleme = a.Ilerleme,
-			ButceKullanim = a.Butce > 0 ? Yuvarla(a.Gerceklesen / a.Butce * 100, 1) : 0,
-			Alan = alan, M2Maliyet = alan > 0 ? Yuvarla(a.Gerceklesen / alan, 2) : 0,
-			M2MaliyetArsaHaric = alan > 0 ? Yuvarla(gArsaHaric / alan, 2) : 0,
-			M2Tahmini = alan > 0 ? Yuvarla(a.Tahmini / alan, 2) : 0,
-			BolumAdet = h.Tam("adet"), MuteahhitAdet = h.Tam("mut_adet"),
-			ToplamBrutM2 = tm2, MuteahhitM2 = muteahhitM2,
-			MuteahhitM2Maliyet = muteahhitM2 > 0 ? Yuvarla(a.Gerceklesen / muteahhitM2, 2) : 0,
-			MuteahhitM2Tahmini = muteahhitM2 > 0 ? Yuvarla(a.Tahmini / muteahhitM2, 2) : 0,
-			SatilanAdet = ss.Tam("adet"), SatisCiro = ss.Ondalik("ciro"),
-			Tahsil = ss.Ondalik("tahsil"), KalanAlacak = ss.Ondalik("kalan"),
-			SatilmamisListe = satilmamisListe,
-			TahminiGelir = tahmini, TahminiKar = tahmini - a.Tahmini, Analiz = a,
-		};
+		return new ProjeOzeti(
+			Butce: a.Butce, Gerceklesen: a.Gerceklesen, GerceklesenArsaHaric: gArsaHaric, Tahmini: a.Tahmini, Ilerleme: a.Ilerleme,
+			ButceKullanim: a.Butce > 0 ? Yuvarla(a.Gerceklesen / a.Butce * 100, 1) : 0,
+			Alan: alan, M2Maliyet: alan > 0 ? Yuvarla(a.Gerceklesen / alan, 2) : 0,
+			M2MaliyetArsaHaric: alan > 0 ? Yuvarla(gArsaHaric / alan, 2) : 0,
+			M2Tahmini: alan > 0 ? Yuvarla(a.Tahmini / alan, 2) : 0,
+			BolumAdet: h.Tam("adet"), MuteahhitAdet: h.Tam("mut_adet"),
+			ToplamBrutM2: tm2, MuteahhitM2: muteahhitM2,
+			MuteahhitM2Maliyet: muteahhitM2 > 0 ? Yuvarla(a.Gerceklesen / muteahhitM2, 2) : 0,
+			MuteahhitM2Tahmini: muteahhitM2 > 0 ? Yuvarla(a.Tahmini / muteahhitM2, 2) : 0,
+			SatilanAdet: ss.Tam("adet"), SatisCiro: ss.Ondalik("ciro"),
+			Tahsil: ss.Ondalik("tahsil"), KalanAlacak: ss.Ondalik("kalan"),
+			SatilmamisListe: satilmamisListe,
+			TahminiGelir: tahmini, TahminiKar: tahmini - a.Tahmini)
+		{ Analiz = a };
 	}
 
 	/// <summary>Bölüm başına proje maliyet payı: proje tahmini maliyeti, müteahhit
@@ -389,7 +388,7 @@ public static partial class CashFlow
 			{
 				["proje_id"] = p.Id, ["kod"] = x.Kod, ["ad"] = x.Ad, ["grup"] = x.Grup, ["birim"] = x.Birim,
 				["butce_miktar"] = x.ButceMiktar, ["butce_birim_fiyat"] = x.ButceBirimFiyat, ["aciklama"] = "Bütçe şablonundan",
-			}, secenek: new KaydetSecenek { Sessiz = true, Denetim = false });
+			}, sessiz: new KaydetSecenek { Sessiz = true, Denetim = false });
 			eklenen++;
 		}
 		return eklenen;

@@ -40,28 +40,4 @@ public static partial class CashFlow
             ["tutar"] = Tutar
         };
     }
-
-    public sealed partial record SablonSatiri
-    {
-        private readonly string kod;
-        private readonly string ad;
-        private readonly string grup;
-        private readonly string birim;
-        private readonly decimal m2Miktar;
-        private readonly decimal fiyat;
-
-        /// <summary>
-        /// Parameters are PascalCase while fields are lowercase, so each assignment hits a distinct
-        /// name; no field is exposed as a property here.
-        /// </summary>
-        public SablonSatiri(string Kod, string Ad, string Grup, string Birim, decimal M2Miktar, decimal Fiyat)
-        {
-            kod = Kod;
-            ad = Ad;
-            grup = Grup;
-            birim = Birim;
-            m2Miktar = M2Miktar;
-            fiyat = Fiyat;
-        }
-    }
 }

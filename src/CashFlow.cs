@@ -285,6 +285,7 @@ namespace YapiKasa
             // exception.
             HakedisHesabi h = HakedisHesapla(app, k, kalem, haric); if (h.Hatalar.Count > 0) throw new Hata(string.Join(" ", h.Hatalar));
             HakedisUst u = h.Ust; k["proje_id"] = u.ProjeId; k["tasaron_id"] = u.TasaronId; k["brut_tutar"] = u.BrutTutar; k["kdv_orani"] = u.KdvOrani; k["tevkifat_orani"] = u.TevkifatOrani; k["teminat_yuzde"] = u.TeminatYuzde; k["stopaj_yuzde"] = u.StopajYuzde; k["avans_mahsup"] = u.AvansMahsup; k["hakedis_no"] = u.HakedisNo;
+            k["kdv_tutari"] = u.KdvTutari; k["kdv_tevkifat"] = u.KdvTevkifat; k["teminat_kesinti"] = u.TeminatKesinti; k["stopaj"] = u.Stopaj; k["net_odenecek"] = u.NetOdenecek;
             // Only approved records carry payments. The status is worked out from what has
             // actually been paid out of the cash book, so saving an approved record may move it to
             // kismi_odendi or odendi rather than keep the status the user picked.

@@ -319,10 +319,10 @@ public static class DaireTablosuSayfasi
         return Ui.Kart(Ui.Dikey(10,
             hata,
             Ui.Form(
-                (m2Fiyat, AlanGenisligi.Quarter),
-                (blok, AlanGenisligi.Quarter),
-                (tip, AlanGenisligi.Quarter),
-                (yuvarla, AlanGenisligi.Quarter)),
+                (m2Fiyat, AlanGenisligi.Ceyrek),
+                (blok, AlanGenisligi.Ceyrek),
+                (tip, AlanGenisligi.Ceyrek),
+                (yuvarla, AlanGenisligi.Ceyrek)),
             YkArayuz.Dipnot("Yalnızca müteahhide ait satılık, opsiyonlu ve satışa kapalı bölümlerin liste fiyatı = brüt m² × m² fiyatı olarak güncellenir."),
             YkArayuz.Dugmeler(kaydet)), "Toplu fiyat güncelleme");
     }

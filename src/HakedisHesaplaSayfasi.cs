@@ -169,11 +169,11 @@ public static class HakedisHesaplaSayfasi
             }
             List<(UIElement, AlanGenisligi)> form =
             [
-                (malzeme, AlanGenisligi.UcteBir),
-                (ceza, AlanGenisligi.UcteBir),
-                (diger, AlanGenisligi.UcteBir),
-                (aciklama, AlanGenisligi.UcteIki),
-                (iscilik, AlanGenisligi.UcteBir),
+                (malzeme, AlanGenisligi.Ucte),
+                (ceza, AlanGenisligi.Ucte),
+                (diger, AlanGenisligi.Ucte),
+                (aciklama, AlanGenisligi.IkiUcte),
+                (iscilik, AlanGenisligi.Ucte),
             ];
             if (yonetici)
             {
@@ -236,7 +236,7 @@ public static class HakedisHesaplaSayfasi
             {
                 baglantili.Add(Buton("Kayıt", "hayalet", "belge", () => Gezgin.Ac("hakedis", hk.Id)));
             }
-            var kalan = CashFlow.Yuvarla(hk.Ondalik("net_odenecek") - hk.Ondalik("odenen"));
+            var kalan = CashFlow.Yuvarla(hk.Ondalik("net_odenecek") - hk.Ondalik("odenen"), 2);
             // The payment button appears only for an approved payment with at least one kuruş
             // still unpaid. The remainder is rounded, so values under 0.009 count as fully paid.
             if (onayli && app.Kimlik.Izin("kasa_hareket", "yaz") && kalan > 0.009m)
@@ -641,7 +641,7 @@ public static class HakedisHesaplaSayfasi
                     // cumulative 60 gives 200 × 45 / 100 − 60 = 30. The percentage is used only
                     // when the quantity field is empty or zero, so a typed quantity wins. A result
                     // below zero is kept as a negative quantity.
-                    m = CashFlow.Yuvarla(k.Ondalik("miktar") * y.Value / 100m - onceki.GetValueOrDefault(kalemId));
+                    m = CashFlow.Yuvarla(k.Ondalik("miktar") * y.Value / 100m - onceki.GetValueOrDefault(kalemId), 4);
                 }
                 miktar = m ?? 0m;
             }

@@ -220,7 +220,7 @@ public static class MaliyetAnaliziSayfasi
             "maliyet-kalemleri-" + Tr.Bugun(), "Maliyet kalemleri",
             new[] { "Kod", "Kalem", "Grup", "Birim", "Bütçe miktarı", "Gerçekleşen miktar", "İlerleme %", "Bütçe",
                 "Gerçekleşen", "Tahmini bitiş", "Sapma %" }, csv));
-        return Ui.Dikey(12, Ui.Kart(YkArayuz.GenisTablo(tablo), "Kalem bazında bütçe – gerçekleşen", indir),
+        return Ui.Dikey(12, Ui.Kart(YkArayuz.GenisTablo(tablo, 0), "Kalem bazında bütçe – gerçekleşen", indir),
             YkArayuz.Dipnot("İlerleme: günlük rapor imalat miktarı ile onaylı hakediş miktarından büyük olanın bütçe miktarına " +
             "oranı; miktar girilmemiş kalemlerde gerçekleşen tutarın bütçeye oranı. Tahmini bitiş = gerçekleşen + kalan iş için " +
             "bütçe (bütçe × (1 − ilerleme)). Sapma %10'u aşan kalemler kırmızıdır."));
@@ -333,7 +333,7 @@ public static class MaliyetAnaliziSayfasi
         }, satirlar, null, i => Gezgin.Ac("proje", ids[i]), "Proje yok.");
         return Ui.Kart(Ui.Dikey(14,
             Ui.CubukGrafik(grafik, "para", 200, "ana"),
-            YkArayuz.GenisTablo(tablo)),
+            YkArayuz.GenisTablo(tablo, 0)),
             "Projeler arası m² maliyet karşılaştırması", null, "Grafik: tahmini bitiş m² maliyeti");
     }
 

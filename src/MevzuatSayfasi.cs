@@ -43,7 +43,7 @@ public static class MevzuatSayfasi
         };
 
         return new SayfaIcerigi(Ui.Dikey(16,
-            YkArayuz.ProjeSecici(app, b, proje, uyeOlmayan: false),
+            YkArayuz.ProjeSecici(app, b, proje, sadeceAktif: false),
             YkArayuz.Sekmeler(sekmeler, sekme, k =>
             {
                 // Switching tabs clears every parameter and keeps only the project and the new
@@ -104,7 +104,7 @@ public static class MevzuatSayfasi
             new TabloSutunu("Proje", Genislik: "2*"), new TabloSutunu("Alan m²", true), new TabloSutunu("Sınıf"),
             new TabloSutunu("Asgari işçilik", true, Genislik: "*"), new TabloSutunu("Bildirilen", true, Genislik: "*"),
             new TabloSutunu("Gösterge"), new TabloSutunu("Eksik", true, Genislik: "*"), new TabloSutunu("Prim farkı", true, Genislik: "*"),
-        ], satirlar, satirTiklandi: i => Gezgin.Ac("proje", ids[i]), bosMetin: "Aktif proje yok.");
+        ], satirlar, satirTiklandi: i => Gezgin.Ac("proje", ids[i]), bos: "Aktif proje yok.");
 
         return Ui.Dikey(16,
             kartlar,
@@ -158,7 +158,7 @@ public static class MevzuatSayfasi
             new TabloSutunu("Ad soyad", Genislik: "1.5*"), new TabloSutunu("TCKN"), new TabloSutunu("Görev"), new TabloSutunu("Meslek", Genislik: "*"),
             new TabloSutunu("Belge no", Genislik: "*"), new TabloSutunu("Belge geçerlilik"), new TabloSutunu("Sağlık raporu"), new TabloSutunu("İSG eğitimi"),
             new TabloSutunu("Durum", Genislik: "1.6*"),
-        ], satirlar, satirTiklandi: i => Gezgin.Ac("personel", kayitIdleri[i]), bosMetin: "Bu şantiyede son 30 günde çalışan personel yok.");
+        ], satirlar, satirTiklandi: i => Gezgin.Ac("personel", kayitIdleri[i]), bos: "Bu şantiyede son 30 günde çalışan personel yok.");
 
         return Ui.Dikey(16,
             Ui.Uyari("Şantiye Şefleri Yönetmeliği değişikliğiyle şantiyede çalışan ustaların Şantiye-M uygulamasına kaydı ve elektronik şantiye defteri kademeli olarak zorunlu hâle geliyor. Bu liste kayda hazırlık içindir; program Şantiye-M'e doğrudan bağlanmaz.", "bilgi"),
@@ -172,7 +172,7 @@ public static class MevzuatSayfasi
         // A single period returns at most 400 reports, so a longer range silently shows only the
         // first 400 by date. The counts, the table, the CSV and the PDF all use this same capped
         // list.
-        List<Kayit> raporlar = app.Listele("gunluk_rapor", new Kosul { ["proje_id"] = pid, ["tarih >="] = bas, ["tarih <="] = bit }, "tarih ASC", maks: 400);
+        List<Kayit> raporlar = app.Listele("gunluk_rapor", new Kosul { ["proje_id"] = pid, ["tarih >="] = bas, ["tarih <="] = bit }, "tarih ASC", limit: 400);
         List<DefterSatiri> veri = [];
         calisilmayan = 0;
         foreach (Kayit r in raporlar)
@@ -278,7 +278,7 @@ public static class MevzuatSayfasi
             new TabloSutunu("Tarih"), new TabloSutunu("Hava"), new TabloSutunu("Çalışma"), new TabloSutunu("Kişi", true),
             new TabloSutunu("Ekipler", Genislik: "2*", Kesilsin: true), new TabloSutunu("İmalatlar", Genislik: "2.4*", Kesilsin: true),
             new TabloSutunu("Olay"), new TabloSutunu("Durum"),
-        ], satirlar, satirTiklandi: i => Gezgin.Ac("gunluk_rapor", veri[i].Rapor.Id), bosMetin: "Bu dönemde günlük rapor yok.");
+        ], satirlar, satirTiklandi: i => Gezgin.Ac("gunluk_rapor", veri[i].Rapor.Id), bos: "Bu dönemde günlük rapor yok.");
 
         return Ui.Dikey(16,
             Ui.Kart(sutun, null, null, null, new Thickness(16, 12, 16, 8)),
@@ -346,7 +346,7 @@ public static class MevzuatSayfasi
         [
             new TabloSutunu("Belge", Genislik: "2*"), new TabloSutunu("No", Genislik: "*"), new TabloSutunu("Kapsam"),
             new TabloSutunu("Veren kurum", Genislik: "1.6*"), new TabloSutunu("Geçerlilik"), new TabloSutunu("Durum"),
-        ], satirlar, satirTiklandi: i => Gezgin.Ac("resmi_belge", belgeler[i].Id), bosMetin: "Kayıtlı belge yok.");
+        ], satirlar, satirTiklandi: i => Gezgin.Ac("resmi_belge", belgeler[i].Id), bos: "Kayıtlı belge yok.");
 
         return Ui.Dikey(16,
             Ui.Kart(alanlar, "Projenin resmi bilgileri"),

@@ -261,9 +261,9 @@ public sealed class YapiKasaSektoru : ArayuzSektoru
         });
         Kancalar(d, "resmi_belge");
 
-        d.PanoOzel(6, YkArayuz.PanoProjeler);
-        d.PanoOzel(7, YkArayuz.PanoFinans);
-        d.PanoOzel(8, YkArayuz.PanoSapma);
+        d.PanoOzel(6, app => YkArayuz.PanoProjeler(app));
+        d.PanoOzel(7, app => YkArayuz.PanoFinans(app));
+        d.PanoOzel(8, app => YkArayuz.PanoSapma(app));
 
         d.Rapor("nakit-akis", YkRaporlar.Nakit);
         d.Rapor("taseron-ozet", YkRaporlar.Taseron);

@@ -5,7 +5,7 @@ using System.Linq;
 using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
-using static CashFlow;
+using static YapiKasa.CashFlow;
 
 namespace YapiKasa;
 

@@ -37,7 +37,7 @@ public static class YkTestler
             long cariId = app.Kaydet("cari", new Kayit
             {
                 ["unvan"] = "Test Taşeron", ["tur"] = "tasaron", ["aktif"] = 1,
-            }, bildirim: Sessiz);
+            }, sessiz: Sessiz);
             long sid = app.Kaydet("tasaron_sozlesme", new Kayit
             {
                 ["proje_id"] = projeId, ["tasaron_id"] = cariId, ["konu"] = "Test sıva işçiliği", ["durum"] = "aktif",
@@ -91,7 +91,7 @@ public static class YkTestler
             {
                 ["tur"] = "hakedis", ["hesap_id"] = app.Db.DegerTam("SELECT `id` FROM `hesap` ORDER BY `id` LIMIT 1"),
                 ["tutar"] = 10000, ["ilgili_hakedis_id"] = h1, ["odeme_sekli"] = "havale_eft",
-            }, bildirim: Sessiz);
+            }, sessiz: Sessiz);
             // The status follows the sum of payments, so a 10.000 payment against 27.600 net gives
             // partly paid.
             app.Dogrula(app.Bul("hakedis", h1)!.Metin("durum") == "kismi_odendi"
@@ -106,7 +106,7 @@ public static class YkTestler
         d.Test("Hakediş: sözleşme miktarı aşımı ve dönem sırası engellenir", app =>
         {
             long projeId = app.Db.DegerTam("SELECT `id` FROM `proje` ORDER BY `id` LIMIT 1");
-            long cariId = app.Kaydet("cari", new Kayit { ["unvan"] = "Test Taşeron 2", ["tur"] = "tasaron", ["aktif"] = 1 }, bildirim: Sessiz);
+            long cariId = app.Kaydet("cari", new Kayit { ["unvan"] = "Test Taşeron 2", ["tur"] = "tasaron", ["aktif"] = 1 }, sessiz: Sessiz);
             long sid = app.Kaydet("tasaron_sozlesme", new Kayit
             {
                 ["proje_id"] = projeId, ["tasaron_id"] = cariId, ["konu"] = "Test şap", ["durum"] = "aktif", ["kdv_tevkifat"] = "yok",
@@ -143,7 +143,7 @@ public static class YkTestler
             // A unit owned by the landowner only has meaning in a flat for land project, so this
             // test takes the first project with that model.
             long projeId = app.Db.DegerTam("SELECT `id` FROM `proje` WHERE `model` = 'kat_karsiligi' ORDER BY `id` LIMIT 1");
-            long musteri = app.Kaydet("cari", new Kayit { ["unvan"] = "Test Alıcı", ["tur"] = "musteri", ["aktif"] = 1 }, bildirim: Sessiz);
+            long musteri = app.Kaydet("cari", new Kayit { ["unvan"] = "Test Alıcı", ["tur"] = "musteri", ["aktif"] = 1 }, sessiz: Sessiz);
             long bolum = app.Kaydet("bagimsiz_bolum", new Kayit
             {
                 ["proje_id"] = projeId, ["blok"] = "T", ["kat"] = 1, ["daire_no"] = "1", ["tip"] = "2_1",
@@ -155,7 +155,7 @@ public static class YkTestler
                 ["bagimsiz_bolum_id"] = bolum, ["musteri_id"] = musteri, ["satis_tarihi"] = Gun(-20), ["satis_bedeli"] = 1000000,
                 ["pesinat"] = 200000, ["kredi_tutari"] = 0, ["taksit_sayisi"] = 10, ["ilk_taksit_tarihi"] = Gun(10),
                 ["vade_farki_yuzde"] = 0, ["durum"] = "aktif",
-            }, kalemler: new System.Collections.Generic.List<Kayit>(), bildirim: Sessiz);
+            }, kalemler: new System.Collections.Generic.List<Kayit>(), sessiz: Sessiz);
 
             var taksitler = app.Kalemler("daire_satis", satis);
             // The down payment is stored as its own row, so 10 instalments make 11 rows.
@@ -171,7 +171,7 @@ public static class YkTestler
             long tah = app.Kaydet("kasa_hareket", new Kayit
             {
                 ["tur"] = "taksit", ["hesap_id"] = hesapId, ["tutar"] = 250000, ["ilgili_satis_id"] = satis, ["odeme_sekli"] = "havale_eft",
-            }, bildirim: Sessiz);
+            }, sessiz: Sessiz);
             // Rows are read in due date order, then by sequence, which is the order
             // first-in-first-out collection fills them.
             var taksitRows = app.Db.Satirlar("SELECT * FROM `satis_taksit` WHERE `daire_satis_id` = ? ORDER BY `vade_tarihi`, `sira`", satis);
@@ -192,7 +192,7 @@ public static class YkTestler
             app.Dogrula(Engellendi(() => app.Kaydet("daire_satis", new Kayit
             {
                 ["bagimsiz_bolum_id"] = bolum, ["musteri_id"] = musteri, ["satis_bedeli"] = 900000, ["durum"] = "aktif",
-            }, kalemler: new System.Collections.Generic.List<Kayit>(), bildirim: Sessiz)), "Aynı bölüme ikinci aktif satış engellenmeliydi.");
+            }, kalemler: new System.Collections.Generic.List<Kayit>(), sessiz: Sessiz)), "Aynı bölüme ikinci aktif satış engellenmeliydi.");
 
             // Arsa sahibine ayrılan bölüm otomatik kilitlenir; satış açılırsa reddedilir.
             long arsa = app.Kaydet("bagimsiz_bolum", new Kayit
@@ -204,7 +204,7 @@ public static class YkTestler
             app.Dogrula(Engellendi(() => app.Kaydet("daire_satis", new Kayit
             {
                 ["bagimsiz_bolum_id"] = arsa, ["musteri_id"] = musteri, ["satis_bedeli"] = 900000, ["durum"] = "aktif",
-            }, kalemler: new System.Collections.Generic.List<Kayit>(), bildirim: Sessiz)), "Arsa sahibine ayrılan bölümde müteahhit satışı engellenmeliydi.");
+            }, kalemler: new System.Collections.Generic.List<Kayit>(), sessiz: Sessiz)), "Arsa sahibine ayrılan bölümde müteahhit satışı engellenmeliydi.");
 
             // Plan: kuruş farkı son taksitte; ay sonu vadeler ayın son gününe sabitlenir.
             var plan = CashFlow.TaksitPlani(new Kayit
@@ -232,7 +232,7 @@ public static class YkTestler
         d.Test("Malzeme: teslim ile sipariş kalanı, fiyat farkı, cari ve çekin kasa etkisi", app =>
         {
             long projeId = app.Db.DegerTam("SELECT `id` FROM `proje` ORDER BY `id` LIMIT 1");
-            long tedarikci = app.Kaydet("cari", new Kayit { ["unvan"] = "Test Tedarikçi", ["tur"] = "tedarikci", ["aktif"] = 1 }, bildirim: Sessiz);
+            long tedarikci = app.Kaydet("cari", new Kayit { ["unvan"] = "Test Tedarikçi", ["tur"] = "tedarikci", ["aktif"] = 1 }, sessiz: Sessiz);
             long beton = app.Kaydet("malzeme", new Kayit { ["ad"] = "Test beton", ["birim"] = "m3", ["aktif"] = 1 });
             long demir = app.Kaydet("malzeme", new Kayit { ["ad"] = "Test demir", ["birim"] = "ton", ["aktif"] = 1 });
             long siparis = app.Kaydet("malzeme_siparis", new Kayit { ["proje_id"] = projeId, ["tedarikci_id"] = tedarikci, ["durum"] = "siparis_verildi" },
@@ -284,7 +284,7 @@ public static class YkTestler
             {
                 ["proje_id"] = projeId, ["cari_id"] = tedarikci, ["aciklama"] = "Test faturası", ["tutar"] = 75000,
                 ["kdv_orani"] = 20, ["belge_turu"] = "efatura", ["kaynak_teslim_id"] = teslim,
-            }, bildirim: Sessiz);
+            }, sessiz: Sessiz);
             Kayit faturaKayit = app.Bul("gider", fatura)!;
             // The invoice is 75.000 net against a delivery whose own value is not the same, so the
             // gap is well over 1% and a price difference warning is expected.
@@ -303,7 +303,7 @@ public static class YkTestler
             {
                 ["tur"] = "tedarikci", ["hesap_id"] = bankaId, ["tutar"] = 90000, ["ilgili_gider_id"] = fatura,
                 ["odeme_sekli"] = "cek", ["cek_vade"] = Gun(10), ["cek_senet_no"] = "T-1",
-            }, bildirim: Sessiz);
+            }, sessiz: Sessiz);
             app.Dogrula(app.Bul("gider", fatura)!.Metin("odeme_durumu") == "odendi", "Çekle ödenen fatura «Ödendi» olmalı.");
             app.Dogrula(Yakin(CashFlow.CariBakiye(app, tedarikci), oncekiBakiye), "Ödeme sonrası cari bakiye eski hâline dönmeli.");
             // A given cheque keeps the bank balance as it was until its status changes; the next
@@ -376,7 +376,7 @@ public static class YkTestler
             {
                 ["ad"] = "Test Kat Karşılığı", ["model"] = "kat_karsiligi", ["durum"] = "kaba",
                 ["insaat_alani_m2"] = 1000, ["arsa_sahibi_payi_yuzde"] = 40,
-            }, bildirim: Sessiz);
+            }, sessiz: Sessiz);
             long kalemBeton = app.Kaydet("butce_kalem", new Kayit
             {
                 ["proje_id"] = projeId, ["kod"] = "04.01", ["ad"] = "Beton", ["grup"] = "kaba",
@@ -392,7 +392,7 @@ public static class YkTestler
             {
                 ["proje_id"] = projeId, ["butce_kalem_id"] = kalemBeton, ["aciklama"] = "Beton faturası",
                 ["tutar"] = 50000, ["kdv_orani"] = 20, ["belge_turu"] = "efatura",
-            }, bildirim: Sessiz);
+            }, sessiz: Sessiz);
             app.Kaydet("gunluk_rapor", new Kayit
             {
                 ["proje_id"] = projeId, ["tarih"] = Gun(-300),
