@@ -368,7 +368,7 @@ public sealed class YapiKasaSektoru : ArayuzSektoru
 
         var sozlesme = app.Listele("tasaron_sozlesme", new Kosul { ["durum"] = "aktif" }, "sozlesme_no ASC", 1).FirstOrDefault();
         if (sozlesme != null) yield return new EkranSenaryosu("sayfa-hakedis-hesapla-yeni-donem", "s:hakedis-hesapla",
-            new { tasaron = sozlesme.Id });
+            new { sozlesme = sozlesme.Id });
 
         // Picks the subcontractor with the most progress payments. A result of 0 means there are
         // no payments, and that screen is skipped.
