@@ -61,7 +61,7 @@ public static partial class CashFlow
         app.Db.Sorgu("DELETE FROM `gider` WHERE `kaynak_puantaj_id` = ?", k.Id);
         if (k.Metin("onay_durumu") != "onaylandi" || k.Ondalik("toplam_tutar") <= 0) return;
         long pid = k.Tam("proje_id");
-        long bk = app.Db.DegerTam("SELECT `id` FROM `butce_kalem` WHERE `proje_id` = ? AND `kod` = '10.01'", pid);
+        long bk = app.Db.DegerTam("SELECT `id` FROM `butce_kalem` WHERE `proje_id` = ? AND `kod` = ?", pid, "10.01");
         var veri = new Kayit
         {
             ["proje_id"] = pid, ["butce_kalem_id"] = bk != 0 ? bk : null, ["tarih"] = k.Metin("tarih"),
@@ -82,7 +82,7 @@ public static partial class CashFlow
         foreach (Kayit r in app.Db.Satirlar("SELECT * FROM `malzeme_siparis_kalem` WHERE `siparis_id` = ?", sid))
         {
             // Rejected lines do not count as delivered.
-            decimal teslim = app.Db.DegerOndalik("SELECT COALESCE(SUM(`gelen_miktar`),0) FROM `malzeme_teslim_kalem` WHERE `siparis_kalem_id` = ? AND `teslim_id` <> ? AND COALESCE(`kabul_durumu`,'kabul') <> 'red'", r.Id, haricTeslim);
+            decimal teslim = app.Db.DegerOndalik("SELECT COALESCE(SUM(`gelen_miktar`),0) FROM `malzeme_teslim_kalem` WHERE `siparis_kalem_id` = ? AND `teslim_id` <> ? AND COALESCE(`kabul_durumu`, '') <> ?", r.Id, haricTeslim, "red");
             decimal kalan = Yuvarla(r.Ondalik("miktar") - teslim, 4);
             app.Db.Guncelle("malzeme_siparis_kalem", new Kayit { ["teslim_edilen"] = teslim, ["kalan"] = kalan }, r.Id);
             if (kalan > 0.0001m) tamam = false;
@@ -97,7 +97,7 @@ public static partial class CashFlow
 
     /// <summary>Değeri, satırların sipariş birim fiyatıyla (KDV hariç) hesaplanan teslim tutarı.</summary>
     public static decimal TeslimTutari(Uygulama app, long tid)
-        => Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(t.`gelen_miktar` * sk.`birim_fiyat`),0) FROM `malzeme_teslim_kalem` t JOIN `malzeme_siparis_kalem` sk ON sk.`id` = t.`siparis_kalem_id` WHERE t.`teslim_id` = ? AND COALESCE(t.`kabul_durumu`,'kabul') <> 'red'", tid), 2);
+        => Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(t.`gelen_miktar` * sk.`birim_fiyat`),0) FROM `malzeme_teslim_kalem` t JOIN `malzeme_siparis_kalem` sk ON sk.`id` = t.`siparis_kalem_id` WHERE t.`teslim_id` = ? AND COALESCE(t.`kabul_durumu`, '') <> ?", tid, "red"), 2);
 
     /// <summary>
     /// Takes the project and supplier from the order, snapshots each line's open quantity and notes
@@ -189,7 +189,7 @@ public static partial class CashFlow
     }
 
     private static decimal GiderOdenen(Uygulama app, long gid)
-        => Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `kasa_hareket` WHERE `ilgili_gider_id` = ? AND `yon` = 'odeme'", gid), 2);
+        => Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `kasa_hareket` WHERE `ilgili_gider_id` = ? AND `yon` = ?", gid, "odeme"), 2);
 
     /// <summary>Gidere bağlı ödemelerin toplamını ve ödeme durumunu yazar.</summary>
     public static void GiderOdemeYenile(Uygulama app, long gid)
@@ -216,7 +216,7 @@ public static partial class CashFlow
     {
         Kayit? b = app.Db.Satir("SELECT * FROM `bagimsiz_bolum` WHERE `id` = ?", bid);
         if (b == null) return;
-        bool satis = app.Db.DegerTam("SELECT COUNT(*) FROM `daire_satis` WHERE `bagimsiz_bolum_id` = ? AND `durum` <> 'iptal'", bid) > 0;
+        bool satis = app.Db.DegerTam("SELECT COUNT(*) FROM `daire_satis` WHERE `bagimsiz_bolum_id` = ? AND `durum` <> ?", bid, "iptal") > 0;
         string durum = b.Metin("durum"), yeni = satis ? (durum == "teslim_edildi" ? durum : "satildi") : (durum == "satildi" ? "satilik" : durum);
         if (yeni != durum) app.Db.Guncelle("bagimsiz_bolum", new Kayit { ["durum"] = yeni }, bid);
     }

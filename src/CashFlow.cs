@@ -58,12 +58,12 @@ namespace YapiKasa
             object[] ToValueArray(long id) => tarih != null ? new object[] { id, tarih } : new object[] { id };
             Kayit h = app.Db.Satir("SELECT * FROM `hesap` WHERE `id` = ?", hid);
             if (h == null) return 0m;
-            // Pending cheques are excluded on the giving side. Incoming transfers are not filtered
-            // by this condition.
+            // Pending cheques are excluded on both sides of a transfer, so a transfer by cheque
+            // moves money only once the cheque is paid.
             string ek = tarih != null ? " AND `tarih` <= ?" : "", kosul = "NOT (`odeme_sekli` IN ('cek','senet') AND `cek_durumu` IN ('" + string.Join("','", BekleyenCek) + "'))";
             // A transfer is taken out of the source account and added to the account named in
             // karsi_hesap_id.
-            decimal giren = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `kasa_hareket` WHERE `hesap_id` = ? AND `yon` = 'tahsilat' AND " + kosul + ek, ToValueArray(hid)), cikan = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `kasa_hareket` WHERE `hesap_id` = ? AND `yon` IN ('odeme','virman') AND " + kosul + ek, ToValueArray(hid)), virman = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `kasa_hareket` WHERE `karsi_hesap_id` = ? AND `yon` = 'virman'" + ek, ToValueArray(hid));
+            decimal giren = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `kasa_hareket` WHERE `hesap_id` = ? AND `yon` = 'tahsilat' AND " + kosul + ek, ToValueArray(hid)), cikan = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `kasa_hareket` WHERE `hesap_id` = ? AND `yon` IN ('odeme','virman') AND " + kosul + ek, ToValueArray(hid)), virman = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `kasa_hareket` WHERE `karsi_hesap_id` = ? AND `yon` = 'virman' AND " + kosul + ek, ToValueArray(hid));
             return Yuvarla(h.Ondalik("acilis_bakiye") + giren - cikan + virman, 2);
         }
 

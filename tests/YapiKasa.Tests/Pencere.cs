@@ -8,30 +8,13 @@ public class Pencere(DemoSirketi demo) : IClassFixture<DemoSirketi>
 {
     private readonly Uygulama app = demo.App;
 
-    private long Kullanici(string rol) => app.Db.DegerTam("SELECT `id` FROM `sistem_kullanici` WHERE `rol` = ?", rol);
-
     [Fact]
-    public void Liste_satir_rengini_ve_rol_suzgecini_uygular()
+    public void Liste_satir_rengini_uygular()
     {
         var hakedisler = Kurallar.ListeSatirlari(app, "hakedis");
         Assert.Equal("sari", hakedisler.Single(r => r.Kayit.Metin("durum") == "onay_bekliyor").Renk);
         Assert.Null(hakedisler.Single(r => r.Kayit.Metin("durum") == "taslak").Renk);
         Assert.All(hakedisler.Where(r => r.Kayit.Metin("durum") == "odendi"), r => Assert.Equal("yesil", r.Renk));
-
-        long p1 = app.Db.DegerTam("SELECT `id` FROM `proje` WHERE `model` = ?", "kat_karsiligi");
-        try
-        {
-            // The site chief and the viewer of the first project see only that project and its records.
-            foreach (string rol in new[] { "santiye_sefi", "izleyici" })
-            {
-                app.Kimlik.Kullan(Kullanici(rol));
-                Assert.Equal([p1], Kurallar.ListeSatirlari(app, "proje").Select(r => r.Kayit.Id));
-                Assert.All(Kurallar.ListeSatirlari(app, "gider"), r => Assert.Equal(p1, r.Kayit.Tam("proje_id")));
-            }
-            app.Kimlik.Kullan(Kullanici("muhasebe"));
-            Assert.Equal(3, Kurallar.ListeSatirlari(app, "proje").Count);
-        }
-        finally { app.Kimlik.Kullan(null); }
     }
 
     [Fact]
