@@ -152,9 +152,11 @@ namespace YapiKasa
             // day is Monday plus 97 days.
             Db db = app.Db; string bugun = Tr.Bugun(), pazartesi = Tr.HaftaBasi(), son; int haftaSayi = (int)Math.Ceiling((gun + Tr.GunFarki(pazartesi, bugun)) / 7.0); son = Tr.TarihEkle(pazartesi, haftaSayi * 7 - 1, "day");
             List<NakitHaftasi> haftalar = new List<NakitHaftasi>(); for (int i = 0; i < haftaSayi; i++) { string bas = Tr.TarihEkle(pazartesi, i * 7, "day"); haftalar.Add(new NakitHaftasi { Bas = bas, Bit = Tr.TarihEkle(bas, 6, "day") }); }
-            // Amounts due before today or after the last week are dropped. Dates are compared as
-            // ordinal text, so they must all be in the same sortable format.
-            void PlaceAmountInWeek(string vade, Action<NakitHaftasi, decimal> alan, decimal tutar) { if (vade == null || string.CompareOrdinal(vade, bugun) < 0 || string.CompareOrdinal(vade, son) > 0) return; foreach (NakitHaftasi h in haftalar) if (string.CompareOrdinal(vade, h.Bas) >= 0 && string.CompareOrdinal(vade, h.Bit) <= 0) { alan(h, tutar); return; } }
+            // Amounts already due are still to be collected or paid, so they go into the first week
+            // (the report marks it "vadesi geçmişler dahil"); amounts after the last week are
+            // dropped. Dates are compared as ordinal text, so they must all be in the same sortable
+            // format.
+            void PlaceAmountInWeek(string vade, Action<NakitHaftasi, decimal> alan, decimal tutar) { if (vade == null || string.CompareOrdinal(vade, son) > 0) return; if (string.CompareOrdinal(vade, bugun) < 0) vade = bugun; foreach (NakitHaftasi h in haftalar) if (string.CompareOrdinal(vade, h.Bas) >= 0 && string.CompareOrdinal(vade, h.Bit) <= 0) { alan(h, tutar); return; } }
             foreach (Kayit t in db.Satirlar("SELECT t.`vade_tarihi`, t.`kalan` FROM `satis_taksit` t JOIN `daire_satis` s ON s.`id` = t.`daire_satis_id` WHERE s.`durum` = 'aktif' AND t.`kalan` > 0 AND t.`vade_tarihi` <= ?", son)) PlaceAmountInWeek(t.MetinVeyaNull("vade_tarihi"), (h, x) => h.Taksit += x, t.Ondalik("kalan"));
             foreach (Kayit c in db.Satirlar("SELECT `cek_vade`, `tutar`, `yon` FROM `kasa_hareket` WHERE `odeme_sekli` IN ('cek','senet') AND `cek_durumu` IN ('portfoyde','verildi') AND `cek_vade` <= ?", son)) PlaceAmountInWeek(c.MetinVeyaNull("cek_vade"), c.Metin("yon") == "tahsilat" ? (Action<NakitHaftasi, decimal>)((h, x) => h.CekAlinan += x) : (h, x) => h.CekVerilen += x, c.Ondalik("tutar"));
             int ode = (int)app.SektorAyarTam("hakedis_odeme_gun", 15);

@@ -425,7 +425,7 @@ public class KuralTestleri
         int Hafta(int gun) => (d + gun) / 7; // week index of today + gun
         Kayit Gider(decimal tutar, int vade) => new Kayit { ["proje_id"] = proje, ["aciklama"] = "G", ["tutar"] = tutar, ["kdv_orani"] = 20, ["vade_tarihi"] = G(vade) };
         app.Kaydet("gider", Gider(1000, 7), sessiz: S);    // 1200 due in a week
-        app.Kaydet("gider", Gider(500, -1), sessiz: S);    // overdue: left out
+        app.Kaydet("gider", Gider(500, -40), sessiz: S);   // 600 overdue: in the first week
         app.Kaydet("gider", Gider(700, 200), sessiz: S);   // beyond the horizon: left out
         Kasa(app, new Kayit { ["tur"] = "diger_tahsilat", ["hesap_id"] = hesap, ["tutar"] = 5000, ["odeme_sekli"] = "cek", ["cek_vade"] = G(14) });
         Satis(app, Bolum(app, proje, "1"), new Kayit { ["satis_bedeli"] = 10000, ["taksit_sayisi"] = 1, ["ilk_taksit_tarihi"] = G(21) });
@@ -435,12 +435,12 @@ public class KuralTestleri
         var n = CashFlow.NakitAkis(app, 30);
         Assert.Equal(97000m, n.Baslangic); // 100.000 − 3.000 paid; the 5.000 cheque is still in the portfolio
         Assert.Equal((int)Math.Ceiling((30 + d) / 7.0), n.Haftalar.Count);
-        Assert.Equal(1200m, n.Haftalar[Hafta(7)].Tedarikci);
+        Assert.Equal((600m, 1200m), (n.Haftalar[0].Tedarikci, n.Haftalar[Hafta(7)].Tedarikci));
         Assert.Equal(5000m, n.Haftalar[Hafta(14)].CekAlinan);
         Assert.Equal(30000m, n.Haftalar[Hafta(15)].Hakedis);   // 33.000 − 3.000 paid
         Assert.Equal(10000m, n.Haftalar[Hafta(21)].Taksit);
-        Assert.Equal((1200m, 30000m), (n.Haftalar.Sum(x => x.Tedarikci), n.Haftalar.Sum(x => x.Hakedis)));
-        Assert.Equal(80800m, n.Haftalar[^1].Kumulatif); // 97.000 − 1.200 + 5.000 − 30.000 + 10.000
+        Assert.Equal((1800m, 30000m), (n.Haftalar.Sum(x => x.Tedarikci), n.Haftalar.Sum(x => x.Hakedis)));
+        Assert.Equal(80200m, n.Haftalar[^1].Kumulatif); // 97.000 − 600 − 1.200 + 5.000 − 30.000 + 10.000
     }
 
     [Fact]
