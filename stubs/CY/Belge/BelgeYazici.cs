@@ -79,7 +79,7 @@ public sealed class BelgeYazici
     /// <summary>Image from a file, embedded as a data URI; width (and height) in px.</summary>
     public void Gorsel(string yol, float genislik, float? yukseklik = null, Hiza hiza = Hiza.Sol)
     {
-        string yer = hiza switch { Hiza.Orta => "center", Hiza.Sag => "right", _ => "left" };
+        string yer = hiza == Hiza.Orta ? "center" : "left";
         string ad = Kac(Path.GetFileName(yol));
         string ic;
         if (File.Exists(yol))

@@ -9,4 +9,4 @@ public sealed record KutuIcerigi(string Baslik, params string?[] Satirlar);
 public sealed record Imza(string Unvan, string? Ad = null, string? Aciklama = null);
 
 /// <summary>Horizontal alignment of an image.</summary>
-public enum Hiza { Sol, Orta, Sag }
+public enum Hiza { Sol, Orta }
