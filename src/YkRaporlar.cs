@@ -144,7 +144,7 @@ namespace YapiKasa
             var sekmeB = YkArayuz.Sekmeler(new Dictionary<string, string> { ["ozet"] = "Hakediş ve borç özeti", ["teminat"] = "Teminat iade listesi" }, sekme,
                 k => Degistir(app, b, "taseron-ozet", "sekme", k));
             var csvButon = Ui.Buton("CSV indir", "hayalet", "indir", () => DisaAktar.Tablo(app, "taseron-ozeti-" + Tr.Bugun(), "Taşeron özeti",
-                new[] { "Sözleşme", "Taşeron", "Proje", "Durum", "Sözleşme bedeli", "Hakedilen", "Teminat", "Avans mahsup", "Stopaj", "Diğer kesinti", "Net", "Ödenen", "Kalan borç", "Teminat bakiyesi", "Kalan avans" }, csv));
+                new[] { "Sözleşme", "Taşeron", "Proje", "Durum", "Sözleşme bedeli", "Hakedilen", "Teminat", "Avans mahsup", "Stopaj", "Tevkifat + diğer", "Net", "Ödenen", "Kalan borç", "Teminat bakiyesi", "Kalan avans" }, csv));
             System.Windows.UIElement tablo;
             if (sekme == "teminat")
                 tablo = Ui.Tablo(new[] { new TabloSutunu("Sözleşme", false, "1.4*"), new TabloSutunu("Taşeron / proje", false, "1.8*"), new TabloSutunu("Durum"),
