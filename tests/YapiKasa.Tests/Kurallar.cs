@@ -516,6 +516,14 @@ public class KuralTestleri
     }
 
     [Fact]
+    public void BirimMaliyet_AyarTablosuTurkceSayiOkur()
+    {
+        using Uygulama app = Ortam.Yeni();
+        app.AyarYaz("birim_maliyet_tablosu", "III-A = 17.400\nIII-B = 21.050");
+        Assert.Equal(21050m, CashFlow.BirimMaliyet(app, app.Bul("proje", Proje(app, ek: new Kayit { ["yapi_sinifi"] = "III-B" }))!));
+    }
+
+    [Fact]
     public void PayKontrol_BirPuanToleransVeYalnizKatKarsiligi()
     {
         using Uygulama app = Ortam.Yeni();

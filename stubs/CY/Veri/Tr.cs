@@ -145,7 +145,8 @@ public static class Tr
 
     /// <summary>
     /// Number text → decimal; null when unreadable. Accepts "1234.5", "1.234,5", "1,234.5", "12,5", "₺1.000";
-    /// with both separators the last one is the decimal mark; a lone comma is decimal; several dots are thousands.
+    /// with both separators the last one is the decimal mark; a lone comma is decimal; several dots are thousands,
+    /// and so is a lone dot that groups three digits after one to three ("1.500", "250.000"; not "0.500").
     /// </summary>
     public static decimal? SayiCoz(string? metin)
     {
@@ -156,7 +157,7 @@ public static class Tr
             s = nokta > virgul ? s.Replace(",", "") : s.Replace(".", "").Replace(',', '.');
         else if (virgul >= 0)
             s = s.Count(c => c == ',') > 1 ? s.Replace(",", "") : s.Replace(',', '.');
-        else if (s.Count(c => c == '.') > 1)
+        else if (s.Count(c => c == '.') > 1 || System.Text.RegularExpressions.Regex.IsMatch(s, @"^[+-]?[1-9][0-9]{0,2}\.[0-9]{3}$"))
             s = s.Replace(".", "");
         return decimal.TryParse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, Inv, out var d) ? d : null;
     }
