@@ -101,7 +101,8 @@ public static partial class CashFlow
 
     /// <summary>
     /// Takes the project and supplier from the order, snapshots each line's open quantity and notes
-    /// each line that brings less than was still open on the order as a shortage.
+    /// a shortage: a line that brings at least 90% of what was open but not all of it is a short
+    /// delivery, while a smaller amount is an ordinary partial delivery.
     /// </summary>
     public static Kayit TeslimOnce(Kayit k, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
     {
@@ -124,7 +125,7 @@ public static partial class CashFlow
             string ad = app.GorunumAdi("malzeme", sk.Tam("malzeme_id"));
             if (t.Metin("kabul_durumu") == "red") notlar.Add(ad + " reddedildi");
             else if (t.Metin("kabul_durumu") == "kismi") notlar.Add(ad + " kısmi / hasarlı kabul");
-            if (gelen < acik - 0.0001m)
+            if (acik > 0 && gelen < acik - 0.0001m && gelen >= acik * 0.9m)
                 notlar.Add(ad + ": " + Tr.SayiKisa(acik - gelen, 4) + " eksik");
         }
         k["uyari_notu"] = notlar.Count > 0 ? string.Join("; ", notlar) : null;

@@ -72,6 +72,8 @@ public class Belgeler(DemoSirketi demo) : IClassFixture<DemoSirketi>
         Icerir(m, "Ödeme planı", app.GorunumAdi("cari", s.Tam("musteri_id")), "Kat " + app.Bul("bagimsiz_bolum", s.Tam("bagimsiz_bolum_id"))!.Metin("kat"),
             Tr.ParaBicim(s["satis_bedeli"]), "Plan toplamı " + Tr.ParaBicim(s["plan_toplami"]),
             "Tahsil edilen " + Tr.ParaBicim(s["toplam_tahsil"]), "Kalan borç " + Tr.ParaBicim(s["kalan_borc"]));
+        var cephe = new Dictionary<string, string> { ["kuzey"] = "Kuzey", ["guney"] = "Güney", ["dogu"] = "Doğu", ["bati"] = "Batı" };
+        Icerir(m, "Cephe: " + string.Join(", ", app.Bul("bagimsiz_bolum", s.Tam("bagimsiz_bolum_id"))!.Metin("cephe").Split(',').Select(c => cephe[c])));
         foreach (Kayit t in app.Kalemler("daire_satis", s.Id))
             Icerir(m, Tr.TarihBicim(t["vade_tarihi"]) + " " + Tr.ParaBicim(t["tutar"]) + " " + Tr.ParaBicim(t["odenen"]) + " " + Tr.ParaBicim(t["kalan"]));
     }

@@ -59,7 +59,10 @@ public class DemoTesti(DemoSirketi demo) : IClassFixture<DemoSirketi>
         Assert.Equal("kismi_teslim", tugla.Metin("durum"));
         Assert.Equal(1300m, app.Kalemler("malzeme_siparis", tugla.Id)[0].Ondalik("kalan"));
         Kayit demir = app.Db.Satir("SELECT * FROM `malzeme_teslim` WHERE `irsaliye_no` = ?", "MDC-2026-4410")!;
-        Assert.Contains("eksik", demir.Metin("uyari_notu"));
+        Assert.Equal("Nervürlü inşaat demiri Ø16: 0,5 eksik", demir.Metin("uyari_notu"));
+        // The planned partial deliveries (62 of 180 m³ of concrete, 1.200 of 2.500 blocks) are not short.
+        foreach (string irsaliye in new[] { "BHB-77120", "AKY-8821" })
+            Assert.True(app.Db.Satir("SELECT * FROM `malzeme_teslim` WHERE `irsaliye_no` = ?", irsaliye)!.Bos("uyari_notu"));
         Assert.Equal(1, demir.Tam("fatura_eslesti"));
         Assert.Equal(762750m, CashFlow.TeslimTutari(app, demir.Id));
         Assert.False(app.Db.Satir("SELECT * FROM `gider` WHERE `kaynak_teslim_id` = ?", demir.Id)!.Bos("fiyat_farki_uyari"));

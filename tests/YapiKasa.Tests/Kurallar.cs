@@ -105,6 +105,21 @@ public class KuralTestleri
         Assert.Equal(1050m, CashFlow.HesapBakiye(app, a));
     }
 
+    [Fact]
+    public void Kasa_IptalSatisaTahsilatVeOnaysizHakediseOdemeYazilmaz()
+    {
+        using Uygulama app = Ortam.Yeni();
+        long p = Proje(app), hesap = Hesap(app, 0);
+        long satis = Satis(app, Bolum(app, p, "1"), new Kayit { ["satis_bedeli"] = 100000, ["pesinat"] = 100000 });
+        app.Kaydet("daire_satis", new Kayit { ["durum"] = "iptal" }, id: satis, sessiz: S);
+        var iptal = Assert.Throws<Hata>(() => Kasa(app, new Kayit { ["tur"] = "taksit", ["hesap_id"] = hesap, ["tutar"] = 1000, ["ilgili_satis_id"] = satis, ["odeme_sekli"] = "nakit" }));
+        Assert.Contains("İptal edilmiş satışa", iptal.Message);
+        long h = Hakedis(app, Sozlesme(app, p), 100, onayla: false);
+        var onaysiz = Assert.Throws<Hata>(() => Kasa(app, new Kayit { ["tur"] = "hakedis", ["hesap_id"] = hesap, ["tutar"] = 1000, ["ilgili_hakedis_id"] = h, ["odeme_sekli"] = "nakit" }));
+        Assert.Contains("Onaylanmamış hakedişe", onaysiz.Message);
+        Assert.Equal(0, app.Db.DegerTam("SELECT COUNT(*) FROM `kasa_hareket`"));
+    }
+
     // ================= 2. Cari =================
 
     [Fact]
@@ -280,6 +295,9 @@ public class KuralTestleri
         Assert.Null(app.Bul("proje", p)!.OndalikVeyaNull("arsa_sahibi_payi_yuzde"));
         long ys = Proje(app, "yap_sat", ek: new Kayit { ["arsa_sahibi_payi_yuzde"] = 35 });
         Assert.Null(app.Bul("proje", ys)!.OndalikVeyaNull("arsa_sahibi_payi_yuzde"));
+        // A project saved without a status starts at the first stage and stays in the project pickers.
+        long durumsuz = app.Kaydet("proje", new Kayit { ["ad"] = "Durumsuz", ["model"] = "yap_sat" }, sessiz: S);
+        Assert.True(CashFlow.Projeler(app).ContainsKey(durumsuz));
     }
 
     [Fact]
@@ -329,6 +347,23 @@ public class KuralTestleri
         app.Kimlik.Kullan(Kullanici(app, "santiye_sefi"));
         Assert.Empty(Idler("proje"));
         foreach (string v in varliklar) Assert.Empty(Idler(v));
+    }
+
+    [Fact]
+    public void GunlukRapor_SantiyeVeGunBasinaTekOnayliyiYalnizYoneticiDegistirir()
+    {
+        using Uygulama app = Ortam.Yeni();
+        long p = Proje(app), diger = Proje(app);
+        long r = app.Kaydet("gunluk_rapor", new Kayit { ["proje_id"] = p, ["tarih"] = G(-1) }, sessiz: S);
+        Assert.Throws<Hata>(() => app.Kaydet("gunluk_rapor", new Kayit { ["proje_id"] = p, ["tarih"] = G(-1) }, sessiz: S));
+        app.Kaydet("gunluk_rapor", new Kayit { ["proje_id"] = diger, ["tarih"] = G(-1) }, sessiz: S); // another site, same day
+        app.Kaydet("gunluk_rapor", new Kayit { ["yapilan_isler"] = "Kalıp" }, id: r, sessiz: S); // re-saving itself is no duplicate
+        app.Kaydet("gunluk_rapor", new Kayit { ["onay_durumu"] = "onaylandi" }, id: r, sessiz: S);
+        app.Kimlik.Kullan(Kullanici(app, "santiye_sefi"));
+        Assert.Throws<Hata>(() => app.Kaydet("gunluk_rapor", new Kayit { ["yapilan_isler"] = "Değişti" }, id: r, sessiz: S));
+        app.Kimlik.Kullan(Kullanici(app, "yonetici"));
+        app.Kaydet("gunluk_rapor", new Kayit { ["yapilan_isler"] = "Beton" }, id: r, sessiz: S);
+        Assert.Equal("Beton", app.Bul("gunluk_rapor", r)!.Metin("yapilan_isler"));
     }
 
     // ================= 6. Sipariş ve sözleşme =================
@@ -412,6 +447,34 @@ public class KuralTestleri
             ["proje_id"] = proje, ["tasaron_id"] = s.Tasaron, ["durum"] = "aktif", ["baslangic_tarihi"] = "2026-06-01", ["bitis_tarihi"] = "2026-05-31",
         }, sessiz: S));
         Assert.Equal(1, app.Db.DegerTam("SELECT COUNT(*) FROM `tasaron_sozlesme`"));
+    }
+
+    [Fact]
+    public void Hakedis_SefOnaylayamazOdenmisTaslagaDonmez()
+    {
+        using Uygulama app = Ortam.Yeni();
+        var s = Sozlesme(app, Proje(app));
+        long h = Hakedis(app, s, 100, onayla: false);
+        app.Kimlik.Kullan(Kullanici(app, "santiye_sefi"));
+        var sef = Assert.Throws<Hata>(() => app.Kaydet("hakedis", new Kayit { ["durum"] = "onaylandi" }, id: h, sessiz: S));
+        Assert.Contains("yalnızca yönetici onaylayabilir", sef.Message);
+        app.Kaydet("hakedis", new Kayit { ["durum"] = "onay_bekliyor" }, id: h, sessiz: S);
+        app.Kimlik.Kullan(null);
+        app.Kaydet("hakedis", new Kayit { ["durum"] = "onaylandi" }, id: h, sessiz: S);
+        Kasa(app, new Kayit { ["tur"] = "hakedis", ["hesap_id"] = Hesap(app, 0), ["tutar"] = 1000, ["ilgili_hakedis_id"] = h, ["odeme_sekli"] = "nakit" });
+        var odenmis = Assert.Throws<Hata>(() => app.Kaydet("hakedis", new Kayit { ["durum"] = "taslak" }, id: h, sessiz: S));
+        Assert.Contains("onayı kaldırılamaz", odenmis.Message);
+        Assert.Equal("kismi_odendi", app.Bul("hakedis", h)!.Metin("durum"));
+    }
+
+    [Fact]
+    public void Satis_PesinatArtiKrediBedeliAsamaz()
+    {
+        using Uygulama app = Ortam.Yeni();
+        long bolum = Bolum(app, Proje(app), "1");
+        Assert.Throws<Hata>(() => Satis(app, bolum, new Kayit { ["satis_bedeli"] = 100000, ["pesinat"] = 60000, ["kredi_tutari"] = 40000.02m }));
+        Assert.Equal(0, app.Db.DegerTam("SELECT COUNT(*) FROM `daire_satis`"));
+        Satis(app, bolum, new Kayit { ["satis_bedeli"] = 100000, ["pesinat"] = 60000, ["kredi_tutari"] = 40000.01m }); // within the 0,01 rounding
     }
 
     // ================= 7. Rapor, sayfa ve pano rakamları =================

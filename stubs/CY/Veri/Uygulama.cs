@@ -399,8 +399,8 @@ public sealed class Kimlik
     /// <summary>Every role may read ("oku"); every role but izleyici may write.</summary>
     public bool Izin(string varlik, string islem) => islem == "oku" || Rol != "izleyici";
 
-    /// <summary>True when the current role is one of the given ones.</summary>
-    public bool RolIzinli(params string[] roller) => Rol != null && roller.Contains(Rol);
+    /// <summary>True when the current role is one of the given ones; nobody signed in, or the manager, passes every check.</summary>
+    public bool RolIzinli(params string[] roller) => Rol is null or "yonetici" || roller.Contains(Rol);
 }
 
 /// <summary>File attachments of records, kept in sistem_ek (varlik, kayit_id, yol).</summary>
