@@ -1,5 +1,5 @@
 // Stand-in for the CY framework (CY.Arayuz, no WPF): opening a company database for a sector —
-// registrations, the schema from the sector's embedded Sema.json, and the tables.
+// registrations, the schema and settings from the sector's embedded Sema.json, and the tables.
 using System.IO;
 using CY.Veri;
 
@@ -18,6 +18,7 @@ public static partial class Baslat
         sektor.Davranislar(davranis);
         using var akis = sektor.GetType().Assembly.GetManifestResourceStream("Sema.json")
             ?? throw new InvalidOperationException($"{sektor.GetType().Assembly.GetName().Name} içinde gömülü Sema.json yok.");
-        return new Uygulama(klasor, davranis, Sema.Oku(akis));
+        var (varliklar, ayarlar) = Sema.Oku(akis);
+        return new Uygulama(klasor, davranis, varliklar) { Ayarlar = ayarlar };
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the CY framework: the host's one window (Baslat.Calistir). A menu on the left
-// (dashboard, a list per entity, pages, reports, the screen tour, demo data), the current view on
+// (dashboard, settings, a list per entity, pages, reports, the screen tour, demo data), the current view on
 // the right (a list, a record, a form, a page or report) and a status line with the latest
 // notification. The rules behind lists, documents and actions live in Kurallar.
 using System.Globalization;
@@ -116,6 +116,7 @@ internal sealed class Pencere : Window
             _menu.Children.Add(b);
         }
         Oge("Pano", "grafik", Pano);
+        Oge("Ayarlar", "duzenle", Ayarlar);
         if (App.Davranis.DemoYukleyici != null && Kurallar.BosMu(App))
             Oge("Demo verisini yükle", "indir", () =>
             {
@@ -186,6 +187,25 @@ internal sealed class Pencere : Window
         if (ogeler.Count == 0) ogeler.Add(Ui.Bos("Panoda gösterilecek bir şey yok.", "grafik"));
         Goster("Pano", Ui.Dikey(16, ogeler.ToArray()), App.Ayar("firma_adi"));
     });
+
+    // The company's details (the host's keys) and the sector's settings (Sema.json "ayarlar"), one text
+    // field each; an emptied field writes null, so the program's own default applies again.
+    private void Ayarlar() => Ac(() =>
+    {
+        var alanlar = new List<(string Anahtar, MetinAlani Alan)> { ("firma_adi", Ui.Metin(_sektor.FirmaEtiketi, App.Ayar("firma_adi"), _sektor.FirmaOrnegi)) };
+        foreach (var (anahtar, etiket) in new[] { ("firma_adres", "Adres"), ("firma_telefon", "Telefon"), ("firma_eposta", "E-posta"),
+            ("firma_vergi_dairesi", "Vergi dairesi"), ("firma_vergi_no", "Vergi no"), ("firma_iban", "IBAN") })
+            alanlar.Add((anahtar, Ui.Metin(etiket, App.Ayar(anahtar))));
+        foreach (var a in App.Ayarlar)
+            alanlar.Add((a.Anahtar, a.Uzun ? Ui.UzunMetin(a.Etiket, App.Ayar(a.Anahtar)) : Ui.Metin(a.Etiket, App.Ayar(a.Anahtar))));
+        void Kaydet()
+        {
+            foreach (var (anahtar, alan) in alanlar) App.AyarYaz(anahtar, alan.Deger.Length > 0 ? alan.Deger : null);
+            Durum("Ayarlar kaydedildi.", "basari");
+        }
+        Goster("Ayarlar", Ui.Kart(Ui.Form(alanlar.Select(a => ((UIElement)a.Alan, a.Alan.Kutu.AcceptsReturn ? AlanGenisligi.Tam : AlanGenisligi.Yarim)).ToArray())),
+            null, [Ui.Buton("Kaydet", "ana", "kaydet", Kaydet)]);
+    }, false);
 
     private bool Sayisal(string varlik, string alan) =>
         App.Varlik(varlik).Alan(alan) is { SecimMi: false, Tur: "sayi" or "tam" } t && Kurallar.BagliVarlik(App, t.Ad) == null;
@@ -270,6 +290,16 @@ internal sealed class Pencere : Window
         string etiket = Kurallar.Etiket(alan.Ad);
         string? metin = deger is null or DBNull ? null : Cevir.Metin(deger);
         if (string.IsNullOrEmpty(metin)) metin = null;
+        if (alan is { SecimMi: true, CokluMu: true })
+        {
+            // One check box per option, ticked from the stored comma list and read back joined with ",".
+            var secili = metin?.Split(',').Select(x => x.Trim()).ToList() ?? [];
+            var kutular = alan.Secenekler.Select(kv => (kv.Key, Kutu: Ui.Anahtar(kv.Value, secili.Contains(kv.Key)))).ToList();
+            var baslik = new TextBlock { Text = etiket };
+            baslik.SetResourceReference(StyleProperty, "FieldLabel");
+            return (Ui.Dikey(4, baslik, Ui.Yatay(12, kutular.Select(k => k.Kutu).ToArray<UIElement?>())),
+                () => kutular.Where(k => k.Kutu.Deger).Select(k => k.Key).ToList() is { Count: > 0 } s ? string.Join(",", s) : null);
+        }
         if (alan.SecimMi)
         {
             var s = Ui.Secim(etiket, alan.Secenekler.Select(kv =>

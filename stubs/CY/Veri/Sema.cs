@@ -36,6 +36,8 @@ public sealed class AlanTanim
     public bool SecimMi { get; internal set; }
     public IReadOnlyDictionary<string, string> Secenekler { get; internal set; } = new OrderedDictionary<string, string>();
     public IReadOnlyDictionary<string, string>? Renkler { get; internal set; }
+    /// <summary>Takes several options, stored as a comma list ("guney,bati").</summary>
+    internal bool CokluMu { get; set; }
     /// <summary>SQL expression over the same row's fields (backticked names).</summary>
     internal string? Formul { get; set; }
     /// <summary>SQL expression over the line entity's fields, summed over the lines.</summary>
@@ -47,17 +49,31 @@ public sealed class AlanTanim
     internal string SqlTur => Tur switch { "tam" => "INTEGER", "sayi" => "NUMERIC", _ => "TEXT" };
 }
 
-/// <summary>Reads Sema.json: { entity: { gorunum, numara, kalemler, islemler, belgeler, alanlar } }.</summary>
+/// <summary>A sector setting of Sema.json "ayarlar": its key, label and whether it is a multi-line text.</summary>
+internal sealed record AyarTanim(string Anahtar, string Etiket, bool Uzun);
+
+/// <summary>
+/// Reads Sema.json: { entity: { gorunum, numara, kalemler, islemler, belgeler, alanlar } } and the
+/// sector's settings { "ayarlar": { key: label | { etiket, uzun } } }.
+/// </summary>
 internal static class Sema
 {
     private static readonly string[] Turler = ["metin", "tarih", "tam", "sayi"];
 
-    public static List<VarlikTanim> Oku(Stream akis)
+    public static (List<VarlikTanim> Varliklar, List<AyarTanim> Ayarlar) Oku(Stream akis)
     {
         using var belge = JsonDocument.Parse(akis, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
         var liste = new List<VarlikTanim>();
+        var ayarlar = new List<AyarTanim>();
         foreach (var v in belge.RootElement.EnumerateObject())
         {
+            if (v.Name == "ayarlar")
+            {
+                foreach (var a in v.Value.EnumerateObject())
+                    ayarlar.Add(a.Value.ValueKind == JsonValueKind.String ? new AyarTanim(a.Name, a.Value.GetString()!, false)
+                        : new AyarTanim(a.Name, a.Value.GetProperty("etiket").GetString()!, a.Value.TryGetProperty("uzun", out var u) && u.GetBoolean()));
+                continue;
+            }
             var t = new VarlikTanim(v.Name);
             var o = v.Value;
             if (o.TryGetProperty("gorunum", out var g)) t.Gorunum = g.GetString();
@@ -84,7 +100,7 @@ internal static class Sema
                 ?? throw new InvalidDataException($"Sema.json: {t.Ad} kalemleri için '{t.KalemVarlik}' tanımlı değil.");
             if (kalem.Alan(t.KalemAlan!) == null) kalem.Alanlar.Add(t.KalemAlan!, new AlanTanim(t.KalemAlan!, "tam"));
         }
-        return liste;
+        return (liste, ayarlar);
     }
 
     private static AlanTanim AlanOku(string varlik, string ad, JsonElement e)
@@ -94,6 +110,7 @@ internal static class Sema
         string tur = e.TryGetProperty("tur", out var t) ? TurDenetle(varlik, ad, t.GetString()) : secim ? "metin" : TurDenetle(varlik, ad, null);
         var a = new AlanTanim(ad, tur) { SecimMi = secim };
         if (secim) a.Secenekler = Sozluk(s);
+        a.CokluMu = e.TryGetProperty("coklu", out var c) && c.GetBoolean();
         if (e.TryGetProperty("renk", out var r)) a.Renkler = Sozluk(r);
         if (e.TryGetProperty("formul", out var f)) a.Formul = f.GetString();
         if (e.TryGetProperty("toplam", out var top)) a.Toplam = top.GetString();

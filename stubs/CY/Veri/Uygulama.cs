@@ -37,6 +37,8 @@ public sealed class Uygulama : IDisposable
     public Davranis Davranis { get; }
     /// <summary>The entities in Sema.json order.</summary>
     public IReadOnlyList<VarlikTanim> Varliklar { get; }
+    /// <summary>The sector's settings in Sema.json "ayarlar" order.</summary>
+    internal IReadOnlyList<AyarTanim> Ayarlar { get; init; } = [];
     public Db Db { get; }
     public Kimlik Kimlik { get; }
     public EkDeposu Ekler { get; }
