@@ -22,11 +22,13 @@ public static partial class CashFlow {
         // SQLite total_changes() counts rows changed on this connection. A cached entry is reused
         // only while both it and the manual version are unchanged.
         var surum = app.Db.DegerTam("SELECT total_changes()");
-        lock (b) if (b.Kayitlar.TryGetValue(anahtar, out var e) && e.Item1 == b.Surum && e.Item2 == surum) return (T)e.Item3!;
+        long bellekSurum;
+        lock (b) { if (b.Kayitlar.TryGetValue(anahtar, out var e) && e.Item1 == b.Surum && e.Item2 == surum) return (T)e.Item3!; bellekSurum = b.Surum; }
         // fn runs outside the lock, so two callers may both compute; the last one to finish
-        // overwrites the entry.
+        // overwrites the entry. The entry keeps the version read before fn ran, so a SurumArtir
+        // during fn still invalidates it.
         var sonuc = fn();
-        lock (b) b.Kayitlar[anahtar] = (b.Surum, surum, sonuc);
+        lock (b) b.Kayitlar[anahtar] = (bellekSurum, surum, sonuc);
         return sonuc;
     }
     /// <summary>

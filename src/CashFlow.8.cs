@@ -21,7 +21,7 @@ public static partial class CashFlow
     private sealed class BellekDurumu
     {
         /// <summary>
-        /// Entries record the version current when they were written.
+        /// Entries record the version current when their computation began.
         /// </summary>
         public long Surum;
         public readonly Dictionary<string, (long Surum, long CerceveOruntusu, object? Deger)> Kayitlar =

@@ -89,7 +89,7 @@ public static class YkArayuz
             : bakiye > 0 ? "Cari bize borçlu" : "Bizim borcumuz";
         var stat = Ui.Dikey(10, Ui.Istatistik(
             "Cari bakiye", Tr.ParaBicim(System.Math.Abs(bakiye)),
-            "cuzdan", bakiye > 0 ? "turuncu" : bakiye < 0 ? "kirmizi" : "gri", aciklama));
+            "cuzdan", System.Math.Abs(bakiye) < 0.01m ? "gri" : bakiye > 0 ? "turuncu" : "kirmizi", aciklama));
         if (app.Kimlik.RolIzinli("muhasebe", "satinalma", "satis"))
         {
             long id = k.Id;

@@ -74,7 +74,7 @@ public static class YkBelgeler
         decimal kumulatifToplam = CashFlow.Yuvarla(buDonemToplam - kayit.Ondalik("brut_tutar"), 2);
         var toplamlarRows = new List<(string, string)>
         {
-            MoneyRow("", buDonemToplam), MoneyRow("", kumulatifToplam, true), MoneyRow("Bu dönem brüt hakediş", kayit.Ondalik("brut_tutar")),
+            MoneyRow("Kümülatif toplam", buDonemToplam), MoneyRow("Önceki hakedişler toplamı", kumulatifToplam, true), MoneyRow("Bu dönem brüt hakediş", kayit.Ondalik("brut_tutar")),
             MoneyRow($"KDV (%{CY.Veri.Tr.SayiKisa(kayit["kdv_orani"], 4)})", kayit.Ondalik("kdv_tutari")),
             MoneyRow($"KDV tevkifatı ({CY.Veri.Tr.SayiKisa(kayit.Ondalik("tevkifat_orani") * 10, 4)}/10)", kayit.Ondalik("kdv_tevkifat"), true),
             MoneyRow($"Teminat kesintisi (%{CY.Veri.Tr.SayiKisa(kayit["teminat_yuzde"], 4)})", kayit.Ondalik("teminat_kesinti"), true),

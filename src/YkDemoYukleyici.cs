@@ -126,7 +126,7 @@ internal sealed class YkDemoYukleyici
   {
     // İki kasa ve iki banka hesabı.
     _h = new Dictionary<string, long>(StringComparer.Ordinal);
-    // All four accounts open 320 days back, before any dated movement.
+    // All four accounts open 330 days back, before any dated movement.
     foreach (var (anahtar, ad, tur, banka, bakiye) in new[]
     {
       ("merkez", "Merkez kasa", "kasa", null, 150000m),
@@ -142,7 +142,7 @@ internal sealed class YkDemoYukleyici
         ["banka"] = banka,
         ["iban"] = tur == "banka" ? Demo.Iban() : null,
         ["acilis_bakiye"] = bakiye,
-        ["acilis_tarihi"] = Gun(-320),
+        ["acilis_tarihi"] = Gun(-330),
         ["aktif"] = 1,
       });
     }

@@ -28,9 +28,10 @@ public static class YkRaporDurumu
     {
         var mevcut = Al(app, rapor);
         // The same set instance is kept and refilled, not replaced, so callers still holding the
-        // set returned by Al see the new values.
+        // set returned by Al see the new values. Passing that set itself back leaves it as it is.
         lock (mevcut)
         {
+            if (ReferenceEquals(mevcut, parametreler)) return;
             mevcut.Clear();
             foreach (var (anahtar, deger) in parametreler)
             {

@@ -38,7 +38,7 @@ public class Belgeler(DemoSirketi demo) : IClassFixture<DemoSirketi>
             app.GorunumAdi("tasaron_sozlesme", h.Tam("sozlesme_id")), app.Goster("hakedis", "durum", h["durum"]),
             Tr.ParaBicim(h["brut_tutar"]), Tr.ParaBicim(h["kdv_tutari"]), Tr.ParaBicim(h["kdv_tevkifat"]),
             Tr.ParaBicim(h["teminat_kesinti"]), Tr.ParaBicim(h["stopaj"]), "Malzeme kesintisi " + "− " + Tr.ParaBicim(h["malzeme_kesinti"]),
-            "NET ÖDENECEK " + Tr.ParaBicim(h["net_odenecek"]), "Yalnız " + Tr.Yaziyla(h["net_odenecek"]), "Düzenleyen (şantiye şefi)");
+            "Kümülatif toplam", "Önceki hakedişler toplamı", "NET ÖDENECEK " + Tr.ParaBicim(h["net_odenecek"]), "Yalnız " + Tr.Yaziyla(h["net_odenecek"]), "Düzenleyen (şantiye şefi)");
         foreach (Kayit k in app.Kalemler("hakedis", h.Id))
             Icerir(m, Tr.ParaBicim(k["bu_donem_tutar"]), "%" + Tr.SayiKisa(k["ilerleme_yuzde"], 1));
         // The deductions add up to the net that the document prints.

@@ -672,6 +672,11 @@ public class KuralTestleri
         Assert.Null(YkRaporDurumu.Oku(baska, bos, "nakit-akis", "gun"));
         YkRaporDurumu.Ayarla(app, "nakit-akis", new() { ["proje"] = "5" }); // replaces the whole set
         Assert.Equal(((string?)null, (string?)"5"), (YkRaporDurumu.Oku(app, bos, "nakit-akis", "gun"), YkRaporDurumu.Oku(app, bos, "nakit-akis", "proje")));
+        Dictionary<string, string> alinan = YkRaporDurumu.Al(app, "nakit-akis");
+        alinan["gun"] = "45";
+        YkRaporDurumu.Ayarla(app, "nakit-akis", alinan); // the set from Al, edited and handed back
+        Assert.Equal(("45", "5"), (YkRaporDurumu.Oku(app, bos, "nakit-akis", "gun"), YkRaporDurumu.Oku(app, bos, "nakit-akis", "proje")));
+        YkRaporDurumu.Yaz(app, "nakit-akis", "gun", null);
         YkRaporDurumu.Yaz(app, "nakit-akis", "proje", null);
         Assert.Empty(YkRaporDurumu.Al(app, "nakit-akis"));
     }
