@@ -35,18 +35,18 @@ public static partial class CashFlow
         /// <summary>
         /// Pairs each entry with its computed formula so callers need no second lookup.
         /// </summary>
-        public List<(CY.Veri.Kayit entry, CashFlow.BkFormul formul)> Kalemler { get; } = new();
+        public List<(CY.Veri.Kayit entry, BkFormul formul)> Kalemler { get; } = new();
         /// <summary>
         /// Keyed by a long identifier; adding the same key twice through Add throws, so each key
         /// maps to one formula.
         /// </summary>
-        public Dictionary<long, CashFlow.BkFormul> Harita { get; } = new();
+        public Dictionary<long, BkFormul> Harita { get; } = new();
         /// <summary>
         /// Ordinal comparison keys groups by exact characters, so names differing only in case or
         /// culture-specific form stay separate; the ordered dictionary keeps groups in insertion
         /// order for display.
         /// </summary>
-        public OrderedDictionary<string, CashFlow.GrupToplami> Gruplar { get; } =
+        public OrderedDictionary<string, GrupToplami> Gruplar { get; } =
             new(StringComparer.Ordinal);
         public decimal Butce { get; set; }
         public decimal Gerceklesen { get; set; }

@@ -8,7 +8,7 @@ namespace YapiKasa;
 public static partial class CashFlow
 {
 	// ==================================================================================
-	// 14b. HAKEDİŞ HESABI — KALEM BAZINDA KÂRLILIK KAPANIŞI
+	// HAKEDİŞ HESABI — KALEM BAZINDA KÂRLILIK KAPANIŞI
 	// ==================================================================================
 	public static void HakedisSonra(Kayit h, Kayit eski, Uygulama app)
 	{
@@ -20,7 +20,7 @@ public static partial class CashFlow
 		app.Db.Sorgu("DELETE FROM `gider` WHERE `kaynak_hakedis_id` = ?", hid);
 		if (!OnayliHakedis.Contains(h.Metin("durum"))) return;
 		// bütçe kalemine göre grupla; bütçe kalemsizler belge düzeyinde tek satır
-		var gruplar = new System.Collections.Specialized.OrderedDictionary(); // orderedDict kod → (tutar, aciklar)
+		var gruplar = new System.Collections.Specialized.OrderedDictionary(); // bütçe kalem id → (tutar, aciklar)
 		foreach (var c in hs.Satirlar)
 		{
 			// Rows with no amount this period create no expense.
@@ -28,8 +28,8 @@ public static partial class CashFlow
 			// Rows without a budget item are grouped under key 0 and become one document-level
 			// expense with no budget item.
 			var bk = c.ButceKalemId ?? 0L;
-			var var = gruplar.Contains(bk) ? (ValueTuple<decimal, List<string>>)gruplar[bk]! : (0m, new List<string>());
-			var.Item2.Add(c.IsKalemi); gruplar[bk] = (var.Item1 + c.BuDonemTutar, var.Item2);
+			var mevcut = gruplar.Contains(bk) ? (ValueTuple<decimal, List<string>>)gruplar[bk]! : (0m, new List<string>());
+			mevcut.Item2.Add(c.IsKalemi); gruplar[bk] = (mevcut.Item1 + c.BuDonemTutar, mevcut.Item2);
 		}
 		foreach (System.Collections.DictionaryEntry de in gruplar)
 		{
@@ -67,7 +67,7 @@ public static partial class CashFlow
 
 
 	// ==================================================================================
-	// 15. HAKEDİŞ ÖDEME EŞLEME — hakediş_id tabanlı bağlantı
+	// HAKEDİŞ ÖDEME EŞLEME — hakediş_id tabanlı bağlantı
 	// ==================================================================================
 	/// <summary>Hakediş <c>odenen</c> toplamını hakedişe bağlı hareketlerden hesaplayıp yazar
 	/// ve onaylı hakedişin durumunu ödenen tutarla eşitler. Taslak/iptal hakedişin durumuna dokunmaz.</summary>
@@ -83,7 +83,7 @@ public static partial class CashFlow
 	}
 
 	// ==================================================================================
-	// 17. SÖZLEŞME ÖZETİ
+	// SÖZLEŞME ÖZETİ
 	// ==================================================================================
 	/// <summary>Bir taşeron sözleşmesinin mali özeti: onaylı hakediş toplamları, kesinti
 	/// kırılımı, avans ve teminat bakiyeleri.</summary>
@@ -143,7 +143,7 @@ public static partial class CashFlow
 	}
 
 	// ==================================================================================
-	// 4. BÜTÇE & KÂRLILIK
+	// BÜTÇE & KÂRLILIK
 	// ==================================================================================
 	/// <summary>Bütçe kalemi form türetmesi: miktar + ilerleme → gerçekleşen; tutar + ilerleme
 	/// → tahmini; bütçeden sapma; toplam bütçe içindeki ağırlık.</summary>
@@ -190,7 +190,7 @@ public static partial class CashFlow
 		if (ana is not null && ana.Harita.TryGetValue(id, out var yeni)) return yeni;
 		var gercek = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `gider` WHERE `butce_kalem_id` = ?", id);
 		// Gerçekleşen miktar: saha ve hakediş birleşik MAX
-		return BkFormulu(k, gercek, BkGerceklesenMiktar(app, id), 0L);
+		return BkFormulu(k, gercek, BkGerceklesenMiktar(app, id));
 	}
 
 	// ==================================================================================
@@ -248,11 +248,11 @@ public static partial class CashFlow
 		}
 		// Bütçe kalemiyle eşleşen gider yukarıda kalemin gerçekleşmesine geçmiştir;
 		// bu blok yalnızca kalemi olmayan (tanımsız) giderleri sayar.
-		var tanimlar = System.Linq.Enumerable.ToHashSet(kalemler.Select(k => k.Id));
+		var tanimlar = kalemler.Select(k => k.Id).ToHashSet();
 		// Expenses with no budget item, or with a budget item id not in this project, end up here.
 		// The null key is read through Tam, which keeps them apart from the matched items.
-		foreach (var (uid, ut) in giderTop)
-			if (!tanimlar.Contains(uid)) sonuc.TanimsizGider += ut;
+		foreach (var (kalemId, tutar) in giderTop)
+			if (!tanimlar.Contains(kalemId)) sonuc.TanimsizGider += tutar;
 		// Unmatched expenses raise both actual and forecast but not progress, since they belong to
 		// no item.
 		sonuc.Gerceklesen = Yuvarla(sonuc.Gerceklesen + sonuc.TanimsizGider, 2);
@@ -268,8 +268,7 @@ public static partial class CashFlow
 		var arsaKosulu = arsaHaric
 			? " AND (`maliyet_grubu` IS NULL OR `maliyet_grubu` <> 'arsa_harc')"
 			: string.Empty;
-		var t = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `gider` WHERE `proje_id` = ?" + arsaKosulu, pid);
-		return Yuvarla(t, 2);
+		return Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `gider` WHERE `proje_id` = ?" + arsaKosulu, pid), 2);
 	}
 
 	/// <summary>Proje kart özeti — <see cref="KalemAnalizi"/> ile aynı yol.
@@ -334,7 +333,7 @@ public static partial class CashFlow
 	}
 
 	// ==================================================================================
-	// 12. DİLİM / PAY KONTROLÜ
+	// DİLİM / PAY KONTROLÜ
 	// ==================================================================================
 	/// <summary>Bölüm m² toplamlarından hesaplanan arsa sahibi payının projede girilen
 	/// pay yüzdesiyle karşılaştırılması.</summary>
@@ -346,9 +345,9 @@ public static partial class CashFlow
 		// Example: landowner 900 of 3000 m² gives 30.
 		var hesaplanan = m2 > 0 ? Yuvarla(arsaM2 / m2 * 100, 2) : 0m;
 		var girilen = p.Ondalik("arsa_sahibi_payi_yuzde");
-		var aralik = Yuvarla(hesaplanan - girilen, 2);
-		return new PayKontrolu(m2, arsaM2, m2 - arsaM2, row.Tam("adet"), row.Tam("arsa_adet"), hesaplanan, girilen, aralik,
-			Yuvarla(m2 * girilen / 100, 2), p.Metin("model") == "kat_karsiligi" && m2 > 0 && Math.Abs(aralik) > 1m);
+		var fark = Yuvarla(hesaplanan - girilen, 2);
+		return new PayKontrolu(m2, arsaM2, m2 - arsaM2, row.Tam("adet"), row.Tam("arsa_adet"), hesaplanan, girilen, fark,
+			Yuvarla(m2 * girilen / 100, 2), p.Metin("model") == "kat_karsiligi" && m2 > 0 && Math.Abs(fark) > 1m);
 	}
 
 	// ==================================================================================
@@ -358,7 +357,7 @@ public static partial class CashFlow
 	{
 		var m2 = p.Ondalik("insaat_alani_m2");
 		var mevcut = app.Db.Kolon("SELECT `kod` FROM `butce_kalem` WHERE `proje_id` = ?", p.Id)
-			.Select(CY.Veri.Cevir.Metin).ToHashSet(StringComparer.Ordinal);
+			.Select(Cevir.Metin).ToHashSet(StringComparer.Ordinal);
 		var satirlar = new List<SablonSatiri>(Sablon);
 		if (p.Ondalik("arsa_bedeli") > 0)
 			satirlar.Insert(0, new("01.01", "Arsa bedeli ve tapu masrafları", "arsa_harc", "goturu", 0m, 0m));
@@ -395,7 +394,7 @@ public static partial class CashFlow
 	}
 
 	// ==================================================================================
-	// 5. SATIN ALMA YÖNETİMİ — talep → sipariş → kabul → faturalandırma
+	// SATIN ALMA YÖNETİMİ — talep → sipariş → kabul → faturalandırma
 	// ==================================================================================
 	/// <summary>Sipariş onay denetimi: şantiye şefi onaylayamaz, onay limitini aşan tutar
 	/// yönetici onayına gider; teslimatı başlamış sipariş iptal edilemez ve teslim alınmış
@@ -403,13 +402,13 @@ public static partial class CashFlow
 	public static Kayit? SiparisOnce(Kayit s, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
 	{
 		var durum = s["durum"] is null ? "talep" : s.Metin("durum");
-		var onayliOncesi = eski is not null && OnayliSiparis.Contains(eski.Metin("durum"));
+		var eskiOnayli = eski is not null && OnayliSiparis.Contains(eski.Metin("durum"));
 		var onayLimiti = app.SektorAyarOndalik("satinalma_onay_limiti", 250000m);
 		var genelToplam = s.Ondalik("genel_toplam");
 		// The pattern binds to durum alone: onaylandi or siparis_verildi outside a nested call.
-		var yoneticiDisi = !IsNested() && durum is "onaylandi" or "siparis_verildi";
+		var onayIsteniyor = !IsNested() && durum is "onaylandi" or "siparis_verildi";
 		// Limits apply only on entering approval; an already approved order is not checked again.
-		if (yoneticiDisi && !onayliOncesi)
+		if (onayIsteniyor && !eskiOnayli)
 		{
 			if (Rol(app) == "santiye_sefi")
 				throw new Hata("Şantiye şefi yalnızca malzeme talebi açabilir; onay ofiste verilir.");
@@ -425,7 +424,7 @@ public static partial class CashFlow
 		{
 			// The approver and date are set once, at the first approval, and cleared when leaving
 			// approval.
-			if (!onayliOncesi) { s["onaylayan"] = Uid(app); s["onay_tarihi"] = Tr.Bugun(); }
+			if (!eskiOnayli) { s["onaylayan"] = Uid(app); s["onay_tarihi"] = Tr.Bugun(); }
 		}
 		else { s["onaylayan"] = null; s["onay_tarihi"] = null; }
 		if (eski is not null)

@@ -14,7 +14,7 @@ public static partial class CashFlow {
         static decimal EskiTutar(string alan, long id, Kayit? e) => e == null || ParseId(e[alan]) != id ? 0 : e.Ondalik("tutar");
         var tur = Metin(h["tur"]);
         // An unknown type leaves yon null.
-        h["yon"] = KasaTur.TryGetValue(tur, out var ym) ? ym.Item1 : null;
+        h["yon"] = KasaTur.TryGetValue(tur, out var tanim) ? tanim.Yon : null;
         // Satış danışmanına yalnızca satış tahsilatı açık; gider/maaş/ödeme yazamaz.
         if (!IsNested() && Rol(app) == "satis" && tur != "taksit" && tur != "diger_tahsilat")
             throw new Hata("Satış danışmanı yalnızca tahsilat kaydedebilir.");
@@ -39,7 +39,7 @@ public static partial class CashFlow {
         // Runs after the transfer branch; both staff and transfer entries end with no
         // counterparty.
         if (tur == "personel") h["cari_id"] = null;
-        var yukaridakiTutar = h.Ondalik("tutar");
+        var tutar = h.Ondalik("tutar");
         // Satış tahsilatı → cari + proje
         var satisId = ParseId(h["ilgili_satis_id"]);
         if (satisId != 0) {
@@ -51,7 +51,7 @@ public static partial class CashFlow {
                 // The allowed amount adds back this record's earlier amount when editing, so
                 // re-saving an unchanged collection does not warn.
                 var izinli = st.Ondalik("kalan_borc") + EskiTutar("ilgili_satis_id", satisId, eski);
-                if (yukaridakiTutar > izinli + 0.01m)
+                if (tutar > izinli + 0.01m)
                     app.Bildir("uyari", "Tahsilat, satışın kalan borcunu (" + Tr.ParaBicim(izinli, "₺") + ") aşıyor; fazla tutar cari hesapta alacak olarak görünür.");
             }
         }
@@ -66,7 +66,7 @@ public static partial class CashFlow {
                 // Same edit add-back rule as for sales; the check uses the net payable minus what
                 // is already paid.
                 var kalan = hk.Ondalik("net_odenecek") - hk.Ondalik("odenen") + EskiTutar("ilgili_hakedis_id", hakId, eski);
-                if (yukaridakiTutar > kalan + 0.01m)
+                if (tutar > kalan + 0.01m)
                     app.Bildir("uyari", "Ödeme, hakedişin kalan tutarını (" + Tr.ParaBicim(kalan, "₺") + ") aşıyor.");
             }
         }

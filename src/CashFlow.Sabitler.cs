@@ -93,9 +93,9 @@ public static partial class CashFlow
 
     private static readonly ConditionalWeakTable<Uygulama, BellekDurumu> Bellekler = new();
 
-    /// <summary>Bir carinin ekstre satırı; Reference satırın varlık adıdır.</summary>
+    /// <summary>Bir carinin ekstre satırı; Varlik satırın varlık adıdır.</summary>
     public sealed record CariHareket(string Tarih, string Belge, string Aciklama, decimal Borc, decimal Alacak,
-        string? Vade, string Reference, long Id);
+        string? Vade, string Varlik, long Id);
 
     public sealed class NakitHaftasi
     {

@@ -24,7 +24,7 @@ public static partial class CashFlow
         /// Entries record the version current when their computation began.
         /// </summary>
         public long Surum;
-        public readonly Dictionary<string, (long Surum, long CerceveOruntusu, object? Deger)> Kayitlar =
+        public readonly Dictionary<string, (long Surum, long DegisiklikSayisi, object? Deger)> Kayitlar =
             new(StringComparer.Ordinal);
     }
 }

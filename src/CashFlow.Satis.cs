@@ -11,7 +11,7 @@ public static partial class CashFlow {
     /// on landowner units and a second active sale on the same unit, and only warns about plan
     /// mismatches. With no unit found the record passes through unchanged.
     /// </summary>
-    public static CY.Veri.Kayit SatisOnce(Kayit s, Kayit? eski, Uygulama app, List<Kayit> kalemler) {
+    public static Kayit SatisOnce(Kayit s, Kayit? eski, Uygulama app, List<Kayit> kalemler) {
         var bolumId = ParseId(s["bagimsiz_bolum_id"]);
         var bolum = bolumId != 0 ? app.Bul("bagimsiz_bolum", bolumId) : null;
         if (bolum == null) return s;
@@ -58,13 +58,13 @@ public static partial class CashFlow {
         // ödeme planı yoksa kayıtlı koşullardan üret
         if (app.Db.DegerTam("SELECT COUNT(*) FROM `satis_taksit` WHERE `daire_satis_id` = ?", sid) == 0
             && s.Metin("durum") != "iptal") {
-            var bugun = Tr.Simdi();
+            var simdi = Tr.Simdi();
             int sira = 0;
             foreach (var t in TaksitPlani(s)) {
                 // Sequence numbers start at 1 and every new instalment starts unpaid with its full
                 // amount outstanding.
                 var k = t.Kopya().Birlestir(new Kayit { ["daire_satis_id"] = sid, ["sira"] = sira + 1, ["odenen"] = 0,
-                    ["kalan"] = t["tutar"], ["durum"] = "bekliyor", ["aktif"] = 1, ["olusturma"] = bugun, ["guncelleme"] = bugun,
+                    ["kalan"] = t["tutar"], ["durum"] = "bekliyor", ["aktif"] = 1, ["olusturma"] = simdi, ["guncelleme"] = simdi,
                     ["olusturan_id"] = Uid(app) });
                 app.Db.Ekle("satis_taksit", k);
                 sira++;
@@ -88,7 +88,7 @@ public static partial class CashFlow {
         // instalment always takes money first.
         var taksitler = app.Db.Satirlar("SELECT * FROM `satis_taksit` WHERE `daire_satis_id` = ? ORDER BY `vade_tarihi` ASC, `sira` ASC, `id` ASC", sid);
         var tahsilatlar = app.Db.Satirlar("SELECT `tarih`, `tutar` FROM `kasa_hareket` WHERE `ilgili_satis_id` = ? AND `yon` = 'tahsilat' ORDER BY `tarih` ASC, `id` ASC", sid);
-        var kalan = new decimal[taksitler.Count];
+        var odenenler = new decimal[taksitler.Count];
         var odemeTarihi = new string[taksitler.Count];
         var toplamGelen = 0m;
         var idx = 0;
@@ -99,12 +99,12 @@ public static partial class CashFlow {
             // instalment is dropped from allocation but still counts in toplamGelen, so kalan_borc
             // can go negative.
             while (tutar > 0.004m && idx < taksitler.Count) {
-                var cap = Yuvarla(taksitler[idx].Ondalik("tutar") - kalan[idx], 2);
+                var cap = Yuvarla(taksitler[idx].Ondalik("tutar") - odenenler[idx], 2);
                 // An instalment that is already full is skipped. Amounts of 0.004 or less count as
                 // zero to avoid cent noise.
                 if (cap <= 0.004m) { idx++; continue; }
                 var veren = Math.Min(tutar, cap);
-                kalan[idx] = Yuvarla(kalan[idx] + veren, 2);
+                odenenler[idx] = Yuvarla(odenenler[idx] + veren, 2);
                 // The payment date recorded is that of the last collection that contributed to the
                 // instalment.
                 odemeTarihi[idx] = h.Metin("tarih");
@@ -117,12 +117,12 @@ public static partial class CashFlow {
             var t = taksitler[i];
             var tutar = t.Ondalik("tutar");
             planToplami += tutar;
-            var odenen = kalan[i];
-            var k = Yuvarla(tutar - odenen, 2);
+            var odenen = odenenler[i];
+            var kalan = Yuvarla(tutar - odenen, 2);
             app.Db.Guncelle("satis_taksit", new Kayit {
-                ["odenen"] = odenen, ["kalan"] = k,
+                ["odenen"] = odenen, ["kalan"] = kalan,
                 ["odeme_tarihi"] = odenen > 0 ? odemeTarihi[i] : null,
-                ["durum"] = k <= 0.009m ? "odendi" : odenen > 0 ? "kismi" : "bekliyor",
+                ["durum"] = kalan <= 0.009m ? "odendi" : odenen > 0 ? "kismi" : "bekliyor",
                 ["aktif"] = aktif,
             }, t.Id);
         }

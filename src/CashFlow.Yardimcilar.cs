@@ -23,7 +23,7 @@ public static partial class CashFlow {
         // only while both it and the manual version are unchanged.
         var surum = app.Db.DegerTam("SELECT total_changes()");
         long bellekSurum;
-        lock (b) { if (b.Kayitlar.TryGetValue(anahtar, out var e) && e.Item1 == b.Surum && e.Item2 == surum) return (T)e.Item3!; bellekSurum = b.Surum; }
+        lock (b) { if (b.Kayitlar.TryGetValue(anahtar, out var e) && e.Surum == b.Surum && e.DegisiklikSayisi == surum) return (T)e.Deger!; bellekSurum = b.Surum; }
         // fn runs outside the lock, so two callers may both compute; the last one to finish
         // overwrites the entry. The entry keeps the version read before fn ran, so a SurumArtir
         // during fn still invalidates it.
@@ -92,15 +92,15 @@ public static partial class CashFlow {
         YetkiliProjeler(app) is { } l ? new Kosul { l.Count > 0 ? "`" + alan + "` IN (" + string.Join(",", l.Select(i => i.ToString(Inv))) + ")" : "1=0" } : null;
 
     public static Kosul ProjeKosuluIle(Uygulama app, string alan, Kosul ek) => (ProjeKosulu(app, alan) ?? new Kosul()) + ek;
-    public static System.Collections.Generic.OrderedDictionary<long, string> Projeler(Uygulama app, bool sadeceAktif = true) {
+    public static OrderedDictionary<long, string> Projeler(Uygulama app, bool sadeceAktif = true) {
         var k = ProjeKosulu(app, "id") ?? new Kosul();
         if (sadeceAktif) k["durum !="] = "tamamlandi";
-        var d = new System.Collections.Generic.OrderedDictionary<long, string>();
+        var d = new OrderedDictionary<long, string>();
         foreach (var r in app.Listele("proje", k, "kod ASC")) d[r.Id] = r.Metin("ad");
         return d;
     }
     /// <summary>Sayfa taşınabilen kayıt listesini kurmadan önce kendi proje seçimini koruyabilsin diye ortak çözüm.</summary>
-    public static CY.Veri.Kayit? SeciliProje(Uygulama app, object? istenen, bool sadeceAktif = false) {
+    public static Kayit? SeciliProje(Uygulama app, object? istenen, bool sadeceAktif = false) {
         var l = Projeler(app, sadeceAktif);
         // If no active project is left, it falls back to all projects so that a selection can
         // still be made.

@@ -38,12 +38,12 @@ namespace YapiKasa
             {
                 bool tah = k.Metin("yon") == "tahsilat";
                 // Cheque and note movements add the due date to the description.
-                string cekli = k.Metin("odeme_sekli"), tur = KasaTur.TryGetValue(k.Metin("tur"), out (string Sicak, string Soguk) tv) ? tv.Soguk : "Kasa hareketi", not = k.Bos("aciklama") ? "" : " — " + k.Metin("aciklama");
-                h.Add(new CariHareket(k.Metin("tarih"), k.Metin("hareket_no"), tur + not + ((cekli == "cek" || cekli == "senet") ? " (" + (cekli == "cek" ? "çek" : "senet") + ", vade " + Tr.TarihBicim(k["cek_vade"]) + ")" : ""), tah ? 0m : k.Ondalik("tutar"), tah ? k.Ondalik("tutar") : 0m, null, "kasa_hareket", k.Id));
+                string sekil = k.Metin("odeme_sekli"), tur = KasaTur.TryGetValue(k.Metin("tur"), out var tv) ? tv.Ad : "Kasa hareketi", not = k.Bos("aciklama") ? "" : " — " + k.Metin("aciklama");
+                h.Add(new CariHareket(k.Metin("tarih"), k.Metin("hareket_no"), tur + not + ((sekil == "cek" || sekil == "senet") ? " (" + (sekil == "cek" ? "çek" : "senet") + ", vade " + Tr.TarihBicim(k["cek_vade"]) + ")" : ""), tah ? 0m : k.Ondalik("tutar"), tah ? k.Ondalik("tutar") : 0m, null, "kasa_hareket", k.Id));
             }
-            // Dates sort as ordinal text; the reference and then the id break ties, so the order
+            // Dates sort as ordinal text; the entity name and then the id break ties, so the order
             // is the same on every call.
-            return h.OrderBy(x => x.Tarih, StringComparer.Ordinal).ThenBy(x => x.Reference, StringComparer.Ordinal).ThenBy(x => x.Id).ToList();
+            return h.OrderBy(x => x.Tarih, StringComparer.Ordinal).ThenBy(x => x.Varlik, StringComparer.Ordinal).ThenBy(x => x.Id).ToList();
         }
 
         /// <summary>
@@ -159,11 +159,11 @@ namespace YapiKasa
             void PlaceAmountInWeek(string vade, Action<NakitHaftasi, decimal> alan, decimal tutar) { if (vade == null || string.CompareOrdinal(vade, son) > 0) return; if (string.CompareOrdinal(vade, bugun) < 0) vade = bugun; foreach (NakitHaftasi h in haftalar) if (string.CompareOrdinal(vade, h.Bas) >= 0 && string.CompareOrdinal(vade, h.Bit) <= 0) { alan(h, tutar); return; } }
             foreach (Kayit t in db.Satirlar("SELECT t.`vade_tarihi`, t.`kalan` FROM `satis_taksit` t JOIN `daire_satis` s ON s.`id` = t.`daire_satis_id` WHERE s.`durum` = 'aktif' AND t.`kalan` > 0 AND t.`vade_tarihi` <= ?", son)) PlaceAmountInWeek(t.MetinVeyaNull("vade_tarihi"), (h, x) => h.Taksit += x, t.Ondalik("kalan"));
             foreach (Kayit c in db.Satirlar("SELECT `cek_vade`, `tutar`, `yon` FROM `kasa_hareket` WHERE `odeme_sekli` IN ('cek','senet') AND `cek_durumu` IN ('portfoyde','verildi') AND `cek_vade` <= ?", son)) PlaceAmountInWeek(c.MetinVeyaNull("cek_vade"), c.Metin("yon") == "tahsilat" ? (Action<NakitHaftasi, decimal>)((h, x) => h.CekAlinan += x) : (h, x) => h.CekVerilen += x, c.Ondalik("tutar"));
-            int ode = (int)app.SektorAyarTam("hakedis_odeme_gun", 15);
+            int odemeGun = (int)app.SektorAyarTam("hakedis_odeme_gun", 15);
             // Expected payment date is the approval date plus the configured number of days (15 if
             // unset), falling back to the period end and then to today. Only the unpaid part of
             // the net is planned.
-            foreach (Kayit hk in db.Satirlar("SELECT `onay_tarihi`, `donem_bitis`, `net_odenecek`, `odenen` FROM `hakedis` WHERE `durum` IN ('onaylandi','kismi_odendi')")) PlaceAmountInWeek(Tr.TarihEkle(!hk.Bos("onay_tarihi") ? hk.Metin("onay_tarihi") : (!hk.Bos("donem_bitis") ? hk.Metin("donem_bitis") : bugun), ode, "day"), (h, x) => h.Hakedis += x, Yuvarla(hk.Ondalik("net_odenecek") - hk.Ondalik("odenen"), 2));
+            foreach (Kayit hk in db.Satirlar("SELECT `onay_tarihi`, `donem_bitis`, `net_odenecek`, `odenen` FROM `hakedis` WHERE `durum` IN ('onaylandi','kismi_odendi')")) PlaceAmountInWeek(Tr.TarihEkle(!hk.Bos("onay_tarihi") ? hk.Metin("onay_tarihi") : (!hk.Bos("donem_bitis") ? hk.Metin("donem_bitis") : bugun), odemeGun, "day"), (h, x) => h.Hakedis += x, Yuvarla(hk.Ondalik("net_odenecek") - hk.Ondalik("odenen"), 2));
             // Expenses created from a hakediş or a puantaj are left out, since they are already
             // covered elsewhere. An invoice with no due date is assumed due 30 days after its
             // date.
@@ -221,20 +221,20 @@ namespace YapiKasa
             }
             brut = Yuvarla(brut, 2);
             decimal kdv = Yuvarla(brut * sz.Ondalik("kdv_orani") / 100m, 2), tevOran = Tevkifat.TryGetValue(sz.Metin("kdv_tevkifat"), out decimal t) ? t : 0m;
-            decimal tutanak = Yuvarla(brut * sz.Ondalik("teminat_kesinti_yuzde") / 100m, 2), stopaj = Yuvarla(brut * sz.Ondalik("stopaj_yuzde") / 100m, 2);
+            decimal teminat = Yuvarla(brut * sz.Ondalik("teminat_kesinti_yuzde") / 100m, 2), stopaj = Yuvarla(brut * sz.Ondalik("stopaj_yuzde") / 100m, 2);
             // Avans mahsubu, önceki dönemlerden kalan avansı aşamaz.
             decimal kalanOnce = Yuvarla(Math.Max(0m, sz.Ondalik("avans_tutari") - OncekiAvansMahsup(app, sid, donem, haricId)), 2), mahsup = Yuvarla(Math.Min(Yuvarla(brut * sz.Ondalik("avans_mahsup_yuzde") / 100m, 2), kalanOnce), 2);
             // Withholding applies to the VAT amount, not the gross. For example, VAT of 2000.00 at
             // a 0.5 withholding rate gives 1000.00, which the payer keeps back.
             decimal kdvT = Yuvarla(kdv * tevOran, 2), malz = Yuvarla(h.Ondalik("malzeme_kesinti"), 2), ceza = Yuvarla(h.Ondalik("ceza_kesinti"), 2), diger = Yuvarla(h.Ondalik("diger_kesinti"), 2);
-            decimal net = Yuvarla(brut + kdv - kdvT - tutanak - mahsup - stopaj - malz - ceza - diger, 2);
+            decimal net = Yuvarla(brut + kdv - kdvT - teminat - mahsup - stopaj - malz - ceza - diger, 2);
             // Delay days run from the contract end date to the period end date, or to today if the
             // period end cannot be read. Dates before the end date give 0 days, not a negative
             // number.
             long gecikme = 0; if (!sz.Bos("bitis_tarihi") && sz.Ondalik("gunluk_gecikme_cezasi") > 0m) gecikme = Math.Max(0, Tr.GunFarki(sz.Metin("bitis_tarihi"), Alan.TarihCoz(Metin(h["donem_bitis"])) ?? Tr.Bugun()));
             // A negative net is allowed through with a warning; it does not stop the save.
             if (net < 0m) s.Uyarilar.Add("Kesintiler brüt tutarı aşıyor; net ödenecek eksi çıktı.");
-            s.Ust = new HakedisUst { DonemNo = donem, ProjeId = sz.Tam("proje_id"), TasaronId = sz.Tam("tasaron_id"), BrutTutar = brut, KdvOrani = sz.Ondalik("kdv_orani"), TevkifatOrani = tevOran, TeminatYuzde = sz.Ondalik("teminat_kesinti_yuzde"), StopajYuzde = sz.Ondalik("stopaj_yuzde"), KdvTutari = kdv, KdvTevkifat = kdvT, TeminatKesinti = tutanak, AvansMahsup = mahsup, Stopaj = stopaj, MalzemeKesinti = malz, CezaKesinti = ceza, DigerKesinti = diger, NetOdenecek = net, KalanAvansOnce = kalanOnce, KalanAvansSonra = Yuvarla(kalanOnce - mahsup, 2), CezaGun = gecikme, CezaOnerisi = Yuvarla(gecikme * sz.Ondalik("gunluk_gecikme_cezasi"), 2), HakedisNo = "HK-" + sz.Metin("sozlesme_no") + "-" + donem.ToString(Inv).PadLeft(2, '0') };
+            s.Ust = new HakedisUst { DonemNo = donem, ProjeId = sz.Tam("proje_id"), TasaronId = sz.Tam("tasaron_id"), BrutTutar = brut, KdvOrani = sz.Ondalik("kdv_orani"), TevkifatOrani = tevOran, TeminatYuzde = sz.Ondalik("teminat_kesinti_yuzde"), StopajYuzde = sz.Ondalik("stopaj_yuzde"), KdvTutari = kdv, KdvTevkifat = kdvT, TeminatKesinti = teminat, AvansMahsup = mahsup, Stopaj = stopaj, MalzemeKesinti = malz, CezaKesinti = ceza, DigerKesinti = diger, NetOdenecek = net, KalanAvansOnce = kalanOnce, KalanAvansSonra = Yuvarla(kalanOnce - mahsup, 2), CezaGun = gecikme, CezaOnerisi = Yuvarla(gecikme * sz.Ondalik("gunluk_gecikme_cezasi"), 2), HakedisNo = "HK-" + sz.Metin("sozlesme_no") + "-" + donem.ToString(Inv).PadLeft(2, '0') };
             return s;
         }
         public static decimal HakedisOdenen(Uygulama app, long hid) { return Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `kasa_hareket` WHERE `ilgili_hakedis_id` = ? AND `yon` = 'odeme'", hid), 2); }

@@ -10,7 +10,7 @@ using CY.Veri;
 
 namespace YapiKasa;
 
-/// <summary>3.3.27 — Mevzuat, şantiye defteri özeti, şantiye şefi ve Şantiye-M hazırlığı, resmi bilgiler ve süreli belgeler.</summary>
+/// <summary>Mevzuat, şantiye defteri özeti, şantiye şefi ve Şantiye-M hazırlığı, resmi bilgiler ve süreli belgeler.</summary>
 public static class MevzuatSayfasi
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;

@@ -708,7 +708,7 @@ public static class YkArayuz
     public static string HataMetni(Exception e) =>
         e is DogrulamaHatasi h ? string.Join(" ", h.Hatalar.Values) : e.Message;
 
-    // ---- Rapor ekranlarını ortak sözleşmeye sok ----
+    // ---- Rapor açma ve renkli hücreler ----
 
     /// <summary>Rapor parametrelerini ayarlayıp rapor sekmesini açar.</summary>
     public static void RaporAc(Uygulama app, string rapor, Dictionary<string, string?> parametreler)

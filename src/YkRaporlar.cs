@@ -433,7 +433,7 @@ namespace YapiKasa
                 System.Windows.UIElement aciklama = Ui.Yazi(Tr.Kisalt(hareket.Aciklama, 90), false, 12.8, false, false);
                 // The overdue badge appears only on credit lines whose due date is already past.
                 if (!string.IsNullOrEmpty(hareket.Vade) && CashFlow.CompareOrdinalText(hareket.Vade, bugun) < 0 && hareket.Alacak > 0) aciklama = Ui.Yatay(6, aciklama, Ui.Rozet("vade " + Tr.TarihBicim(hareket.Vade), "kirmizi", true));
-                satirlar.Add(new object[] { Tr.TarihBicim(hareket.Tarih), YkArayuz.Link(hareket.Reference, hareket.Id, hareket.Belge), aciklama,
+                satirlar.Add(new object[] { Tr.TarihBicim(hareket.Tarih), YkArayuz.Link(hareket.Varlik, hareket.Id, hareket.Belge), aciklama,
                     hareket.Borc != 0 ? (object)Tr.ParaBicim(hareket.Borc) : null, hareket.Alacak != 0 ? (object)Tr.ParaBicim(hareket.Alacak) : null, YkArayuz.Kalin(Tr.ParaBicim(bakiye)) });
                 csv.Add(new object[] { Tr.TarihBicim(hareket.Tarih), hareket.Belge, hareket.Aciklama, CashFlow.CsvTutar(hareket.Borc), CashFlow.CsvTutar(hareket.Alacak), CashFlow.CsvTutar(bakiye) });
             }

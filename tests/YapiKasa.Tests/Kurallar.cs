@@ -141,7 +141,7 @@ public class KuralTestleri
         app.Kaydet("daire_satis", new Kayit { ["durum"] = "iptal" }, id: iptal, sessiz: S);
         var h = CashFlow.CariHareketler(app, musteri);
         Assert.Equal(new[] { ("daire_satis", 1000000m, 0m), ("kasa_hareket", 0m, 250000m) },
-            h.Select(x => (x.Reference, x.Borc, x.Alacak)).ToArray());
+            h.Select(x => (x.Varlik, x.Borc, x.Alacak)).ToArray());
         Assert.Equal(750000m, CashFlow.CariBakiye(app, musteri)); // owes us 1.000.000 − 250.000
         // Subcontractor: approved period 300 m² × 100 = 30.000 gross, net 30.000 × 1,1 = 33.000
         // (+20% VAT −5% retention −5% stopaj), credited net + retention 1.500 = 34.500; a draft period
@@ -151,7 +151,7 @@ public class KuralTestleri
         Hakedis(app, s, 100, onayla: false);
         Kasa(app, new Kayit { ["tur"] = "hakedis", ["hesap_id"] = hesap, ["tutar"] = 20000, ["ilgili_hakedis_id"] = h1, ["odeme_sekli"] = "havale_eft" });
         Assert.Equal(new[] { ("hakedis", 0m, 34500m), ("kasa_hareket", 20000m, 0m) },
-            CashFlow.CariHareketler(app, s.Tasaron).Select(x => (x.Reference, x.Borc, x.Alacak)).ToArray());
+            CashFlow.CariHareketler(app, s.Tasaron).Select(x => (x.Varlik, x.Borc, x.Alacak)).ToArray());
         Assert.Equal(-14500m, CashFlow.CariBakiye(app, s.Tasaron)); // we owe 34.500 − 20.000
     }
 
