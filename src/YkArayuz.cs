@@ -26,7 +26,7 @@ public static class YkArayuz
     {
         var o = CashFlow.ProjeOzet(app, p);
         long pid = p.Id;
-        var yardim = new List<UIElement>();
+        var kisayollar = new List<UIElement>();
         var stat = new List<UIElement>
         {
             Ui.Istatistik("Fiziki ilerleme", $"%{Tr.SayiKisa(o.Ilerleme, 1)}", "baret", "turuncu",
@@ -52,9 +52,9 @@ public static class YkArayuz
                 stat.Add(Ui.Istatistik("Tahmini kâr", CashFlow.Para0(o.TahminiKar), "artis", o.TahminiKar >= 0 ? "yesil" : "kirmizi",
                     $"Satış {CashFlow.Para0(o.SatisCiro)} + satılmamış liste {CashFlow.Para0(o.SatilmamisListe)}"));
             }
-            yardim.Add(Ui.Buton("Maliyet ve m² analizi", "ikincil", "grafik",
+            kisayollar.Add(Ui.Buton("Maliyet ve m² analizi", "ikincil", "grafik",
                 () => Gezgin.Sayfa("maliyet-analizi", new { proje = pid })));
-            yardim.Add(Ui.Buton("Asgari işçilik", "hayalet", "kalkan",
+            kisayollar.Add(Ui.Buton("Asgari işçilik", "hayalet", "kalkan",
                 () => Gezgin.Sayfa("mevzuat", new { proje = pid })));
         }
         // The sales card and the unit-table shortcut appear only when the project has units. This
@@ -63,20 +63,20 @@ public static class YkArayuz
         {
             stat.Add(Ui.Istatistik("Satış durumu", $"{o.SatilanAdet} / {o.MuteahhitAdet}",
                 "etiket", "yesil", $"Toplam {o.BolumAdet} bağımsız bölüm"));
-            yardim.Add(Ui.Buton("Daire tablosu", "hayalet", "izgara",
+            kisayollar.Add(Ui.Buton("Daire tablosu", "hayalet", "izgara",
                 () => Gezgin.Sayfa("daire-tablosu", new { proje = pid })));
         }
         // The site-screen shortcut is added only for the santiye_sefi role.
         if (CashFlow.Rolde(app, "santiye_sefi"))
-            yardim.Add(Ui.Buton("Şantiye ekranı", "hayalet", "baret",
+            kisayollar.Add(Ui.Buton("Şantiye ekranı", "hayalet", "baret",
                 () => Gezgin.Sayfa("santiye", new { proje = pid })));
 
-        var gvde = Ui.Dikey(10, Ui.Izgara(stat, 2));
+        var govde = Ui.Dikey(10, Ui.Izgara(stat, 2));
         var pay = PayKontrolUyari(app, p);
-        if (pay != null) gvde.Children.Add(pay);
+        if (pay != null) govde.Children.Add(pay);
         // The button row is added only if at least one shortcut applies to this user.
-        if (yardim.Count > 0) gvde.Children.Add(Dugmeler(yardim));
-        return Ui.Bolum("Proje özeti", gvde);
+        if (kisayollar.Count > 0) govde.Children.Add(Dugmeler(kisayollar));
+        return Ui.Bolum("Proje özeti", govde);
     }
 
     /// <summary>Cari sayfasının üst kartı: bakiye ve yetkiliye cari ekstre kısayolu.</summary>
@@ -85,11 +85,11 @@ public static class YkArayuz
         decimal bakiye = k.Ondalik("bakiye");
         // Balances under 0.01 in absolute value count as zero. A positive balance means the
         // account owes us, and the amount is always shown without its sign.
-        string aciklama = System.Math.Abs(bakiye) < 0.01m ? "Bakiye sıfır"
+        string aciklama = Math.Abs(bakiye) < 0.01m ? "Bakiye sıfır"
             : bakiye > 0 ? "Cari bize borçlu" : "Bizim borcumuz";
         var stat = Ui.Dikey(10, Ui.Istatistik(
-            "Cari bakiye", Tr.ParaBicim(System.Math.Abs(bakiye)),
-            "cuzdan", System.Math.Abs(bakiye) < 0.01m ? "gri" : bakiye > 0 ? "turuncu" : "kirmizi", aciklama));
+            "Cari bakiye", Tr.ParaBicim(Math.Abs(bakiye)),
+            "cuzdan", Math.Abs(bakiye) < 0.01m ? "gri" : bakiye > 0 ? "turuncu" : "kirmizi", aciklama));
         if (app.Kimlik.RolIzinli("muhasebe", "satinalma", "satis"))
         {
             long id = k.Id;
@@ -117,7 +117,7 @@ public static class YkArayuz
                 o.KalanAvans > 0 ? "turuncu" : "gri",
                 $"Ödenen avans {Tr.ParaBicim(o.AvansOdenen)} · mahsup {Tr.ParaBicim(o.AvansMahsup)}")
         }, 2);
-        var gvde = Ui.Dikey(10, stat);
+        var govde = Ui.Dikey(10, stat);
         string durum = s.Metin("durum");
         // A new progress-payment period can be prepared only in the aktif, askida and gecici_kabul
         // states, and only by the muhasebe or santiye_sefi roles.
@@ -125,10 +125,10 @@ public static class YkArayuz
             CashFlow.Rolde(app, "muhasebe", "santiye_sefi"))
         {
             long sid = s.Id;
-            gvde.Children.Add(Dugmeler(Ui.Buton("Yeni dönem hakedişi hazırla", "ana", "hesap",
+            govde.Children.Add(Dugmeler(Ui.Buton("Yeni dönem hakedişi hazırla", "ana", "hesap",
                 () => Gezgin.Sayfa("hakedis-hesapla", new { sozlesme = sid }))));
         }
-        return Ui.Bolum("Sözleşme durumu", gvde);
+        return Ui.Bolum("Sözleşme durumu", govde);
     }
 
     // ---- Satışta tahsilat takibi ----
@@ -235,16 +235,16 @@ public static class YkArayuz
             var o = CashFlow.ProjeOzet(app, p);
             // These two queries run once per project card. The list is capped at 8 projects by the
             // Listele call above.
-            long raporS = app.Db.DegerTam("SELECT COUNT(*) FROM `gunluk_rapor` WHERE `proje_id` = ? AND `tarih` = ?", p.Id, bugun);
-            var pus = app.Db.Satir("SELECT `toplam_gun` FROM `puantaj` WHERE `proje_id` = ? AND `tarih` = ?", p.Id, bugun);
+            long raporSayisi = app.Db.DegerTam("SELECT COUNT(*) FROM `gunluk_rapor` WHERE `proje_id` = ? AND `tarih` = ?", p.Id, bugun);
+            var puantaj = app.Db.Satir("SELECT `toplam_gun` FROM `puantaj` WHERE `proje_id` = ? AND `tarih` = ?", p.Id, bugun);
 
             // Counts only the contractor's share of units, so the sales ratio leaves out units
             // allocated to the landowner.
-            long toplam = o.MuteahhitAdet;   // bölüm yoksa boş kalır; sahte 0/0 gösterme
+            long muteahhitAdet = o.MuteahhitAdet;   // bölüm yoksa boş kalır; sahte 0/0 gösterme
             // Rounds half away from zero. For example, 7 sold out of 12 gives 58.33, shown as %58,
             // and 1 of 8 gives 12.5, shown as %13. This is null when there are no contractor
             // units, so no misleading 0/0 appears.
-            long? satPct = toplam <= 0 ? null : (long)System.Math.Round(o.SatilanAdet * 100m / toplam, MidpointRounding.AwayFromZero);
+            long? satPct = muteahhitAdet <= 0 ? null : (long)Math.Round(o.SatilanAdet * 100m / muteahhitAdet, MidpointRounding.AwayFromZero);
             long pid = p.Id;
 
             var baslik = new Grid();
@@ -271,16 +271,16 @@ public static class YkArayuz
                 KucukBilgi(("Satış: ", false), (o.SatilanAdet + " / " + o.MuteahhitAdet, true), (" bölüm (%" + satPct + ")", false)));
 
             var durum = new WrapPanel { Orientation = Orientation.Horizontal };
-            var son = Ui.Yazi("Bugün:", true, 12.5, false, false);
-            son.Margin = new Thickness(0, 0, 6, 0);
-            son.VerticalAlignment = VerticalAlignment.Center;
-            durum.Children.Add(son);
-            var ro = raporS > 0 ? Ui.Rozet("Rapor girildi", "yesil", true) : Ui.Rozet("Rapor yok", "kirmizi", true);
-            ro.Margin = new Thickness(0, 0, 6, 0);
-            durum.Children.Add(ro);
+            var bugunEtiketi = Ui.Yazi("Bugün:", true, 12.5, false, false);
+            bugunEtiketi.Margin = new Thickness(0, 0, 6, 0);
+            bugunEtiketi.VerticalAlignment = VerticalAlignment.Center;
+            durum.Children.Add(bugunEtiketi);
+            var raporRozeti = raporSayisi > 0 ? Ui.Rozet("Rapor girildi", "yesil", true) : Ui.Rozet("Rapor yok", "kirmizi", true);
+            raporRozeti.Margin = new Thickness(0, 0, 6, 0);
+            durum.Children.Add(raporRozeti);
             // The puantaj badge appears only if a row exists for today. Its value is the
             // toplam_gun field.
-            durum.Children.Add(pus != null ? Ui.Rozet($"Puantaj {Tr.SayiKisa(pus["toplam_gun"], 1)} kişi", "yesil", true)
+            durum.Children.Add(puantaj != null ? Ui.Rozet($"Puantaj {Tr.SayiKisa(puantaj["toplam_gun"], 1)} kişi", "yesil", true)
                 : Ui.Rozet("Puantaj yok", "sari", true));
             icerik.Children.Add(durum);
             var kart = new Border { Child = icerik, Padding = new Thickness(12) };
@@ -294,23 +294,23 @@ public static class YkArayuz
     /// taksitler ve 30 gün içinde beklenen giriş/çıkış (<c>CashFlow.NakitAkis</c>).</summary>
     public static UIElement PanoFinans(Uygulama app)
     {
-        var sat = new List<object[]>();
+        var satirlar = new List<object[]>();
         decimal toplam = 0m;
         var hesaplar = app.Listele("hesap", new() { ["aktif"] = 1 }, "ad ASC");
         foreach (var h in hesaplar)
         {
-            decimal b = CashFlow.HesapBakiye(app, h.Id);
-            toplam += b;
-            sat.Add(new object[] { h.Metin("ad"), app.Goster("hesap", "tur", h["tur"]), Kalin(Tr.ParaBicim(b)) });
+            decimal bakiye = CashFlow.HesapBakiye(app, h.Id);
+            toplam += bakiye;
+            satirlar.Add(new object[] { h.Metin("ad"), app.Goster("hesap", "tur", h["tur"]), Kalin(Tr.ParaBicim(bakiye)) });
         }
         var nakit = CashFlow.NakitAkis(app, 30);
-        decimal yirmiDort = 0m, otuz = 0m;
+        decimal beklenenGiris = 0m, beklenenCikis = 0m;
         string otuzSonu = Tr.TarihEkle(Tr.Bugun(), 30);
         foreach (var haf in nakit.Haftalar)
             if (CashFlow.CompareOrdinalText(haf.Bas, otuzSonu) <= 0)
             {
-                yirmiDort += haf.Giris;
-                otuz += haf.Cikis;
+                beklenenGiris += haf.Giris;
+                beklenenCikis += haf.Cikis;
             }
         // Sums the unpaid remainder of active instalments due between today and today+7 inclusive.
         // COALESCE returns 0 when nothing matches.
@@ -321,7 +321,7 @@ public static class YkArayuz
         var tablo = Ui.Tablo(new[]
         {
             new TabloSutunu("Hesap", false, "2*"), new TabloSutunu("Tür", false, "*"), new TabloSutunu("Bakiye", true)
-        }, sat, sat.Count > 0 ? new object[] { "Toplam nakit", null!, Tr.ParaBicim(toplam) } : null,
+        }, satirlar, satirlar.Count > 0 ? new object[] { "Toplam nakit", null!, Tr.ParaBicim(toplam) } : null,
             i => Gezgin.Ac("hesap", hesaplar[i].Id), "Hesap tanımlı değil.");
         var ozet = new WrapPanel();
         void etiket(string ad, string deger, string? resource)
@@ -335,8 +335,8 @@ public static class YkArayuz
             ozet.Children.Add(t);
         }
         etiket("Bu hafta vadesi gelen taksit: ", Tr.ParaBicim(vadeYakin), null);
-        etiket("30 günde beklenen giriş: ", Tr.ParaBicim(yirmiDort), "OkBrush");
-        etiket("30 günde ödenecek (çek, hakediş, tedarikçi): ", Tr.ParaBicim(otuz), "DangerBrush");
+        etiket("30 günde beklenen giriş: ", Tr.ParaBicim(beklenenGiris), "OkBrush");
+        etiket("30 günde ödenecek (çek, hakediş, tedarikçi): ", Tr.ParaBicim(beklenenCikis), "DangerBrush");
         var grafik = Ui.Buton("90 günlük nakit akışı", "hayalet", "grafik",
             () => Gezgin.Rapor("nakit-akis"));
         grafik.HorizontalAlignment = HorizontalAlignment.Left;
@@ -355,7 +355,7 @@ public static class YkArayuz
         // The five largest deviations are kept across all unfinished projects. The row click uses
         // the index into this same ordered list.
         var ilk = liste.OrderByDescending(x => x.Sapma).Take(5).ToList();
-        var sat = ilk.Select(x => new object[]
+        var satirlar = ilk.Select(x => new object[]
         {
             IkiSatir(x.Kalem.Metin("kod") + " " + x.Kalem.Metin("ad"), x.Proje.Metin("ad"), true),
             CashFlow.Para0(x.Kalem["butce_tutar"]), CashFlow.Para0(x.F.Tahmini),
@@ -365,7 +365,7 @@ public static class YkArayuz
         {
             new TabloSutunu("Maliyet kalemi", false, "2*"), new TabloSutunu("Bütçe", true),
             new TabloSutunu("Tahmini bitiş", true), new TabloSutunu("Sapma", true)
-        }, sat, null, i => Gezgin.Ac("butce_kalem", ilk[i].Kalem.Id),
+        }, satirlar, null, i => Gezgin.Ac("butce_kalem", ilk[i].Kalem.Id),
             "Bütçeyi aşma eğiliminde kalem yok.");
     }
 
@@ -437,10 +437,10 @@ public static class YkArayuz
         bar.Margin = new Thickness(4, 0, 8, 0);
         Grid.SetColumn(bar, 1);
         izgara.Children.Add(bar);
-        var yzd = Ui.Yazi("%" + Tr.SayiKisa(yuzde, 1), false, 12.5, true);
-        yzd.VerticalAlignment = VerticalAlignment.Center;
-        Grid.SetColumn(yzd, 2);
-        izgara.Children.Add(yzd);
+        var yuzdeYazi = Ui.Yazi("%" + Tr.SayiKisa(yuzde, 1), false, 12.5, true);
+        yuzdeYazi.VerticalAlignment = VerticalAlignment.Center;
+        Grid.SetColumn(yuzdeYazi, 2);
+        izgara.Children.Add(yuzdeYazi);
         return izgara;
     }
 
@@ -553,8 +553,8 @@ public static class YkArayuz
         // measured, because column widths are known only after layout.
         sv.SizeChanged += (_, _) => Boyutla();
         // Sütunlar ölçüldükçe genişliği yeniden hesapla.
-        if (tablo is TabloGorunumu tgI)
-            tgI.Izgara.SizeChanged += (_, _) => Boyutla();
+        if (tablo is TabloGorunumu gorunum)
+            gorunum.Izgara.SizeChanged += (_, _) => Boyutla();
         return sv;
     }
 
@@ -623,14 +623,14 @@ public static class YkArayuz
         panel.Children.Add(etiket);
         secim.Margin = new Thickness(0, 0, 12, 0);
         panel.Children.Add(secim);
-        foreach (var ye in ek)
+        foreach (var oge in ek)
         {
-            if (ye is FrameworkElement f)
+            if (oge is FrameworkElement f)
             {
                 f.Margin = new Thickness(0, 2, 10, 2);
                 f.VerticalAlignment = VerticalAlignment.Center;
             }
-            panel.Children.Add(ye);
+            panel.Children.Add(oge);
         }
         return Ui.Kart(panel, padding: new Thickness(16, 12, 16, 12));
     }
@@ -654,13 +654,12 @@ public static class YkArayuz
         {
             var d = new RadioButton { Content = ad, GroupName = grup, IsChecked = anahtar == secili };
             d.SetResourceReference(FrameworkElement.StyleProperty, "SegmentToggle");
-            string k = anahtar;
             d.Checked += (_, _) =>
             {
                 // Checked also fires when the initially selected button is set up, so the callback
                 // is skipped for the tab that is already selected; only a change of tab triggers
                 // sec.
-                if (k != secili) sec(k);
+                if (anahtar != secili) sec(anahtar);
             };
             panel.Children.Add(d);
         }

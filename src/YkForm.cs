@@ -83,13 +83,13 @@ public static class YkForm
                 _ad.Text = _dosyalar.Count == 0 ? "Dosya seçilmedi" : string.Join(", ", _dosyalar.Select(Path.GetFileName));
             }, null);
             buton.Margin = new Thickness(0, 0, 8, 0);
-            var dikey = new DockPanel();
+            var satir = new DockPanel();
             DockPanel.SetDock(buton, Dock.Left);
-            dikey.Children.Add(buton);
+            satir.Children.Add(buton);
             // The last DockPanel child fills the remaining width, so the name text takes the space
             // right of the button.
-            dikey.Children.Add(_ad);
-            yigin.Children.Add(dikey);
+            satir.Children.Add(_ad);
+            yigin.Children.Add(satir);
             Oge = yigin;
         }
 

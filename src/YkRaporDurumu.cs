@@ -8,7 +8,7 @@ namespace YapiKasa;
 
 public static class YkRaporDurumu
 {
-    public static Dictionary<string, string> Al(CY.Veri.Uygulama app, string rapor)
+    public static Dictionary<string, string> Al(Uygulama app, string rapor)
     {
         // The outer dictionary is locked while a report entry is created, so two threads never add
         // separate sets for one report.
@@ -24,7 +24,7 @@ public static class YkRaporDurumu
         }
     }
 
-    public static void Ayarla(CY.Veri.Uygulama app, string rapor, Dictionary<string, string> parametreler)
+    public static void Ayarla(Uygulama app, string rapor, Dictionary<string, string> parametreler)
     {
         var mevcut = Al(app, rapor);
         // The same set instance is kept and refilled, not replaced, so callers still holding the
@@ -40,7 +40,7 @@ public static class YkRaporDurumu
         }
     }
 
-    public static void Yaz(CY.Veri.Uygulama app, string rapor, string ad, string? deger)
+    public static void Yaz(Uygulama app, string rapor, string ad, string? deger)
     {
         var mevcut = Al(app, rapor);
         lock (mevcut)
@@ -55,7 +55,7 @@ public static class YkRaporDurumu
         }
     }
 
-    public static string? Oku(CY.Veri.Uygulama app, CY.Veri.SayfaBaglami sayfa, string rapor, string ad)
+    public static string? Oku(Uygulama app, SayfaBaglami sayfa, string rapor, string ad)
     {
         // A non-null page value takes precedence over the stored one.
         string? sayfaDegeri = sayfa.Al(ad, null);
@@ -74,5 +74,5 @@ public static class YkRaporDurumu
     /// Keyed weakly by the application object, so an application's report sets are dropped once
     /// nothing else references it.
     /// </summary>
-    private static readonly ConditionalWeakTable<CY.Veri.Uygulama, Dictionary<string, Dictionary<string, string>>> Tablo = new();
+    private static readonly ConditionalWeakTable<Uygulama, Dictionary<string, Dictionary<string, string>>> Tablo = new();
 }
