@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Controls;
 using CY.Arayuz;
 using CY.Belge;
-using Ui = CY.Arayuz.Ui;
 using CY.Veri;
 using System.Windows;
 using System.Windows.Input;
@@ -42,18 +41,18 @@ public static class DaireTablosuSayfasi
         var proje = CashFlow.SeciliProje(app, projeArg);
         if (proje == null) return Ui.Kart(Ui.Bos("Görüntülenecek proje yok.", "bina"));
         long pid = proje.Id;
-        bool muh = CashFlow.Rolde(app, "satis", "muhasebe");
-        bool satGorur = CashFlow.Rolde(app, "satis");
+        bool satisGorur = CashFlow.Rolde(app, "satis", "muhasebe");
+        bool satisRolunde = CashFlow.Rolde(app, "satis");
 
         var satirlar = app.Listele("bagimsiz_bolum",
             new Kosul { ["proje_id"] = pid },
             "blok ASC, kat DESC, daire_no ASC");
-        var sat = new Dictionary<long, Kayit>();
+        var satislar = new Dictionary<long, Kayit>();
         // Cancelled sales are left out, so each unit maps to its live sale. Should a unit have
         // more than one such row, the last one read overwrites the earlier ones.
         foreach (var satis in app.Db.Satirlar(
                      "SELECT * FROM `daire_satis` WHERE `proje_id` = ? AND `durum` <> 'iptal'", pid))
-            sat[((Kayit)satis).Tam("bagimsiz_bolum_id")] = (Kayit)satis;
+            satislar[satis.Tam("bagimsiz_bolum_id")] = satis;
 
         var secenekler = app.Varlik("bagimsiz_bolum").Alan("durum").Secenekler;
         // Counters start at zero for every known status so the summary and totals can index them.
@@ -102,7 +101,7 @@ public static class DaireTablosuSayfasi
                 var panel = new WrapPanel();
                 foreach (var r in liste)
                     panel.Children.Add(DaireKutusu(app, r,
-                        sat.GetValueOrDefault(r.Id), muh, yeniSatis, r.Id == bbId, secenekler));
+                        satislar.GetValueOrDefault(r.Id), satisGorur, yeniSatis, r.Id == bbId, secenekler));
                 satir.Children.Add(panel);
                 blokKart.Children.Add(satir);
             }
@@ -140,15 +139,15 @@ public static class DaireTablosuSayfasi
                 "etiket", "yesil", sayi.GetValueOrDefault("opsiyonlu") + " opsiyonlu · " +
                                     sayi.GetValueOrDefault("satilik") + " satılık")
         };
-        if (muh)
+        if (satisGorur)
         {
-            decimal ciro = sat.Values.Sum(s => s.Ondalik("satis_bedeli"));
-            decimal tahsil = sat.Values.Sum(s => s.Ondalik("toplam_tahsil"));
+            decimal ciro = satislar.Values.Sum(s => s.Ondalik("satis_bedeli"));
+            decimal tahsil = satislar.Values.Sum(s => s.Ondalik("toplam_tahsil"));
             ist.Add(Ui.Istatistik("Satış cirosu", CashFlow.Para0(ciro), "para", "turuncu",
                 "Tahsil edilen " + CashFlow.Para0(tahsil)));
             // When total turnover is zero, remaining receivables are shown as zero rather than
             // summed.
-            ist.Add(Ui.Istatistik("Kalan alacak", CashFlow.Para0(ciro > 0 ? sat.Values.Sum(s => s.Ondalik("kalan_borc")) : 0m),
+            ist.Add(Ui.Istatistik("Kalan alacak", CashFlow.Para0(ciro > 0 ? satislar.Values.Sum(s => s.Ondalik("kalan_borc")) : 0m),
                 "cuzdan", "kirmizi"));
         }
 
@@ -161,20 +160,20 @@ public static class DaireTablosuSayfasi
             Ui.Ipucu("Satılık bölüme tıklayınca satış başlar")));
 
         // The bulk price form appears only to the sales role and only when the project has units.
-        if (satGorur && satirlar.Count > 0)
+        if (satisRolunde && satirlar.Count > 0)
             sayfa.Children.Add(FiyatFormu(app, b, pid,
                 bloklar.Keys.Where(k => k != "—").ToList()));
 
-        var simdi = new SayfaIcerigi(sayfa, "Daire tablosu — " + proje.Metin("ad"));
+        var sonuc = new SayfaIcerigi(sayfa, "Daire tablosu — " + proje.Metin("ad"));
         // The share table print action is offered only for projects on the flat-for-land model.
         if (proje.Metin("model") == "kat_karsiligi")
-            simdi.Aksiyonlar.Add(Ui.Buton("Paylaşım tablosu yazdır", "hayalet", icon: "yazdir",
+            sonuc.Aksiyonlar.Add(Ui.Buton("Paylaşım tablosu yazdır", "hayalet", icon: "yazdir",
                 click: () => DisaAktar.Pdf(app, PaylasimBelgesi(app, proje),
                     "Daire paylaşım tablosu - " + proje.Metin("ad") + " - " + Tr.Bugun())));
         if (app.Kimlik.Izin("bagimsiz_bolum", "yaz"))
-            simdi.Aksiyonlar.Add(Ui.Buton("Bağımsız bölüm ekle", "ikincil", icon: "ekle",
+            sonuc.Aksiyonlar.Add(Ui.Buton("Bağımsız bölüm ekle", "ikincil", icon: "ekle",
                 click: () => b.YeniKayit("bagimsiz_bolum", new Dictionary<string, object> { ["proje_id"] = pid })));
-        return simdi;
+        return sonuc;
     }
 
     // ---------------------------------------------------------------- parça
@@ -198,9 +197,9 @@ public static class DaireTablosuSayfasi
             govde.Children.Add(Ui.Yazi("Kalan " + CashFlow.Para0(s["kalan_borc"]), false, 11.5));
             if (geciken > 0)
             {
-                var gy = Ui.Yazi("Geciken " + CashFlow.Para0(geciken), false, 11.5, true);
-                gy.SetResourceReference(TextBlock.ForegroundProperty, "DangerBrush");
-                govde.Children.Add(gy);
+                var gecikenYazi = Ui.Yazi("Geciken " + CashFlow.Para0(geciken), false, 11.5, true);
+                gecikenYazi.SetResourceReference(TextBlock.ForegroundProperty, "DangerBrush");
+                govde.Children.Add(gecikenYazi);
             }
             // The id is copied into a local so the click handler holds only the id, not the
             // record.
@@ -281,7 +280,7 @@ public static class DaireTablosuSayfasi
             decimal m2 = m2Fiyat.Deger ?? 0m;
             // A missing or zero step is forced up to 1, so the division above never divides by
             // zero and 1 means no rounding.
-            long yuv = Math.Max(1, Cevir.Tam(yuvarla.SeciliDeger ?? "1000"));
+            long adim = Math.Max(1, Cevir.Tam(yuvarla.SeciliDeger ?? "1000"));
             if (m2 <= 0) throw new Hata("Geçerli bir m² fiyatı girin.");
             // Only contractor-owned units that are for sale, under option or closed to sale are
             // repriced; sold, delivered and landowner units keep their price.
@@ -295,7 +294,7 @@ public static class DaireTablosuSayfasi
             if (!string.IsNullOrEmpty(tip.SeciliDeger)) kosul["tip"] = tip.SeciliDeger;
             // All price writes run in one database transaction, so an exception leaves every list
             // price as it was rather than only some of them updated.
-            int guncel = app.Db.Islem(() =>
+            int guncellenen = app.Db.Islem(() =>
             {
                 int sayi = 0;
                 foreach (var r in app.Listele("bagimsiz_bolum", kosul))
@@ -303,7 +302,7 @@ public static class DaireTablosuSayfasi
                     // Round to the chosen step in two passes: divide by the step, round to a whole
                     // number, multiply back, then round to 2 decimals. Example: 97.4 m² × 38,500 =
                     // 3,749,900; with step 1000 that is 3,749.9 → 3,750 → 3,750,000.
-                    decimal fiyat = CashFlow.Yuvarla(CashFlow.Yuvarla(r.Ondalik("brut_m2") * m2 / yuv, 0) * yuv, 2);
+                    decimal fiyat = CashFlow.Yuvarla(CashFlow.Yuvarla(r.Ondalik("brut_m2") * m2 / adim, 0) * adim, 2);
                     // Skip units whose list price already matches within under a kuruş, so the
                     // saved count covers only real changes and unchanged rows are not rewritten.
                     if (Math.Abs(fiyat - r.Ondalik("liste_fiyati")) <= 0.009m) continue;
@@ -312,7 +311,7 @@ public static class DaireTablosuSayfasi
                 }
                 return sayi;
             });
-            app.Bildir("basari", guncel + " bağımsız bölümün liste fiyatı " + Tr.ParaBicim(m2, "₺") + "/m² üzerinden güncellendi.");
+            app.Bildir("basari", guncellenen + " bağımsız bölümün liste fiyatı " + Tr.ParaBicim(m2, "₺") + "/m² üzerinden güncellendi.");
             KayitIslemleri.Duyur("bagimsiz_bolum");
             b.Yenile();
         }));
@@ -338,16 +337,16 @@ public static class DaireTablosuSayfasi
         var belge = BelgeServisi.Yazici(app, "Daire paylaşım tablosu", proje.Metin("ad"), null, DateTime.Today);
         // Trimming spaces and slashes drops the separator when block or parcel is empty; with both
         // empty the text is blank.
-        string ada = (proje.Metin("ada") + " / " + proje.Metin("parsel")).Trim(' ', '/');
+        string adaParsel = (proje.Metin("ada") + " / " + proje.Metin("parsel")).Trim(' ', '/');
         belge.Kutu(proje.Metin("ad"),
-            "Ada / parsel: " + ada + " · Ruhsat: " + proje.Metin("yapi_ruhsat_no") +
+            "Ada / parsel: " + adaParsel + " · Ruhsat: " + proje.Metin("yapi_ruhsat_no") +
             " · Toplam brüt alan: **" + Tr.SayiKisa(kontrol.ToplamM2, 2) + " m²**");
-        (string sahiplik, string baslik)[] asamalar =
+        (string sahiplik, string baslik)[] taraflar =
         [
             ("arsa_sahibi", "Arsa sahibine ayrılan bağımsız bölümler"),
             ("muteahhit", "Müteahhitte kalan bağımsız bölümler")
         ];
-        foreach (var (sahiplik, baslik) in asamalar)
+        foreach (var (sahiplik, baslik) in taraflar)
         {
             var liste = satirlar.Where(x => x.Metin("sahiplik") == sahiplik).ToList();
             belge.Bolum(baslik);

@@ -117,16 +117,16 @@ public static class MaliyetAnaliziSayfasi
             // Progress is budget-weighted: the weighted sum divided by group budget, e.g. 40 000
             // weight over a 100 000 budget gives 0.4. Groups with no budget show zero rather than
             // dividing by zero.
-            decimal ilerlem = g.Butce > 0 ? g.IlerlemeAgirlik / g.Butce : 0m;
+            decimal ilerleme = g.Butce > 0 ? g.IlerlemeAgirlik / g.Butce : 0m;
             // Overrun percent, e.g. forecast 115 against budget 100 gives 15, which is above 10
             // and is shown as a red badge.
             decimal sapma = g.Butce > 0 ? (g.Tahmini - g.Butce) / g.Butce * 100m : 0m;
             satirlar.Add(new object[]
             {
-                Ui.Rozet(ad, renkler != null && renkler.TryGetValue(kod, out var rr) ? rr : "gri"),
+                Ui.Rozet(ad, renkler != null && renkler.TryGetValue(kod, out var renk) ? renk : "gri"),
                 CashFlow.Para0(g.Butce),
                 CashFlow.Para0(g.Gerceklesen),
-                YkArayuz.CubukHucre(ilerlem, null),
+                YkArayuz.CubukHucre(ilerleme, null),
                 CashFlow.Para0(g.Tahmini),
                 sapma <= 10m ? "%" + Tr.SayiKisa(sapma) : Ui.Rozet("+%" + Tr.SayiKisa(sapma), "kirmizi"),
                 CashFlow.Para0(g.Gerceklesen / alan),
@@ -165,7 +165,7 @@ public static class MaliyetAnaliziSayfasi
         // Row ids run parallel to table rows so the click handler can map a row index back to a
         // cost item; non-item rows add null to keep the indexes aligned.
         var ids = new List<long?>();
-        foreach (var (k, b) in a.Kalemler)
+        foreach (var (k, formul) in a.Kalemler)
         {
             string birim = CashFlow.Birimler.TryGetValue(k.Metin("birim"), out var br) ? br : string.Empty;
             satirlar.Add(new object[]
@@ -174,14 +174,14 @@ public static class MaliyetAnaliziSayfasi
                 k.Metin("ad"),
                 YkArayuz.SecimRozeti(app, "butce_kalem", "grup", k["grup"]),
                 Tr.SayiKisa(k["butce_miktar"], 2) + " " + birim,
-                b.MiktarBazli ? Tr.SayiKisa(b.GerceklesenMiktar, 2) : "—",
-                YkArayuz.CubukHucre(b.Ilerleme, null),
-                CashFlow.Para0(b.Butce),
-                CashFlow.Para0(b.Gerceklesen),
-                CashFlow.Para0(b.Tahmini),
-                b.Sapma > 10m ? Ui.Rozet("+%" + Tr.SayiKisa(b.Sapma), "kirmizi") :
-                    b.Sapma > 0.5m ? Ui.Rozet("+%" + Tr.SayiKisa(b.Sapma), "sari") :
-                    Ui.Yazi("%" + Tr.SayiKisa(b.Sapma), true, 12.5),
+                formul.MiktarBazli ? Tr.SayiKisa(formul.GerceklesenMiktar, 2) : "—",
+                YkArayuz.CubukHucre(formul.Ilerleme, null),
+                CashFlow.Para0(formul.Butce),
+                CashFlow.Para0(formul.Gerceklesen),
+                CashFlow.Para0(formul.Tahmini),
+                formul.Sapma > 10m ? Ui.Rozet("+%" + Tr.SayiKisa(formul.Sapma), "kirmizi") :
+                    formul.Sapma > 0.5m ? Ui.Rozet("+%" + Tr.SayiKisa(formul.Sapma), "sari") :
+                    Ui.Yazi("%" + Tr.SayiKisa(formul.Sapma), true, 12.5),
             });
             ids.Add(k.Id);
             // The CSV uses the group's display name when known and falls back to the raw code.
@@ -189,8 +189,8 @@ public static class MaliyetAnaliziSayfasi
             csv.Add(new object[]
             {
                 k.Metin("kod"), k.Metin("ad"), gr ?? k.Metin("grup"), birim,
-                CashFlow.CsvTutar(k["butce_miktar"]), CashFlow.CsvTutar(b.GerceklesenMiktar), CashFlow.CsvTutar(b.Ilerleme),
-                CashFlow.CsvTutar(b.Butce), CashFlow.CsvTutar(b.Gerceklesen), CashFlow.CsvTutar(b.Tahmini), CashFlow.CsvTutar(b.Sapma),
+                CashFlow.CsvTutar(k["butce_miktar"]), CashFlow.CsvTutar(formul.GerceklesenMiktar), CashFlow.CsvTutar(formul.Ilerleme),
+                CashFlow.CsvTutar(formul.Butce), CashFlow.CsvTutar(formul.Gerceklesen), CashFlow.CsvTutar(formul.Tahmini), CashFlow.CsvTutar(formul.Sapma),
             });
         }
         // Spending with no cost item is listed as its own row with budget equal to actual, so the
@@ -405,8 +405,8 @@ public static class MaliyetAnaliziSayfasi
         var o = CashFlow.ProjeOzet(app, proje);
         var a = o.Analiz;
         decimal alan = Math.Max(0.0001m, o.Alan);
-        var b = BelgeServisi.Yazici(app, "Proje maliyet özeti", proje.Metin("ad"), null, DateTime.Today);
-        b.IkiSutun(sol =>
+        var belge = BelgeServisi.Yazici(app, "Proje maliyet özeti", proje.Metin("ad"), null, DateTime.Today);
+        belge.IkiSutun(sol =>
         {
             sol.TanimTablosu(new (string, string)[]
             {
@@ -431,17 +431,17 @@ public static class MaliyetAnaliziSayfasi
         foreach (var (kod, ad) in CashFlow.Gruplar)
             if (a.Gruplar.TryGetValue(kod, out var g))
                 satirlar.Add(new[] { ad, CashFlow.Para0(g.Butce), CashFlow.Para0(g.Gerceklesen), CashFlow.Para0(g.Tahmini), CashFlow.Para0(g.Gerceklesen / alan) });
-        BelgeServisi.TabloYaz(b, new[] { "Maliyet grubu", "Bütçe", "Gerçekleşen", "Tahmini bitiş", "m² maliyet" }, satirlar, new[] { 1, 2, 3, 4 });
+        BelgeServisi.TabloYaz(belge, new[] { "Maliyet grubu", "Bütçe", "Gerçekleşen", "Tahmini bitiş", "m² maliyet" }, satirlar, new[] { 1, 2, 3, 4 });
         // The land-share box is only added for floor-for-land projects, where land-owner and
         // contractor areas are split.
         if (proje.Metin("model") == "kat_karsiligi")
         {
-            var p = CashFlow.PayKontrol(app, proje);
-            b.Kutu("Kat karşılığı paylaşım", "Arsa sahibine ayrılan brüt alan: **" + Tr.SayiKisa(p.ArsaM2, 2) + " m²** / " +
-                Tr.SayiKisa(p.ToplamM2, 2) + " m² = **%" + Tr.SayiKisa(p.GercekYuzde, 2) + "** (sözleşme %" +
-                Tr.SayiKisa(p.SozlesmeYuzde, 2) + ").");
+            var kontrol = CashFlow.PayKontrol(app, proje);
+            belge.Kutu("Kat karşılığı paylaşım", "Arsa sahibine ayrılan brüt alan: **" + Tr.SayiKisa(kontrol.ArsaM2, 2) + " m²** / " +
+                Tr.SayiKisa(kontrol.ToplamM2, 2) + " m² = **%" + Tr.SayiKisa(kontrol.GercekYuzde, 2) + "** (sözleşme %" +
+                Tr.SayiKisa(kontrol.SozlesmeYuzde, 2) + ").");
         }
-        b.Not("Tutarlar KDV hariçtir. Tahmini bitiş maliyeti kalan işlerin bütçe değerleriyle hesaplanmış yönetim tahminidir.");
-        return b;
+        belge.Not("Tutarlar KDV hariçtir. Tahmini bitiş maliyeti kalan işlerin bütçe değerleriyle hesaplanmış yönetim tahminidir.");
+        return belge;
     }
 }

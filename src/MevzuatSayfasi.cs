@@ -89,13 +89,13 @@ public static class MevzuatSayfasi
         // opens the matching project.
         foreach (Kayit p in app.Listele("proje", CashFlow.ProjeKosuluIle(app, "id", new Kosul { ["durum !="] = "tamamlandi" }), "kod ASC"))
         {
-            CashFlow.AsgariIscilikSonucu x = CashFlow.AsgariIscilik(app, p);
-            string r = GostergeRengi(x.Gosterge);
+            CashFlow.AsgariIscilikSonucu projeSonucu = CashFlow.AsgariIscilik(app, p);
+            string projeRengi = GostergeRengi(projeSonucu.Gosterge);
             satirlar.Add(
             [
-                p.Metin("ad"), Tr.SayiKisa(x.Alan, 0), x.Sinif, CashFlow.Para0(x.Asgari), CashFlow.Para0(x.Bildirilen),
-                Ui.Yatay(6, YkArayuz.Cubuk(x.Gosterge, r, 80), Ui.Rozet("%" + Tr.SayiKisa(x.Gosterge, 1), r, true)),
-                CashFlow.Para0(x.Eksik), CashFlow.Para0(x.PrimFarki),
+                p.Metin("ad"), Tr.SayiKisa(projeSonucu.Alan, 0), projeSonucu.Sinif, CashFlow.Para0(projeSonucu.Asgari), CashFlow.Para0(projeSonucu.Bildirilen),
+                Ui.Yatay(6, YkArayuz.Cubuk(projeSonucu.Gosterge, projeRengi, 80), Ui.Rozet("%" + Tr.SayiKisa(projeSonucu.Gosterge, 1), projeRengi, true)),
+                CashFlow.Para0(projeSonucu.Eksik), CashFlow.Para0(projeSonucu.PrimFarki),
             ]);
             ids.Add(p.Id);
         }
@@ -115,14 +115,14 @@ public static class MevzuatSayfasi
     private static UIElement SantiyeM(Uygulama app, Kayit proje)
     {
         long pid = proje.Id;
-        string otuz = Tr.TarihEkle(Tr.Bugun(), -30);
+        string otuzGunOnce = Tr.TarihEkle(Tr.Bugun(), -30);
         // The UNION gathers active staff assigned to the project together with anyone who had a
         // timesheet line with days worked on this project in the last 30 days, even if they are
         // inactive now or assigned elsewhere. UNION also removes people who appear in both sets.
         List<long> personelIdleri = app.Db.KolonTam(
             "SELECT `id` FROM `personel` WHERE `aktif` = 1 AND `proje_id` = ? UNION " +
             "SELECT DISTINCT k.`personel_id` FROM `puantaj_kalem` k JOIN `puantaj` p ON p.`id` = k.`puantaj_id` " +
-            "WHERE p.`proje_id` = ? AND p.`tarih` >= ? AND k.`gun` > 0", pid, pid, otuz);
+            "WHERE p.`proje_id` = ? AND p.`tarih` >= ? AND k.`gun` > 0", pid, pid, otuzGunOnce);
 
         List<object[]> satirlar = [];
         List<long> kayitIdleri = [];
@@ -205,7 +205,6 @@ public static class MevzuatSayfasi
 
     private static UIElement Defter(Uygulama app, SayfaBaglami b, Kayit proje)
     {
-        long pid = proje.Id;
         string bugun = Tr.Bugun();
         string bas = Alan.TarihCoz(CashFlow.Metin(b.Al("bas"))) ?? Tr.AyBasi();
         string bit = Alan.TarihCoz(CashFlow.Metin(b.Al("bit"))) ?? bugun;
@@ -214,7 +213,7 @@ public static class MevzuatSayfasi
         // comparison is valid because both values are yyyy-MM-dd text.
         if (CashFlow.CompareOrdinalText(bit, bas) < 0) (bas, bit) = (bit, bas);
 
-        List<DefterSatiri> veri = DefterVerisi(app, pid, bas, bit, out int calisilmayan);
+        List<DefterSatiri> veri = DefterVerisi(app, proje.Id, bas, bit, out int calisilmayan);
         List<object[]> satirlar = veri.Select<DefterSatiri, object[]>(d =>
             [
                 Tr.TarihBicim(d.Rapor["tarih"]), d.Hava, d.Calisma, d.Rapor.Tam("calisan_toplam").ToString(Inv),
@@ -263,7 +262,7 @@ public static class MevzuatSayfasi
 
         TextBlock donem = Ui.Yazi("Dönem", false, 13, true, false);
         donem.VerticalAlignment = VerticalAlignment.Center;
-        UIElement sutun = YkArayuz.Dugmeler(donem, basGirdi, bitGirdi, uygula, csv, yazdir);
+        UIElement filtreSatiri = YkArayuz.Dugmeler(donem, basGirdi, bitGirdi, uygula, csv, yazdir);
 
         EsitIzgara kartlar = Ui.Izgara(
         [
@@ -281,7 +280,7 @@ public static class MevzuatSayfasi
         ], satirlar, satirTiklandi: i => Gezgin.Ac("gunluk_rapor", veri[i].Rapor.Id), bos: "Bu dönemde günlük rapor yok.");
 
         return Ui.Dikey(16,
-            Ui.Kart(sutun, null, null, null, new Thickness(16, 12, 16, 8)),
+            Ui.Kart(filtreSatiri, null, null, null, new Thickness(16, 12, 16, 8)),
             kartlar,
             Ui.Kart(liste, "Günlük raporlar (" + Tr.TarihBicim(bas) + " – " + Tr.TarihBicim(bit) + ")"));
     }
@@ -319,12 +318,12 @@ public static class MevzuatSayfasi
         // from user text. It also includes company-wide documents, which have a null project.
         kosul.Add("(`proje_id` = " + pid.ToString(Inv) + " OR `proje_id` IS NULL)");
         List<Kayit> belgeler = app.Listele("resmi_belge", kosul, "gecerlilik_bitis ASC");
-        List<object[]> satirlar = belgeler.Select<Kayit, object[]>(bb =>
+        List<object[]> satirlar = belgeler.Select<Kayit, object[]>(belge =>
             [
-                app.Goster("resmi_belge", "belge_turu", bb["belge_turu"]), bb.Metin("belge_numarasi"),
-                !bb.Bos("proje_id") ? "Proje" : "Firma geneli",
-                bb.Metin("veren_kurum"), Tr.TarihBicim(bb["gecerlilik_bitis"]),
-                YkArayuz.SecimRozeti(app, "resmi_belge", "durum", bb["durum"]),
+                app.Goster("resmi_belge", "belge_turu", belge["belge_turu"]), belge.Metin("belge_numarasi"),
+                !belge.Bos("proje_id") ? "Proje" : "Firma geneli",
+                belge.Metin("veren_kurum"), Tr.TarihBicim(belge["gecerlilik_bitis"]),
+                YkArayuz.SecimRozeti(app, "resmi_belge", "durum", belge["durum"]),
             ]).ToList();
 
         // A chief id that is set but points to no personnel record leaves the field empty instead
@@ -336,7 +335,7 @@ public static class MevzuatSayfasi
         [
             new("Yapı ruhsatı", (proje.Metin("yapi_ruhsat_no") + (!proje.Bos("ruhsat_tarihi") ? " · " + Tr.TarihBicim(proje["ruhsat_tarihi"]) : string.Empty)).Trim()),
             new("Yapı sınıfı", proje.Metin("yapi_sinifi")), new("Yapı denetim firması", proje.Metin("yapi_denetim_firmasi")),
-            new("SGK işyeri sicil no", proje.Metin("sgk_isyeri_sicil_no")), new("Şantiye şefi", (object?)sefDeger), new("İskân", Tr.TarihBicim(proje["iskan_tarihi"])),
+            new("SGK işyeri sicil no", proje.Metin("sgk_isyeri_sicil_no")), new("Şantiye şefi", sefDeger), new("İskân", Tr.TarihBicim(proje["iskan_tarihi"])),
         ], 3);
 
         // The button is shown only to users with write permission, and a new document starts out
