@@ -17,7 +17,7 @@ public static class HakedisHesaplaSayfasi
 {
     private static readonly System.Globalization.CultureInfo Inv =
         System.Globalization.CultureInfo.InvariantCulture;
-    private const string On = "g:";
+    private const string Onek = "g:";
 
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
@@ -103,11 +103,11 @@ public static class HakedisHesaplaSayfasi
             var hucreler = new List<object>
             {
                 Kalin(r.IsKalemi),
-                CashFlow.Birimler.TryGetValue(r.Birim, out var bl) ? bl : r.Birim,
+                CashFlow.Birimler.TryGetValue(r.Birim, out var birimAdi) ? birimAdi : r.Birim,
                 Tr.SayiKisa(r.SozlesmeMiktar, 2),
                 Tr.SayiKisa(r.OncekiKumulatif, 2),
-                d.Oneri.TryGetValue(kalemId, out var onericc) && onericc > 0
-                    ? Renkli(Tr.SayiKisa(onericc, 2), "AccentBrush")
+                d.Oneri.TryGetValue(kalemId, out var oneriMiktar) && oneriMiktar > 0
+                    ? Renkli(Tr.SayiKisa(oneriMiktar, 2), "AccentBrush")
                     : Yazi("—", true, 13, false, true),
                 miktarAlani,
                 yuzdeAlani,
@@ -315,13 +315,13 @@ public static class HakedisHesaplaSayfasi
             // Old g: keys are removed first. Otherwise a field cleared since the last post would
             // keep its earlier value. Keys outside the prefix, such as the selected contract or
             // payment, are left alone.
-            foreach (var k in b.Parametreler.Keys.Where(k => k.StartsWith(On, StringComparison.Ordinal)).ToList())
+            foreach (var k in b.Parametreler.Keys.Where(k => k.StartsWith(Onek, StringComparison.Ordinal)).ToList())
             {
                 b.Parametreler.Remove(k);
             }
             foreach (var (ad, deger) in t)
             {
-                b.Parametreler[On + ad] = deger;
+                b.Parametreler[Onek + ad] = deger;
             }
             b.Yenile();
         }
@@ -378,8 +378,7 @@ public static class HakedisHesaplaSayfasi
                         throw new Hata("En az bir iş kalemine bu dönem miktarı girin.");
                     }
                     var id = app.Kaydet("hakedis", alanlar, hk?.Id, kalemler);
-                    var kHk = app.Bul("hakedis", id);
-                    app.Bildir("basari", (kHk?.Metin("hakedis_no") ?? "") + " " + islem switch
+                    app.Bildir("basari", (app.Bul("hakedis", id)?.Metin("hakedis_no") ?? "") + " " + islem switch
                     {
                         "onaya" => "onaya gönderildi.",
                         "onayla" => "onaylandı; maliyet gideri ve taşeron alacağı oluştu.",
@@ -395,7 +394,7 @@ public static class HakedisHesaplaSayfasi
                 }
                 catch (Hata e)
                 {
-                    hata = YkArayuz.HataMetni(e);
+                    hata = HataMetni(e);
                 }
             }
             // On failure the form values are posted back together with the error, so the user's
@@ -423,9 +422,7 @@ public static class HakedisHesaplaSayfasi
             var ozet = CashFlow.SozlesmeOzet(app, s.Id);
             // The next period number is shown as the highest existing period plus one. Zero means
             // no payments yet, so the button offers period 1.
-            var donemSayisi = app.Db.DegerTam("SELECT COALESCE(MAX(`donem_no`),0) FROM `hakedis` WHERE `sozlesme_id` = ?", s.Id);
-            // The id is copied per loop pass so each button navigates to its own contract.
-            var ContractId = s.Id; // yakala
+            var sonDonem = app.Db.DegerTam("SELECT COALESCE(MAX(`donem_no`),0) FROM `hakedis` WHERE `sozlesme_id` = ?", s.Id);
             var hucreler = new List<object>
             {
                 IkiSatir(s.Metin("sozlesme_no"), Tr.Kisalt(s.Metin("konu"), 50), true),
@@ -436,8 +433,8 @@ public static class HakedisHesaplaSayfasi
                 hucreler.Add(CashFlow.Para0(s["sozlesme_bedeli"]));
             }
             hucreler.Add(CubukHucre(ozet.Gerceklesme));
-            hucreler.Add(donemSayisi.ToString(Inv));
-            hucreler.Add(Buton((donemSayisi + 1) + ". dönem hakedişi", "ana", "hesap", () => Navigate("sozlesme", ContractId)));
+            hucreler.Add(sonDonem.ToString(Inv));
+            hucreler.Add(Buton((sonDonem + 1) + ". dönem hakedişi", "ana", "hesap", () => Navigate("sozlesme", s.Id)));
             satirlar.Add(hucreler.ToArray());
         }
         var sutunlar = new List<TabloSutunu> { new("Sözleşme", false, "1.6*"), new("Taşeron / proje", false, "1.8*") };
@@ -453,7 +450,6 @@ public static class HakedisHesaplaSayfasi
         var hSatirlar = new List<object[]>();
         foreach (var h in hakedisler)
         {
-            var PaymentId = h.Id; // yakala
             var hucreler = new List<object>
             {
                 Kalin(h.Metin("hakedis_no")),
@@ -465,7 +461,7 @@ public static class HakedisHesaplaSayfasi
                 hucreler.Add(Tr.ParaBicim(h["net_odenecek"]));
             }
             hucreler.Add(SecimRozeti(app, "hakedis", "durum", h["durum"]));
-            hucreler.Add(Buton("Aç", "ikincil", "duzenle", () => Navigate("hakedis", PaymentId)));
+            hucreler.Add(Buton("Aç", "ikincil", "duzenle", () => Navigate("hakedis", h.Id)));
             hSatirlar.Add(hucreler.ToArray());
         }
         var hSutunlar = new List<TabloSutunu> { new("Hakediş", false, "1.4*"), new("Taşeron", false, "2*"), new("Dönem", true) };
@@ -513,8 +509,8 @@ public static class HakedisHesaplaSayfasi
             return null;
         }
 
-        return b.Parametreler.Where(kv => kv.Key.StartsWith(On, StringComparison.Ordinal))
-            .ToDictionary(kv => kv.Key[On.Length..], kv => kv.Value, StringComparer.Ordinal);
+        return b.Parametreler.Where(kv => kv.Key.StartsWith(Onek, StringComparison.Ordinal))
+            .ToDictionary(kv => kv.Key[Onek.Length..], kv => kv.Value, StringComparer.Ordinal);
     }
 
     private static decimal? Sayi(string? s) =>
@@ -548,12 +544,12 @@ public static class HakedisHesaplaSayfasi
         var onayli = hakedis != null && CashFlow.OnayliHakedis.Contains(hakedis.Metin("durum"));
 
         var kalemler = app.Kalemler("tasaron_sozlesme", sid);
-        var aktif = new Dictionary<long, Kayit>();
+        var mevcut = new Dictionary<long, Kayit>();
         if (hakedis != null)
         {
             foreach (var k in app.Kalemler("hakedis", hakedis.Id))
             {
-                aktif[k.Tam("sozlesme_kalem_id")] = k;
+                mevcut[k.Tam("sozlesme_kalem_id")] = k;
             }
         }
         var hid = hakedis?.Id;
@@ -567,24 +563,24 @@ public static class HakedisHesaplaSayfasi
         var varsayiliBas = hakedis?.MetinVeyaNull("donem_baslangic")
             ?? (string.IsNullOrEmpty(oncekiBit)
                 ? (s.Bos("baslangic_tarihi") ? Tr.AyBasi() : s.Metin("baslangic_tarihi"))
-                : Tr.TarihEkle((object)oncekiBit!, 1, "day"));
-        string? Gonder(string ad, string varsayilan) => post
+                : Tr.TarihEkle(oncekiBit, 1, "day"));
+        string? GonderiDegeri(string ad, string varsayilan) => post
             ? (g!.TryGetValue(ad, out var d) ? d : varsayilan) : varsayilan;
         // Unparsable or empty amounts become zero, not an error. The stored value is formatted
         // through Cevir.Metin and parsed back with the invariant culture.
-        decimal Fark(string ad) => Sayi(Gonder(ad, hakedis != null ? Cevir.Metin(hakedis.Ondalik(ad)) : "0")) ?? default;
+        decimal Tutar(string ad) => Sayi(GonderiDegeri(ad, hakedis != null ? Cevir.Metin(hakedis.Ondalik(ad)) : "0")) ?? default;
 
         var H = new Kayit
         {
             ["sozlesme_id"] = sid, ["donem_no"] = donem,
-            ["donem_baslangic"] = Alan.TarihCoz(Gonder("donem_baslangic", varsayiliBas) ?? ""),
-            ["donem_bitis"] = Alan.TarihCoz(Gonder("donem_bitis", hakedis?.MetinVeyaNull("donem_bitis") ?? Tr.Bugun()) ?? "") ?? Tr.Bugun(),
-            ["malzeme_kesinti"] = Fark("malzeme_kesinti"), ["ceza_kesinti"] = Fark("ceza_kesinti"),
-            ["diger_kesinti"] = Fark("diger_kesinti"),
-            ["kesinti_aciklama"] = (Gonder("kesinti_aciklama", hakedis?.Metin("kesinti_aciklama") ?? "") ?? "").Trim(),
-            ["bildirilen_iscilik"] = Fark("bildirilen_iscilik"),
+            ["donem_baslangic"] = Alan.TarihCoz(GonderiDegeri("donem_baslangic", varsayiliBas) ?? ""),
+            ["donem_bitis"] = Alan.TarihCoz(GonderiDegeri("donem_bitis", hakedis?.MetinVeyaNull("donem_bitis") ?? Tr.Bugun()) ?? "") ?? Tr.Bugun(),
+            ["malzeme_kesinti"] = Tutar("malzeme_kesinti"), ["ceza_kesinti"] = Tutar("ceza_kesinti"),
+            ["diger_kesinti"] = Tutar("diger_kesinti"),
+            ["kesinti_aciklama"] = (GonderiDegeri("kesinti_aciklama", hakedis?.Metin("kesinti_aciklama") ?? "") ?? "").Trim(),
+            ["bildirilen_iscilik"] = Tutar("bildirilen_iscilik"),
             ["fazla_is_onayi"] = yonetici
-                ? (Cevir.Bool(Gonder("fazla_is_onayi", hakedis?.Metin("fazla_is_onayi") ?? "0")) ? 1 : 0)
+                ? (Cevir.Bool(GonderiDegeri("fazla_is_onayi", hakedis?.Metin("fazla_is_onayi") ?? "0")) ? 1 : 0)
                 : (hakedis?.Tam("fazla_is_onayi") ?? 0),
         };
         // Kesinti alanları parasız rolde ekrana çıkmaz; kayıttaki değerler korunur.
@@ -647,12 +643,12 @@ public static class HakedisHesaplaSayfasi
             }
             else
             {
-                miktar = aktif.TryGetValue(kalemId, out var akt) ? akt.Ondalik("bu_donem_miktar") : 0m;
+                miktar = mevcut.TryGetValue(kalemId, out var akt) ? akt.Ondalik("bu_donem_miktar") : 0m;
             }
             // Kayıt id'si: varsa onu gönder.
             satirlar.Add(new Kayit
             {
-                ["id"] = aktif.TryGetValue(kalemId, out var akt2) ? akt2.Id : (long?)null,
+                ["id"] = mevcut.TryGetValue(kalemId, out var akt2) ? akt2.Id : null,
                 ["sozlesme_kalem_id"] = kalemId, ["bu_donem_miktar"] = miktar,
             });
         }

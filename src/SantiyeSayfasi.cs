@@ -169,7 +169,7 @@ public static class SantiyeSayfasi
         long pid = proje.Id;
         // This is the upper bound of the "Kişi" field in each crew row, so one row accepts 0 to
         // 500 people.
-        const decimal kisiAdedi = 500m; // günde bir ekiple girilebilecek kişi sayısı üst sınırı
+        const decimal kisiMaks = 500m; // günde bir ekiple girilebilecek kişi sayısı üst sınırı
 
         // Ofis onayladıysa düzenletme yok — uyarı + görüntüleme düğmesi
         if (rapor is not null && rapor.Metin("onay_durumu") == "onaylandi" && CashFlow.Rol(app) != "yonetici")
@@ -243,7 +243,7 @@ public static class SantiyeSayfasi
                 new SecimOgesi("kendi_ekip", "Kendi ekibimiz"),
             }, k.Bos("ekip_turu") ? "tasaron" : k.Metin("ekip_turu"));
             SecimAlani tasaron = Ui.Secim("Taşeron", taseronSecenek, k.Bos("tasaron_id") ? null : k.Metin("tasaron_id"), "—");
-            SayiAlani kisi = Ui.Sayi("Kişi", k.OndalikVeyaNull("kisi_sayisi"), 0, null, false, null, null, 0, kisiAdedi);
+            SayiAlani kisi = Ui.Sayi("Kişi", k.OndalikVeyaNull("kisi_sayisi"), 0, null, false, null, null, 0, kisiMaks);
             MetinAlani blokKat = Ui.Metin("Blok / kat", k.Metin("blok_kat"));
             SecimAlani kalem = Ui.Secim("İş kalemi", kalemSecenek, k.Bos("butce_kalem_id") ? null : k.Metin("butce_kalem_id"), "—");
             MetinAlani isAlani = Ui.Metin("Yapılan iş", k.Metin("is_tanimi"), "ör. 3. kat döşeme betonu");
@@ -330,7 +330,7 @@ public static class SantiyeSayfasi
                         ["tasaron_id"] = CashFlow.ParseId(s.Tasaron.SeciliDeger) is not 0 and var taseron ? taseron : null,
                         ["kisi_sayisi"] = s.Kisi.Deger,
                         ["blok_kat"] = YkForm.MetinVeyaNull(s.BlokKat.Deger),
-                        ["butce_kalem_id"] = CashFlow.ParseId(s.Kalem.SeciliDeger) is not 0 and var kay ? kay : null,
+                        ["butce_kalem_id"] = CashFlow.ParseId(s.Kalem.SeciliDeger) is not 0 and var butceKalemId ? butceKalemId : null,
                         ["is_tanimi"] = YkForm.MetinVeyaNull(s.Is.Deger),
                         ["miktar"] = s.Miktar.Deger,
                         ["birim"] = s.Birim.SeciliDeger,
@@ -439,11 +439,11 @@ public static class SantiyeSayfasi
 
         Yigin satirlar = Ui.Dikey(8);
         int tam = 0, yarim = 0, diger = 0;
-        foreach ((long tid, KisiSatiri s) in liste)
+        foreach ((long personelId, KisiSatiri s) in liste)
         {
             // A person whose record no longer exists is not drawn. Their MesaiAlani stays null, so
             // the save also leaves them out.
-            Kayit? p = app.Bul("personel", tid);
+            Kayit? p = app.Bul("personel", personelId);
             if (p is null)
             {
                 continue;
@@ -486,7 +486,7 @@ public static class SantiyeSayfasi
         Button btnKaydet = Ui.Buton("Puantajı kaydet", "ana", "kaydet", () => hata.Dene(() =>
         {
             List<Kayit> kalemler = [];
-            foreach ((long tid, KisiSatiri s) in liste)
+            foreach ((long personelId, KisiSatiri s) in liste)
             {
                 // Only rows actually drawn by KisiKutusu have MesaiAlani set. Skipped people are
                 // left out of the saved lines.
@@ -496,8 +496,8 @@ public static class SantiyeSayfasi
                 }
                 kalemler.Add(new Kayit
                 {
-                    ["id"] = mevcut.TryGetValue(tid, out long kid) ? kid : null,
-                    ["personel_id"] = tid,
+                    ["id"] = mevcut.TryGetValue(personelId, out long kid) ? kid : null,
+                    ["personel_id"] = personelId,
                     ["durum"] = CashFlow.PuantajDurum.ContainsKey(s.Durum) ? s.Durum : "tam",
                     ["mesai_saat"] = s.MesaiAlani.Deger,
                     ["aciklama"] = YkForm.MetinVeyaNull(s.NotAlani?.Deger),
@@ -590,13 +590,10 @@ public static class SantiyeSayfasi
                 segment.SetResourceReference(Control.ForegroundProperty, renk);
             }
 
-            // These copies are what the Checked handler captures for this segment.
-            string anahtar = durum;
-            string renkAnahtari = renk;
             segment.Checked += (_, _) =>
             {
-                s.Durum = anahtar;
-                segment.SetResourceReference(Control.ForegroundProperty, renkAnahtari);
+                s.Durum = durum;
+                segment.SetResourceReference(Control.ForegroundProperty, renk);
             };
             // Only the selected segment keeps its status colour. Unchecking clears it back to the
             // style's colour.
@@ -660,7 +657,7 @@ public static class SantiyeSayfasi
                 }
                 // The unit code is shown through MalzemeBirim when it is known there; otherwise
                 // the raw code is shown.
-                string birim = CashFlow.MalzemeBirim.TryGetValue(kalem.Metin("birim"), out string? b2) ? b2 : kalem.Metin("birim");
+                string birim = CashFlow.MalzemeBirim.TryGetValue(kalem.Metin("birim"), out string? birimAdi) ? birimAdi : kalem.Metin("birim");
 
                 StackPanel bilgi = new() { VerticalAlignment = VerticalAlignment.Bottom };
                 bilgi.Children.Add(Ui.Yazi(app.GorunumAdi("malzeme", kalem.Tam("malzeme_id")), false, 13, true));
@@ -757,7 +754,7 @@ public static class SantiyeSayfasi
             }));
 
             // The error box is placed above the order lines, at the top of the card body.
-            govde.Children.Insert(0, hata as UIElement);
+            govde.Children.Insert(0, hata);
             govde.Children.Add(Ui.Form((irsaliye, AlanGenisligi.Ucte), (ettn, AlanGenisligi.IkiUcte), (plaka, AlanGenisligi.Ucte), (foto.Oge, AlanGenisligi.Ucte), (not, AlanGenisligi.Ucte)));
             govde.Children.Add(YkArayuz.Dugmeler(btnTeslim));
 
@@ -793,7 +790,7 @@ public static class SantiyeSayfasi
             govde.Margin = new Thickness(0, 10, 0, 0);
 
             // Başlık tıklanınca govde açılır/kapanır — tek sipariş varken otomatik açık
-            Border toggle = new() { Child = baslik, Background = Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Hand };
+            Border toggle = new() { Child = baslik, Background = Brushes.Transparent, Cursor = Cursors.Hand };
             toggle.MouseLeftButtonUp += (_, _) =>
             {
                 bool acik = govde.Visibility != Visibility.Visible;
@@ -817,7 +814,7 @@ public static class SantiyeSayfasi
         string bugun = Tr.Bugun();
         List<Kayit> malzemeler = app.Listele("malzeme", new Kosul { ["aktif"] = 1 }, "ad ASC");
         List<SecimOgesi> malzSecenek = malzemeler
-            .Select(m => new SecimOgesi(m.Id.ToString(Inv), m.Metin("ad") + " (" + (CashFlow.MalzemeBirim.TryGetValue(m.Metin("birim"), out string? mb) ? mb : m.Metin("birim")) + ")"))
+            .Select(m => new SecimOgesi(m.Id.ToString(Inv), m.Metin("ad") + " (" + (CashFlow.MalzemeBirim.TryGetValue(m.Metin("birim"), out string? birimAdi) ? birimAdi : m.Metin("birim")) + ")"))
             .ToList();
 
         List<(AramaliSecimAlani Malzeme, SayiAlani Miktar)> satirlar = [];
@@ -853,7 +850,7 @@ public static class SantiyeSayfasi
                 Kayit? mzRow = app.Bul("malzeme", mId);
                 // The material's default budget code is looked up among this site's budget lines.
                 // No match gives 0, which is stored as null.
-                long kdvKalem = mzRow is not null && !mzRow.Bos("varsayilan_butce_kalem_kodu")
+                long butceKalemId = mzRow is not null && !mzRow.Bos("varsayilan_butce_kalem_kodu")
                     ? app.Db.DegerTam("SELECT `id` FROM `butce_kalem` WHERE `proje_id` = ? AND `kod` = ?",
                         pid, mzRow.Metin("varsayilan_butce_kalem_kodu")) : 0;
                 kalemler.Add(new Kayit
@@ -862,7 +859,7 @@ public static class SantiyeSayfasi
                     ["miktar"] = m,
                     ["birim"] = mzRow?["birim"],
                     ["kdv_orani"] = mzRow?["kdv_orani"] ?? 20,
-                    ["butce_kalem_id"] = kdvKalem != 0 ? kdvKalem : null,
+                    ["butce_kalem_id"] = butceKalemId != 0 ? butceKalemId : null,
                 });
             }
             if (kalemler.Count == 0)
@@ -892,7 +889,7 @@ public static class SantiyeSayfasi
             new TabloSutunu("Tarih"),
             new TabloSutunu("Malzemeler", false, "3*"),
             new TabloSutunu("Durum"),
-        }, son.Select(t => (IEnumerable<object?>)new object?[]
+        }, son.Select(t => new object?[]
         {
             t.Metin("siparis_no"),
             Tr.TarihBicim(t["talep_tarihi"]),
