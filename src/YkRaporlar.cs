@@ -67,7 +67,7 @@ namespace YapiKasa
                 satirlar.Add(new object[] {
                     YkArayuz.IkiSatir(Tr.TarihBicim(h.Bas) + " – " + Tr.TarihBicim(h.Bit), i == 0 ? "vadesi geçmişler dahil" : null),
                     CashFlow.Para0(h.Taksit), CashFlow.Para0(h.CekAlinan), CashFlow.Para0(h.CekVerilen), CashFlow.Para0(h.Hakedis), CashFlow.Para0(h.Tedarikci),
-                    YkArayuz.ArtiEksi(h.Net, CashFlow.Para0(h.Net)), h.Kumulatif < 0 ? (object)YkArayuz.Renkli(CashFlow.Para0(h.Kumulatif), "DangerBrush", true) : YkArayuz.Kalin(CashFlow.Para0(h.Kumulatif))
+                    YkArayuz.ArtiEksi(h.Net, CashFlow.Para0(h.Net)), h.Kumulatif < 0 ? YkArayuz.Renkli(CashFlow.Para0(h.Kumulatif), "DangerBrush", true) : YkArayuz.Kalin(CashFlow.Para0(h.Kumulatif))
                 });
                 csv.Add(new object[] { Tr.TarihBicim(h.Bas), Tr.TarihBicim(h.Bit), CashFlow.CsvTutar(h.Taksit), CashFlow.CsvTutar(h.CekAlinan), CashFlow.CsvTutar(h.CekVerilen), CashFlow.CsvTutar(h.Hakedis), CashFlow.CsvTutar(h.Tedarikci), CashFlow.CsvTutar(h.Net), CashFlow.CsvTutar(h.Kumulatif) });
                 // The chart floors the cumulative balance at zero, while the table still shows
@@ -141,7 +141,7 @@ namespace YapiKasa
                 csv.Add(new[] { s.Metin("sozlesme_no"), app.GorunumAdi("cari", s.Tam("tasaron_id")), app.GorunumAdi("proje", s.Tam("proje_id")), app.Goster("tasaron_sozlesme", "durum", s["durum"]) }
                     .Concat(degerler.Select(d => CashFlow.CsvTutar(d))).ToList());
             }
-            var sekmeB = YkArayuz.Sekmeler(new Dictionary<string, string> { ["ozet"] = "Hakediş ve borç özeti", ["teminat"] = "Teminat iade listesi" }, sekme,
+            var sekmeCubugu = YkArayuz.Sekmeler(new Dictionary<string, string> { ["ozet"] = "Hakediş ve borç özeti", ["teminat"] = "Teminat iade listesi" }, sekme,
                 k => Degistir(app, b, "taseron-ozet", "sekme", k));
             var csvButon = Ui.Buton("CSV indir", "hayalet", "indir", () => DisaAktar.Tablo(app, "taseron-ozeti-" + Tr.Bugun(), "Taşeron özeti",
                 new[] { "Sözleşme", "Taşeron", "Proje", "Durum", "Sözleşme bedeli", "Hakedilen", "Teminat", "Avans mahsup", "Stopaj", "Tevkifat + diğer", "Net", "Ödenen", "Kalan borç", "Teminat bakiyesi", "Kalan avans" }, csv));
@@ -154,7 +154,7 @@ namespace YapiKasa
             {
                 // Three leading cells ("Toplam" and two blanks) line up the eleven totals under
                 // the amount columns, after Sözleşme, Taşeron / proje and Durum.
-                var toplamSat = toplam.Select(d => (object)CashFlow.Para0(d)).Prepend(null!).Prepend(null!).Prepend((object)"Toplam").ToArray();
+                var toplamSat = toplam.Select(d => (object)CashFlow.Para0(d)).Prepend(null!).Prepend(null!).Prepend("Toplam").ToArray();
                 tablo = Genis(Ui.Tablo(new[] { new TabloSutunu("Sözleşme", false, "1.3*"), new TabloSutunu("Taşeron / proje", false, "1.7*"), new TabloSutunu("Durum"),
                         new TabloSutunu("Bedel", true), new TabloSutunu("Hakedilen", true), new TabloSutunu("Teminat", true), new TabloSutunu("Avans mahsup", true),
                         new TabloSutunu("Stopaj", true), new TabloSutunu("Tevkifat + diğer", true), new TabloSutunu("Net", true), new TabloSutunu("Ödenen", true),
@@ -162,7 +162,7 @@ namespace YapiKasa
                     satirlar, satirlar.Count > 0 ? toplamSat : null, i => Gezgin.Ac("tasaron_sozlesme", idler[i]), "Sözleşme yok."), 1500);
             }
             return Ui.Dikey(16,
-                Cubuk(sekmeB, csvButon),
+                Cubuk(sekmeCubugu, csvButon),
                 Ui.Kart(tablo, sekme == "teminat" ? "Teminat iade listesi" : "Sözleşme bazında hakediş, kesinti ve borç"));
         }
 
@@ -177,11 +177,11 @@ namespace YapiKasa
             // project is chosen. Their placeholders must stay in that order for the shared list to
             // bind correctly.
             var parametreler = new List<object> { bugun };
-            string kosul = "SELECT s.`musteri_id`, s.`id` AS satis_id, t.`vade_tarihi`, t.`kalan` FROM `satis_taksit` t "
+            string sorgu = "SELECT s.`musteri_id`, s.`id` AS satis_id, t.`vade_tarihi`, t.`kalan` FROM `satis_taksit` t "
                 + "JOIN `daire_satis` s ON s.`id` = t.`daire_satis_id` WHERE s.`durum` = 'aktif' AND t.`kalan` > 0.009 AND t.`vade_tarihi` <= ?";
-            if (projeId != 0) { kosul += " AND s.`proje_id` = ?"; parametreler.Add(projeId); }
+            if (projeId != 0) { sorgu += " AND s.`proje_id` = ?"; parametreler.Add(projeId); }
             var dilimler = new Dictionary<long, YasDilimi>();
-            foreach (var t in app.Db.Satirlar(kosul, parametreler))
+            foreach (var t in app.Db.Satirlar(sorgu, parametreler))
             {
                 int gecen = Tr.GunFarki(t.Metin("vade_tarihi"), bugun);
                 long musteri = t.Tam("musteri_id");
@@ -200,11 +200,11 @@ namespace YapiKasa
             }
             // Henüz vadesi gelmemiş taksitlerin kalanı (yaşlandırma tablosunda ayrı sütunda gösterilir).
             var gelecek = new Dictionary<long, decimal>();
-            string kosulGelecek = "SELECT s.`musteri_id`, COALESCE(SUM(t.`kalan`),0) AS k FROM `satis_taksit` t JOIN `daire_satis` s ON s.`id` = t.`daire_satis_id` WHERE s.`durum` = 'aktif' AND t.`kalan` > 0.009 AND t.`vade_tarihi` > ?" + (projeId != 0 ? " AND s.`proje_id` = ?" : string.Empty) + " GROUP BY s.`musteri_id`";
+            string sorguGelecek = "SELECT s.`musteri_id`, COALESCE(SUM(t.`kalan`),0) AS k FROM `satis_taksit` t JOIN `daire_satis` s ON s.`id` = t.`daire_satis_id` WHERE s.`durum` = 'aktif' AND t.`kalan` > 0.009 AND t.`vade_tarihi` > ?" + (projeId != 0 ? " AND s.`proje_id` = ?" : string.Empty) + " GROUP BY s.`musteri_id`";
             // Future amounts are only looked up for customers that also have something due. A
             // customer whose instalments are all in the future gets no row, and their amount is
             // not added to tGelecek either.
-            foreach (var r in app.Db.Satirlar(kosulGelecek, parametreler)) gelecek[r.Tam("musteri_id")] = r.Ondalik("k");
+            foreach (var r in app.Db.Satirlar(sorguGelecek, parametreler)) gelecek[r.Tam("musteri_id")] = r.Ondalik("k");
 
             var satirlar = new List<object[]>();
             var idler = new List<long>();
@@ -220,7 +220,7 @@ namespace YapiKasa
                 decimal gelecekKalan = gelecek.GetValueOrDefault(musteriId);
                 tGelecek += gelecekKalan;
                 // Telefonu olan cariye tek tıkla hatırlatma: toplam geciken tutar.
-                System.Windows.UIElement musteri = YkArayuz.LinkIkiSatir("cari", musteriId, cari?.Metin("unvan") ?? "#" + musteriId.ToString(Inv), "En eski vade: " + Tr.TarihBicim(d.EnEski));
+                System.Windows.UIElement musteriHucre = YkArayuz.LinkIkiSatir("cari", musteriId, cari?.Metin("unvan") ?? "#" + musteriId.ToString(Inv), "En eski vade: " + Tr.TarihBicim(d.EnEski));
                 // A reminder is offered only when the cari has a phone number and something is
                 // actually late. A customer due only today gets no button.
                 if (cari != null && !cari.Bos("telefon") && geciken > 0)
@@ -230,12 +230,12 @@ namespace YapiKasa
                     // The message text is percent-encoded so names and amounts with spaces or
                     // Turkish letters survive inside the link query.
                     string adres = "https://wa.me/" + Tr.TelefonUluslararasi(cari.Metin("telefon")) + "?text=" + Uri.EscapeDataString(mesaj);
-                    var Buton = Ui.SimgeButon("whatsapp", "WhatsApp ile hatırlat", () => Ileti.Baglanti(adres));
-                    Buton.VerticalAlignment = System.Windows.VerticalAlignment.Top;
-                    musteri = Ui.Yatay(6, musteri, Buton);
+                    var hatirlatButon = Ui.SimgeButon("whatsapp", "WhatsApp ile hatırlat", () => Ileti.Baglanti(adres));
+                    hatirlatButon.VerticalAlignment = System.Windows.VerticalAlignment.Top;
+                    musteriHucre = Ui.Yatay(6, musteriHucre, hatirlatButon);
                 }
-                satirlar.Add(new object[] { musteri,
-                    CashFlow.Para0(d.Bugun), CashFlow.Para0(d.D30), CashFlow.Para0(d.D60), CashFlow.Para0(d.D90), d.D90p > 0 ? (object)YkArayuz.Renkli(CashFlow.Para0(d.D90p), "DangerBrush", true) : YkArayuz.Kalin(CashFlow.Para0(d.D90p)),
+                satirlar.Add(new object[] { musteriHucre,
+                    CashFlow.Para0(d.Bugun), CashFlow.Para0(d.D30), CashFlow.Para0(d.D60), CashFlow.Para0(d.D90), d.D90p > 0 ? YkArayuz.Renkli(CashFlow.Para0(d.D90p), "DangerBrush", true) : YkArayuz.Kalin(CashFlow.Para0(d.D90p)),
                     YkArayuz.Kalin(CashFlow.Para0(geciken)), CashFlow.Para0(gelecek.GetValueOrDefault(musteriId)) });
                 idler.Add(musteriId);
                 csv.Add(new object[] { cari?.Metin("unvan"), Tr.TelefonBicim(cari?.Metin("telefon")), CashFlow.CsvTutar(d.Bugun), CashFlow.CsvTutar(d.D30), CashFlow.CsvTutar(d.D60), CashFlow.CsvTutar(d.D90), CashFlow.CsvTutar(d.D90p), CashFlow.CsvTutar(geciken), CashFlow.CsvTutar(gelecek.GetValueOrDefault(musteriId)) });
@@ -295,7 +295,7 @@ namespace YapiKasa
             var faturasiz = faturasizKayit.Select(t => new object[] {
                 t.Metin("teslim_no"), Tr.TarihSaatBicim(t["teslim_zamani"]), !t.Bos("tedarikci_id") ? app.GorunumAdi("cari", t.Tam("tedarikci_id")) : "—",
                 t.Metin("irsaliye_no"), CashFlow.Para0(CashFlow.TeslimTutari(app, t.Id)),
-                !t.Bos("uyari_notu") ? Ui.Rozet("Miktar farkı", "sari", true) : (object?)null }).ToList();
+                !t.Bos("uyari_notu") ? Ui.Rozet("Miktar farkı", "sari", true) : null }).ToList();
             // Supplier invoices without a linked delivery are loaded newest first, capped at 200.
             // This cap also limits the summary figure.
             var irsaliyesizKayit = db.Satirlar("SELECT g.* FROM `gider` g JOIN `cari` c ON c.`id` = g.`cari_id` "
@@ -350,15 +350,15 @@ namespace YapiKasa
             var parametreler = new List<object> { bas, bit };
             // taslak counts item rows whose timesheet is not approved. Any nonzero count adds the
             // "onaysız puantaj" badge.
-            string kosul = "SELECT k.`personel_id`, COALESCE(SUM(k.`gun`),0) AS gun, COALESCE(SUM(k.`mesai_saat`),0) AS mesai, COALESCE(SUM(k.`tutar`),0) AS tutar, "
+            string sorgu = "SELECT k.`personel_id`, COALESCE(SUM(k.`gun`),0) AS gun, COALESCE(SUM(k.`mesai_saat`),0) AS mesai, COALESCE(SUM(k.`tutar`),0) AS tutar, "
                 + "COALESCE(SUM(CASE WHEN k.`durum` = 'raporlu' THEN 1 ELSE 0 END),0) AS raporlu, COALESCE(SUM(CASE WHEN p.`onay_durumu` = 'onaylandi' THEN 0 ELSE 1 END),0) AS taslak "
                 + "FROM `puantaj_kalem` k JOIN `puantaj` p ON p.`id` = k.`puantaj_id` WHERE p.`tarih` BETWEEN ? AND ?";
-            if (projeId != 0) { kosul += " AND p.`proje_id` = ?"; parametreler.Add(projeId); }
-            kosul += " GROUP BY k.`personel_id`";
+            if (projeId != 0) { sorgu += " AND p.`proje_id` = ?"; parametreler.Add(projeId); }
+            sorgu += " GROUP BY k.`personel_id`";
             var satirlar = new List<object[]>();
             var csv = new List<IReadOnlyList<object>>();
             decimal tGun = 0, tMesai = 0, tTutar = 0, tOdenen = 0;
-            foreach (var t in app.Db.Satirlar(kosul, parametreler))
+            foreach (var t in app.Db.Satirlar(sorgu, parametreler))
             {
                 var personel = app.Bul("personel", t.Tam("personel_id"));
                 // Ay içinde personele yapılan kasa ödemeleri toplanır.
@@ -377,9 +377,9 @@ namespace YapiKasa
                     Cevir.Metin(CashFlow.Yuvarla(t.Ondalik("mesai"), 1)).Replace('.', ','), CashFlow.CsvTutar(t["tutar"]), primGun, t.Tam("raporlu"), CashFlow.CsvTutar(odenen), CashFlow.CsvTutar(t.Ondalik("tutar") - odenen) });
             }
             var aylar = new List<SecimOgesi>();
-            var bugun = new DateTime(Saat.Bugun.Year, Saat.Bugun.Month, 1);
+            var buAyBasi = new DateTime(Saat.Bugun.Year, Saat.Bugun.Month, 1);
             // The picker offers the current month and the 23 before it.
-            for (int i = 0; i < 24; i++) { var m = bugun.AddMonths(-i); aylar.Add(new SecimOgesi(m.ToString("yyyy-MM", Inv), Tr.AyAdi(m.Month) + " " + m.Year.ToString(Inv))); }
+            for (int i = 0; i < 24; i++) { var m = buAyBasi.AddMonths(-i); aylar.Add(new SecimOgesi(m.ToString("yyyy-MM", Inv), Tr.AyAdi(m.Month) + " " + m.Year.ToString(Inv))); }
             // A stored month older than that window is appended so the selector can still show it.
             if (aylar.All(x => x.Deger != ay)) aylar.Add(new SecimOgesi(ay, Tr.AyAdi(baslangic.Month) + " " + baslangic.Year.ToString(Inv)));
             var aySecim = Ui.Secim(null, aylar, ay, null, false);
@@ -434,7 +434,7 @@ namespace YapiKasa
                 // The overdue badge appears only on credit lines whose due date is already past.
                 if (!string.IsNullOrEmpty(hareket.Vade) && CashFlow.CompareOrdinalText(hareket.Vade, bugun) < 0 && hareket.Alacak > 0) aciklama = Ui.Yatay(6, aciklama, Ui.Rozet("vade " + Tr.TarihBicim(hareket.Vade), "kirmizi", true));
                 satirlar.Add(new object[] { Tr.TarihBicim(hareket.Tarih), YkArayuz.Link(hareket.Varlik, hareket.Id, hareket.Belge), aciklama,
-                    hareket.Borc != 0 ? (object)Tr.ParaBicim(hareket.Borc) : null, hareket.Alacak != 0 ? (object)Tr.ParaBicim(hareket.Alacak) : null, YkArayuz.Kalin(Tr.ParaBicim(bakiye)) });
+                    hareket.Borc != 0 ? Tr.ParaBicim(hareket.Borc) : null, hareket.Alacak != 0 ? Tr.ParaBicim(hareket.Alacak) : null, YkArayuz.Kalin(Tr.ParaBicim(bakiye)) });
                 csv.Add(new object[] { Tr.TarihBicim(hareket.Tarih), hareket.Belge, hareket.Aciklama, CashFlow.CsvTutar(hareket.Borc), CashFlow.CsvTutar(hareket.Alacak), CashFlow.CsvTutar(bakiye) });
             }
             // Balances within one kuruş of zero are reported as settled. The same tolerance picks

@@ -13,12 +13,12 @@ public static class YkTestler
     /// The difference must be strictly below tol, 0,01 by default, so values that differ by exactly
     /// one kuruş do not count as equal.
     /// </summary>
-    private static bool Yakin(object? a, object? b, decimal tol = 0.01m) => System.Math.Abs(Cevir.Ondalik(a) - Cevir.Ondalik(b)) < tol;
+    private static bool Yakin(object? a, object? b, decimal tol = 0.01m) => Math.Abs(Cevir.Ondalik(a) - Cevir.Ondalik(b)) < tol;
 
     /// <summary>
     /// Only Hata counts as blocked; any other exception escapes and fails the test.
     /// </summary>
-    private static bool Engellendi(System.Action fn)
+    private static bool Engellendi(Action fn)
     {
         try { fn(); return false; }
         catch (Hata) { return true; }
@@ -52,8 +52,8 @@ public static class YkTestler
             // 1. dönem: %30 = 300 m², sözleşme birim fiyatından (999 gönderiliyor → yok sayılmalı).
             long h1 = app.Kaydet("hakedis", new Kayit { ["sozlesme_id"] = sid, ["donem_bitis"] = Gun(-30) },
                 kalemler: [new Kayit { ["sozlesme_kalem_id"] = skId, ["bu_donem_miktar"] = 300, ["birim_fiyat"] = 999 }]);
-            // Line 47's item id replaces the 999 price sent here; the 30.000 gross on line 56 is
-            // only reached if the contract price of 100 is used.
+            // The contract item's price (100) replaces the 999 sent here; the 30.000 gross checked
+            // below is only reached with that price.
             Kayit h = app.Bul("hakedis", h1)!;
             app.Dogrula(h.Tam("donem_no") == 1 && h.Tam("proje_id") == projeId && h.Tam("tasaron_id") == cariId,
                 "Dönem no 1, proje ve taşeron sözleşmeden gelmeli.");
@@ -155,7 +155,7 @@ public static class YkTestler
                 ["bagimsiz_bolum_id"] = bolum, ["musteri_id"] = musteri, ["satis_tarihi"] = Gun(-20), ["satis_bedeli"] = 1000000,
                 ["pesinat"] = 200000, ["kredi_tutari"] = 0, ["taksit_sayisi"] = 10, ["ilk_taksit_tarihi"] = Gun(10),
                 ["vade_farki_yuzde"] = 0, ["durum"] = "aktif",
-            }, kalemler: new System.Collections.Generic.List<Kayit>(), sessiz: Sessiz);
+            }, kalemler: new List<Kayit>(), sessiz: Sessiz);
 
             var taksitler = app.Kalemler("daire_satis", satis);
             // The down payment is stored as its own row, so 10 instalments make 11 rows.
@@ -192,7 +192,7 @@ public static class YkTestler
             app.Dogrula(Engellendi(() => app.Kaydet("daire_satis", new Kayit
             {
                 ["bagimsiz_bolum_id"] = bolum, ["musteri_id"] = musteri, ["satis_bedeli"] = 900000, ["durum"] = "aktif",
-            }, kalemler: new System.Collections.Generic.List<Kayit>(), sessiz: Sessiz)), "Aynı bölüme ikinci aktif satış engellenmeliydi.");
+            }, kalemler: new List<Kayit>(), sessiz: Sessiz)), "Aynı bölüme ikinci aktif satış engellenmeliydi.");
 
             // Arsa sahibine ayrılan bölüm otomatik kilitlenir; satış açılırsa reddedilir.
             long arsa = app.Kaydet("bagimsiz_bolum", new Kayit
@@ -204,7 +204,7 @@ public static class YkTestler
             app.Dogrula(Engellendi(() => app.Kaydet("daire_satis", new Kayit
             {
                 ["bagimsiz_bolum_id"] = arsa, ["musteri_id"] = musteri, ["satis_bedeli"] = 900000, ["durum"] = "aktif",
-            }, kalemler: new System.Collections.Generic.List<Kayit>(), sessiz: Sessiz)), "Arsa sahibine ayrılan bölümde müteahhit satışı engellenmeliydi.");
+            }, kalemler: new List<Kayit>(), sessiz: Sessiz)), "Arsa sahibine ayrılan bölümde müteahhit satışı engellenmeliydi.");
 
             // Plan: kuruş farkı son taksitte; ay sonu vadeler ayın son gününe sabitlenir.
             var plan = CashFlow.TaksitPlani(new Kayit
@@ -262,11 +262,11 @@ public static class YkTestler
             // 2 + 2,9 = 4,9 of 5 tons, so 0,1 remains and the order stays partly delivered rather
             // than rounding to complete.
             app.Dogrula(app.Bul("malzeme_siparis", siparis)!.Metin("durum") == "kismi_teslim", "2,9 / 3 ton gelince sipariş açık kalmalı.");
-            long kalan = app.Kaydet("malzeme_teslim", new Kayit { ["proje_id"] = projeId, ["siparis_id"] = siparis },
+            long sonTeslim = app.Kaydet("malzeme_teslim", new Kayit { ["proje_id"] = projeId, ["siparis_id"] = siparis },
                 kalemler: [new Kayit { ["siparis_kalem_id"] = kalemler[1].Id, ["malzeme_id"] = demir, ["gelen_miktar"] = 0.1m }]);
             app.Dogrula(app.Bul("malzeme_siparis", siparis)!.Metin("durum") == "tamamlandi", "Tüm miktar gelince sipariş «Tamamlandı» olmalı.");
             // Son teslim silinince sipariş tekrar açılır.
-            app.Sil("malzeme_teslim", kalan);
+            app.Sil("malzeme_teslim", sonTeslim);
             // Deleting the delivery that completed the order must reopen it, which brings 0,1 ton
             // back onto the order line.
             app.Dogrula(app.Bul("malzeme_siparis", siparis)!.Metin("durum") == "kismi_teslim", "Teslim silinince sipariş tekrar açılmalı.");
@@ -276,7 +276,7 @@ public static class YkTestler
                 kalemler: [new Kayit { ["siparis_kalem_id"] = kalemler[1].Id, ["malzeme_id"] = demir, ["gelen_miktar"] = 0.095m }]);
             // 0,095 is 95% of the 0,1 left open after the last delivery was deleted, so this
             // delivery is below the remaining amount and is expected to carry a shortage note.
-            app.Dogrula(app.Bul("malzeme_teslim", eksik)!.Metin("uyari_notu").Contains("eksik", System.StringComparison.Ordinal), "Kalanın %95'i gelen teslim «eksik» uyarısı almalı.");
+            app.Dogrula(app.Bul("malzeme_teslim", eksik)!.Metin("uyari_notu").Contains("eksik", StringComparison.Ordinal), "Kalanın %95'i gelen teslim «eksik» uyarısı almalı.");
 
             // Fatura: irsaliye eşleşmesi, fiyat farkı uyarısı ve tedarikçi carisi.
             decimal oncekiBakiye = CashFlow.CariBakiye(app, tedarikci);
