@@ -95,7 +95,7 @@ internal sealed class YkDemoYukleyici
     var id = _app.Db.DegerTam("SELECT `id` FROM `butce_kalem` WHERE `proje_id` = ? AND `kod` = ?", pid, kod);
     // DegerTam returns 0 when no row matches, and that is turned into null so the foreign key
     // stays empty instead of pointing at id 0.
-    return id == 0 ? (long?)null : id;
+    return id == 0 ? null : id;
   }
 
   // ───────── Kurulum ─────────
@@ -203,9 +203,9 @@ internal sealed class YkDemoYukleyici
   private void PersonelVeSefler()
   {
     var ekip = new Dictionary<string, long>(StringComparer.Ordinal);
-    // Ek is a local helper. Every person gets random phone, IBAN and dates from Demo, so these
-    // values differ on each run.
-    void Ek(string ad, string gorev, string meslek, long pid, string turu, decimal ucret) =>
+    // PersonelEkle is a local helper. Every person gets random phone, IBAN and dates from Demo, so
+    // these values differ on each run.
+    void PersonelEkle(string ad, string gorev, string meslek, long pid, string turu, decimal ucret) =>
       ekip[ad] = _app.Kaydet("personel", new Kayit
       {
         ["ad_soyad"] = ad, ["tckn"] = Demo.Tckn(), ["telefon"] = Demo.Telefon(),
@@ -230,21 +230,21 @@ internal sealed class YkDemoYukleyici
         ["aktif"] = 1,
       });
 
-    Ek("Murat Kılınç", "santiye_sefi", "İnşaat mühendisi", _p1, "aylik", 85000m);
-    Ek("Kadir Aslan", "santiye_sefi", "İnşaat mühendisi", _p2, "aylik", 78000m);
-    Ek("Recep Şahin", "formen", "Kalıpçı", _p1, "gunluk", 2600m);
-    Ek("Hüseyin Doğan", "formen", "Duvarcı", _p2, "gunluk", 2500m);
-    Ek("Ali Yavuz", "usta", "Kalıpçı", _p1, "gunluk", 2300m);
-    Ek("Mustafa Er", "usta", "Demirci", _p1, "gunluk", 2300m);
-    Ek("İbrahim Kara", "usta", "Duvarcı", _p2, "gunluk", 2200m);
-    Ek("Osman Tekin", "usta", "Sıvacı", _p1, "gunluk", 2200m);
-    Ek("Yusuf Polat", "kalfa", "Demirci", _p1, "gunluk", 1900m);
-    Ek("Emre Çetin", "isci", "İnşaat işçisi", _p1, "gunluk", 1600m);
-    Ek("Hasan Kurt", "isci", "İnşaat işçisi", _p1, "gunluk", 1600m);
-    Ek("Serdar Öztürk", "isci", "İnşaat işçisi", _p2, "gunluk", 1600m);
-    Ek("Cengiz Bulut", "operator", "İş makinesi operatörü", _p2, "gunluk", 2800m);
-    Ek("Nuri Aksu", "bekci", "Bekçi", _p1, "aylik", 32000m);
-    Ek("Tuncay Er", "isci", "İnşaat işçisi", _p2, "gunluk", 1600);
+    PersonelEkle("Murat Kılınç", "santiye_sefi", "İnşaat mühendisi", _p1, "aylik", 85000m);
+    PersonelEkle("Kadir Aslan", "santiye_sefi", "İnşaat mühendisi", _p2, "aylik", 78000m);
+    PersonelEkle("Recep Şahin", "formen", "Kalıpçı", _p1, "gunluk", 2600m);
+    PersonelEkle("Hüseyin Doğan", "formen", "Duvarcı", _p2, "gunluk", 2500m);
+    PersonelEkle("Ali Yavuz", "usta", "Kalıpçı", _p1, "gunluk", 2300m);
+    PersonelEkle("Mustafa Er", "usta", "Demirci", _p1, "gunluk", 2300m);
+    PersonelEkle("İbrahim Kara", "usta", "Duvarcı", _p2, "gunluk", 2200m);
+    PersonelEkle("Osman Tekin", "usta", "Sıvacı", _p1, "gunluk", 2200m);
+    PersonelEkle("Yusuf Polat", "kalfa", "Demirci", _p1, "gunluk", 1900m);
+    PersonelEkle("Emre Çetin", "isci", "İnşaat işçisi", _p1, "gunluk", 1600m);
+    PersonelEkle("Hasan Kurt", "isci", "İnşaat işçisi", _p1, "gunluk", 1600m);
+    PersonelEkle("Serdar Öztürk", "isci", "İnşaat işçisi", _p2, "gunluk", 1600m);
+    PersonelEkle("Cengiz Bulut", "operator", "İş makinesi operatörü", _p2, "gunluk", 2800m);
+    PersonelEkle("Nuri Aksu", "bekci", "Bekçi", _p1, "aylik", 32000m);
+    PersonelEkle("Tuncay Er", "isci", "İnşaat işçisi", _p2, "gunluk", 1600);
 
     // Şantiye şefleri projelere bağlanır.
     foreach (var (pid, sef) in new[] { (_p1, "Murat Kılınç"), (_p2, "Kadir Aslan"), (_p3, "Kadir Aslan") })
@@ -352,18 +352,17 @@ internal sealed class YkDemoYukleyici
       ("A", 0, "D2", "dukkan", 110m, 88m),
     })
     {
-      var dukkanId = _app.Kaydet("bagimsiz_bolum", new Kayit
+      _bolum["P1-" + no] = _app.Kaydet("bagimsiz_bolum", new Kayit
       {
         ["proje_id"] = _p1, ["blok"] = blok, ["kat"] = kat, ["daire_no"] = no,
         ["bb_no"] = (_bolum.Count + 1).ToString(Inv), ["tip"] = tip,
         ["brut_m2"] = brut, ["net_m2"] = net, ["arsa_payi"] = ArsaPayi(brut),
         ["cephe"] = "guney",
         ["sahiplik"] = no == "D2" ? "arsa_sahibi" : "muteahhit",
-        ["arsa_sahibi_id"] = no == "D2" ? _c["arsa1"] : (long?)null,
-        ["liste_fiyati"] = no == "D2" ? (decimal?)null : CashFlow.Yuvarla(brut * 55000m, -3),
+        ["arsa_sahibi_id"] = no == "D2" ? _c["arsa1"] : null,
+        ["liste_fiyati"] = no == "D2" ? null : CashFlow.Yuvarla(brut * 55000m, -3),
         ["durum"] = "satilik", ["teslim_tarihi"] = Gun(150),
       });
-      _bolum["P1-" + no] = dukkanId;
     }
 
     // A ve B blok: beş katın her birinde bir 3+1 ve bir 2+1. B blokta ilk dört kat ile
@@ -389,8 +388,8 @@ internal sealed class YkDemoYukleyici
             ["bb_no"] = (_bolum.Count + 1).ToString(Inv),
             ["tip"] = tip, ["brut_m2"] = brut, ["net_m2"] = net, ["arsa_payi"] = ArsaPayi(brut), ["cephe"] = cephe,
             ["sahiplik"] = arsaSahibi ? "arsa_sahibi" : "muteahhit",
-            ["arsa_sahibi_id"] = arsaSahibi ? (blok == "B" && kat >= 3 ? _c["arsa2"] : _c["arsa1"]) : (long?)null,
-            ["liste_fiyati"] = arsaSahibi ? (decimal?)null : CashFlow.Yuvarla(brut * (tip == "3_1" ? 42000m : 43500m), -3),
+            ["arsa_sahibi_id"] = arsaSahibi ? (blok == "B" && kat >= 3 ? _c["arsa2"] : _c["arsa1"]) : null,
+            ["liste_fiyati"] = arsaSahibi ? null : CashFlow.Yuvarla(brut * (tip == "3_1" ? 42000m : 43500m), -3),
             ["durum"] = "satilik", ["teslim_tarihi"] = Gun(150),
           });
           no++;
@@ -399,22 +398,22 @@ internal sealed class YkDemoYukleyici
     }
 
     // İkinci proje: altı kat, katta üç daire; en üst kat satışa kapalı.
-    int en = 1;
+    int daireNo = 1;
     for (int kat = 1; kat <= 6; kat++)
     {
       foreach (var (tip, brut, net) in new[] { ("2_1", 105m, 88m), ("3_1", 135m, 113m), ("1_1", 65m, 52m) })
       {
         // Units in the second project get no bb_no. Keys run P2-1 to P2-18 in floor order, three
         // per floor.
-        _bolum["P2-" + en.ToString(Inv)] = _app.Kaydet("bagimsiz_bolum", new Kayit
+        _bolum["P2-" + daireNo.ToString(Inv)] = _app.Kaydet("bagimsiz_bolum", new Kayit
         {
-          ["proje_id"] = _p2, ["blok"] = "A", ["kat"] = kat, ["daire_no"] = en.ToString(Inv),
+          ["proje_id"] = _p2, ["blok"] = "A", ["kat"] = kat, ["daire_no"] = daireNo.ToString(Inv),
           ["tip"] = tip, ["brut_m2"] = brut, ["net_m2"] = net,
           ["cephe"] = tip == "1_1" ? "kuzey" : "guney,bati", ["sahiplik"] = "muteahhit",
           ["liste_fiyati"] = CashFlow.Yuvarla(brut * (tip == "1_1" ? 39500m : 38000m), -3),
           ["durum"] = kat == 6 ? "satisa_kapali" : "satilik", ["teslim_tarihi"] = Gun(340),
         });
-        en++;
+        daireNo++;
       }
     }
 
@@ -448,11 +447,11 @@ internal sealed class YkDemoYukleyici
     {
       // The columns are unit key, customer key, days before today, price, down payment, loan,
       // instalment count, term surcharge percent, and how many trailing payments stay open.
-      var (d, musteri, gunCikar, bedel, pesinat, kredi, taksit, vadeFarki, adet) = satislar[s];
+      var (bolum, musteri, gunCikar, bedel, pesinat, kredi, taksit, vadeFarki, adet) = satislar[s];
       var tarih = Gun(-gunCikar);
       var sid = _app.Kaydet("daire_satis", new Kayit
       {
-        ["bagimsiz_bolum_id"] = _bolum[d], ["musteri_id"] = _c[musteri],
+        ["bagimsiz_bolum_id"] = _bolum[bolum], ["musteri_id"] = _c[musteri],
         ["satis_tarihi"] = tarih, ["satis_bedeli"] = bedel, ["pesinat"] = pesinat,
         ["kredi_tutari"] = kredi, ["taksit_sayisi"] = taksit,
         ["ilk_taksit_tarihi"] = Tr.TarihEkle(tarih, 30),
@@ -557,28 +556,28 @@ internal sealed class YkDemoYukleyici
 
     // Hakedişler: onaylananlar yanlarındaki oranda ödenmiş sayılır; biri onay bekliyor,
     // biri taslakta kalıyor.
-    var kesifsiz = new List<(long Id, decimal Pay)>();
+    var onaylananlar = new List<(long Id, decimal Pay)>();
     // The amounts are listed in the contract's item order, as returned by Kalemler. Position 0 is
     // the first item and position 1 the second. The number after each call is the share of the net
     // amount paid.
-    kesifsiz.Add((HakedisEkle(kalip1, -210, new[] { 1400m, 600m }, true, new Kayit { ["bildirilen_iscilik"] = 290000 }), 1.0m));
-    kesifsiz.Add((HakedisEkle(kalip1, -150, new[] { 1200m, 1500m }, true, new Kayit { ["bildirilen_iscilik"] = 385000 }), 1.0m));
-    kesifsiz.Add((HakedisEkle(kalip1, -100, new[] { 0m, 2100m }, true, new Kayit { ["bildirilen_iscilik"] = 280000 }), 1.0m));
-    kesifsiz.Add((HakedisEkle(kalip1, -55, new[] { 0m, 1650m }, true, new Kayit
+    onaylananlar.Add((HakedisEkle(kalip1, -210, new[] { 1400m, 600m }, true, new Kayit { ["bildirilen_iscilik"] = 290000 }), 1.0m));
+    onaylananlar.Add((HakedisEkle(kalip1, -150, new[] { 1200m, 1500m }, true, new Kayit { ["bildirilen_iscilik"] = 385000 }), 1.0m));
+    onaylananlar.Add((HakedisEkle(kalip1, -100, new[] { 0m, 2100m }, true, new Kayit { ["bildirilen_iscilik"] = 280000 }), 1.0m));
+    onaylananlar.Add((HakedisEkle(kalip1, -55, new[] { 0m, 1650m }, true, new Kayit
     {
       ["bildirilen_iscilik"] = 220000, ["ceza_kesinti"] = 12500, ["kesinti_aciklama"] = "5 gün gecikme cezası",
     }), 0.5m));
-    kesifsiz.Add((HakedisEkle(siva, -60, new[] { 1800m, 400m }, true, new Kayit { ["bildirilen_iscilik"] = 95000 }), 1.0m));
-    kesifsiz.Add((HakedisEkle(siva, -30, new[] { 2200m, 600m }, true, new Kayit
+    onaylananlar.Add((HakedisEkle(siva, -60, new[] { 1800m, 400m }, true, new Kayit { ["bildirilen_iscilik"] = 95000 }), 1.0m));
+    onaylananlar.Add((HakedisEkle(siva, -30, new[] { 2200m, 600m }, true, new Kayit
     {
       ["bildirilen_iscilik"] = 120000, ["malzeme_kesinti"] = 8400, ["kesinti_aciklama"] = "Fazla alçı tüketimi",
     }), 0.0m));
     // This payment is pending approval and is not added to the paid list, so no cash movement is
     // created for it.
     HakedisEkle(siva, -2, new[] { 1300m, 300m }, false, new Kayit { ["durum"] = "onay_bekliyor", ["bildirilen_iscilik"] = 70000 });
-    kesifsiz.Add((HakedisEkle(elektrik, -20, new[] { 9m, 0m }, true, new Kayit { ["bildirilen_iscilik"] = 90000 }), 0.0m));
-    kesifsiz.Add((HakedisEkle(kalip2, -100, new[] { 1988m, 0m }, true, new Kayit { ["bildirilen_iscilik"] = 260000 }), 1.0m));
-    kesifsiz.Add((HakedisEkle(kalip2, -55, new[] { 0m, 1600m }, true, new Kayit { ["bildirilen_iscilik"] = 230000 }), 0.6m));
+    onaylananlar.Add((HakedisEkle(elektrik, -20, new[] { 9m, 0m }, true, new Kayit { ["bildirilen_iscilik"] = 90000 }), 0.0m));
+    onaylananlar.Add((HakedisEkle(kalip2, -100, new[] { 1988m, 0m }, true, new Kayit { ["bildirilen_iscilik"] = 260000 }), 1.0m));
+    onaylananlar.Add((HakedisEkle(kalip2, -55, new[] { 0m, 1600m }, true, new Kayit { ["bildirilen_iscilik"] = 230000 }), 0.6m));
     // This one stays a draft and no payment is made.
     HakedisEkle(kalip2, -5, new[] { 0m, 900m }, false, new Kayit { ["durum"] = "taslak" });
 
@@ -593,7 +592,7 @@ internal sealed class YkDemoYukleyici
     _app.Kaydet("kasa_hareket", new Kayit { ["tarih"] = Gun(-138), ["tur"] = "avans", ["hesap_id"] = _h["garanti"], ["odeme_sekli"] = "havale_eft", ["tutar"] = 200000, ["ilgili_sozlesme_id"] = kalip2, ["aciklama"] = "Sözleşme avansı" }, sessiz: Sessiz);
     _app.Kaydet("kasa_hareket", new Kayit { ["tarih"] = Gun(-18), ["tur"] = "avans", ["hesap_id"] = _h["garanti"], ["odeme_sekli"] = "havale_eft", ["tutar"] = 50000, ["ilgili_sozlesme_id"] = tesisat, ["aciklama"] = "Mobilizasyon avansı" }, sessiz: Sessiz);
 
-    foreach (var (id, pay) in kesifsiz)
+    foreach (var (id, pay) in onaylananlar)
     {
       // A share of 0 means an approved but unpaid progress payment. 0.5 pays half of net_odenecek,
       // rounded to 2 decimals.
@@ -616,14 +615,14 @@ internal sealed class YkDemoYukleyici
     // entries throws an index error.
     var allKalemler = _app.Kalemler("tasaron_sozlesme",
       sid);
-    var sec = new List<Kayit>();
+    var hakedisKalemleri = new List<Kayit>();
     for (int i = 0; i < miktarlar.Length; i++)
     {
       // Zero quantities are skipped, so an item with no progress this period is left out of the
       // payment.
       if (miktarlar[i] > 0)
       {
-        sec.Add(new Kayit
+        hakedisKalemleri.Add(new Kayit
         {
           ["sozlesme_kalem_id"] = allKalemler[i].Id,
           ["bu_donem_miktar"] = miktarlar[i],
@@ -639,7 +638,7 @@ internal sealed class YkDemoYukleyici
       ["sozlesme_id"] = sid,
       ["donem_baslangic"] = Gun(bitisGun - 40),
       ["donem_bitis"] = Gun(bitisGun), ["durum"] = durum,
-    }), kalemler: sec);
+    }), kalemler: hakedisKalemleri);
 
     if (onayla)
     {
@@ -662,7 +661,7 @@ internal sealed class YkDemoYukleyici
   {
     // The fields are project, budget code, supplier key or null, description, net amount, days
     // before today, document type, and the fraction of the gross total paid.
-    var giderler = new List<(long P, string Bk, string? C, string A, decimal T, long G, string B, decimal K)>
+    var giderler = new List<(long Proje, string ButceKod, string? Cari, string Aciklama, decimal Tutar, long GunOnce, string BelgeTuru, decimal OdenenPay)>
     {
       (_p1, "02.01", null, "Proje çizim ve mimari / statik hizmet bedeli", 980000m, 330, "efatura", 1.0m),
       (_p1, "02.01", null, "Nilüfer Belediyesi ruhsat harçları", 420000m, 325, "makbuz", 1.0m),
@@ -715,7 +714,7 @@ internal sealed class YkDemoYukleyici
 
     for (int i = 0; i < giderler.Count; i++)
     {
-      var (pid, bkod, cKey, aciklama, tutar, gun, belgeTuru, stopaj) = giderler[i];
+      var (pid, bkod, cKey, aciklama, tutar, gun, belgeTuru, odenenPay) = giderler[i];
       var tarih = Gun(-gun);
       // The due period comes from the supplier's vade_gun and falls back to 15 days when there is
       // no supplier.
@@ -735,13 +734,13 @@ internal sealed class YkDemoYukleyici
       // Example: 980,000 × 1.20 = 1,176,000. The payment below is this gross total times the paid
       // fraction.
       var toplam = CashFlow.Yuvarla(tutar * (1 + (belgeTuru is "makbuz" or "ic_gider" ? 0 : 20) / 100m), 2);
-      if (stopaj > 0)
+      if (odenenPay > 0)
       {
         _app.Kaydet("kasa_hareket", new Kayit
         {
           ["tarih"] = CashFlow.EnKucuk(_bugun, vade), ["tur"] = cKey != null ? "tedarikci" : "genel",
           ["hesap_id"] = pid == _p2 ? _h["ziraat"] : _h["garanti"],
-          ["odeme_sekli"] = "havale_eft", ["tutar"] = CashFlow.Yuvarla(toplam * stopaj, 2),
+          ["odeme_sekli"] = "havale_eft", ["tutar"] = CashFlow.Yuvarla(toplam * odenenPay, 2),
           ["ilgili_gider_id"] = gId, ["cari_id"] = cKey != null ? _c[cKey] : null,
           ["aciklama"] = "Fatura ödemesi",
         }, sessiz: Sessiz);
@@ -749,11 +748,11 @@ internal sealed class YkDemoYukleyici
     }
 
     // Çekle yapılan kısmi ödemeler.
-    var cimentoGider = _app.Db.DegerTam("SELECT `id` FROM `gider` WHERE `aciklama` LIKE 'PVC doğrama%' LIMIT 1");
+    var dogramaGider = _app.Db.DegerTam("SELECT `id` FROM `gider` WHERE `aciklama` LIKE 'PVC doğrama%' LIMIT 1");
     _app.Kaydet("kasa_hareket", new Kayit
     {
       ["tarih"] = Gun(-3), ["tur"] = "tedarikci", ["hesap_id"] = _h["garanti"], ["odeme_sekli"] = "cek",
-      ["tutar"] = 960000, ["ilgili_gider_id"] = cimentoGider, ["cek_senet_no"] = "0045871",
+      ["tutar"] = 960000, ["ilgili_gider_id"] = dogramaGider, ["cek_senet_no"] = "0045871",
       ["cek_vade"] = Gun(20), ["cek_banka"] = "Garanti BBVA", ["aciklama"] = "PVC doğrama — kısmi ödeme (çek)",
     }, sessiz: Sessiz);
 
@@ -773,16 +772,16 @@ internal sealed class YkDemoYukleyici
   private void MalzemeSiparisleri()
   {
     // Siparişler ve teslimleri; faturalı teslimler ayrıca gider kaydı açar.
-    var p1Beton = SiparisEkle(_p2, "beton", "siparis_verildi", 20, -14,
+    var beton = SiparisEkle(_p2, "beton", "siparis_verildi", 20, -14,
       new[]{ ("HB-C30", 180m, 3450m) }, "2. kat döşeme ve kolon dökümleri");
     // Only the first delivery creates a cost record; the second is left without an invoice.
-    TeslimEkle(p1Beton, 12, new[]{ 62m }, "BHB-77120", faturali: true);
-    TeslimEkle(p1Beton, 4, new[]{ 58m }, "BHB-77391");
+    TeslimEkle(beton, 12, new[]{ 62m }, "BHB-77120", faturali: true);
+    TeslimEkle(beton, 4, new[]{ 58m }, "BHB-77391");
 
-    var p2Demir = SiparisEkle(_p2, "demir", "siparis_verildi", 15, -8,
+    var demir = SiparisEkle(_p2, "demir", "siparis_verildi", 15, -8,
       new[]{ ("DM-12", 18m, 24300m), ("DM-16", 14m, 24100m) }, "3. kat donatısı");
     // Rebar delivery is short on the second item (13.5 of 14 t), with a fixed invoice amount.
-    TeslimEkle(p2Demir, 8, new[]{ 18m, 13.5m }, "MDC-2026-4410", faturali: true, faturaTutari: 772800m);
+    TeslimEkle(demir, 8, new[]{ 18m, 13.5m }, "MDC-2026-4410", faturali: true, faturaTutari: 772800m);
 
     var siparis = SiparisEkle(_p1, "market", "siparis_verildi", 28, -24,
       new[]{ ("CM-42", 400m, 215m), ("AL-SAT", 300m, 185m) });
@@ -820,7 +819,7 @@ internal sealed class YkDemoYukleyici
     }
     return _app.Kaydet("malzeme_siparis", new Kayit
     {
-      ["proje_id"] = pid, ["tedarikci_id"] = cKey != "" ? _c[cKey] : (long?)null,
+      ["proje_id"] = pid, ["tedarikci_id"] = cKey != "" ? _c[cKey] : null,
       ["talep_tarihi"] = Gun(-talepGun), ["ihtiyac_tarihi"] = Gun(ihtiyacGun), ["durum"] = durum,
       ["teslim_yeri"] = _app.GorunumAdi("proje", pid) + " şantiyesi",
       ["aciklama"] = aciklama != "" ? aciklama : null,
@@ -887,13 +886,13 @@ internal sealed class YkDemoYukleyici
   private void GunlukRaporVePuantaj()
   {
     // Son üç haftanın günlük raporları ve puantajı; her proje için taşeron ve kendi ekip kalemleri.
-    var ekipRapolama = new (string S, string? C, long K, string B, string Bk, string U, long Mn, long Mi, string Bi)[]
+    var isler1 = new (string EkipTuru, string? Tasaron, long KisiSayisi, string BlokKat, string ButceKod, string IsTanimi, long EnAz, long EnCok, string Birim)[]
     {
       ("tasaron", "t_siva", 8, "A blok 3-5. kat", "05.01", "Kara sıva ve saten alçı", 160, 260, "m2"),
       ("tasaron", "t_elektrik", 3, "B blok", "07.01", "Daire elektrik boru ve kablo çekimi", 0, 0, "adet"),
       ("kendi_ekip", null, 5, "Çatı katı", "04.04", "Gazbeton duvar örgüsü", 35, 70, "m2"),
     };
-    var ekip2Rapolama = new (string S, string? C, long K, string B, string Bk, string U, long Mn, long Mi, string Bi)[]
+    var isler2 = new (string EkipTuru, string? Tasaron, long KisiSayisi, string BlokKat, string ButceKod, string IsTanimi, long EnAz, long EnCok, string Birim)[]
     {
       ("tasaron", "t_kalip", 12, "3. kat", "04.03", "Döşeme ve kiriş kalıbı, donatı", 70, 120, "m2"),
       ("kendi_ekip", null, 4, "2. kat", "04.01", "Kolon ve perde beton dökümü", 0, 0, "m3"),
@@ -905,15 +904,15 @@ internal sealed class YkDemoYukleyici
 
     // Covers 22 days, from 21 days ago up to today. Sundays (ISO day 7) are skipped entirely, with
     // no report and no attendance.
-    for (int ay = 21; ay >= 0; ay--)
+    for (int gunOnce = 21; gunOnce >= 0; gunOnce--)
     {
-      var tarih = Gun(-ay);
-      if (Tr.IsoGun(Saat.Bugun.AddDays(-ay)) == 7) continue; // Pazar günleri çalışılmıyor.
+      var tarih = Gun(-gunOnce);
+      if (Tr.IsoGun(Saat.Bugun.AddDays(-gunOnce)) == 7) continue; // Pazar günleri çalışılmıyor.
       foreach (var (pid, isler, personelIds) in new[]
-        { (_p1, ekipRapolama, personel1), (_p2, ekip2Rapolama, personel2) })
+        { (_p1, isler1, personel1), (_p2, isler2, personel2) })
       {
         // The second project has no report or attendance for today.
-        if (pid == _p2 && ay == 0) continue; // Görükle'nin bugünkü kaydı henüz girilmedi.
+        if (pid == _p2 && gunOnce == 0) continue; // Görükle'nin bugünkü kaydı henüz girilmedi.
 
         // Yağmurlu günlerde yarım gün çalışılır, miktarlar yarıya iner.
         var yagmurlu = Demo.Olasilik(12);
@@ -923,9 +922,9 @@ internal sealed class YkDemoYukleyici
         {
           // Items with no upper bound get no quantity. Concrete work in m³ is the exception and
           // gets 40 to 85 on about 35 % of days.
-          var miktar = (k.Mi <= 0L)
-            ? (k.Bi == "m3" && Demo.Olasilik(35) ? Demo.Sayi(40, 85) : (long?)null)
-            : Demo.Sayi(k.Mn, k.Mi);
+          var miktar = (k.EnCok <= 0L)
+            ? (k.Birim == "m3" && Demo.Olasilik(35) ? Demo.Sayi(40, 85) : (long?)null)
+            : Demo.Sayi(k.EnAz, k.EnCok);
           if (yagmurlu && miktar.HasValue && miktar.Value != 0L)
           {
             // Example: 215 on a rainy day becomes 107.5, rounded to whole units.
@@ -933,16 +932,16 @@ internal sealed class YkDemoYukleyici
           }
           kalems.Add(new Kayit
           {
-            ["ekip_turu"] = k.S, ["tasaron_id"] = (k.C != null) ? (long?)_c[k.C] : null,
-            ["kisi_sayisi"] = Math.Max(1, k.K + Demo.Sayi(-2, 2)),
-            ["blok_kat"] = k.B, ["butce_kalem_id"] = Bk(pid, k.Bk),
-            ["is_tanimi"] = k.U, ["miktar"] = miktar, ["birim"] = k.Bi,
+            ["ekip_turu"] = k.EkipTuru, ["tasaron_id"] = k.Tasaron != null ? _c[k.Tasaron] : null,
+            ["kisi_sayisi"] = Math.Max(1, k.KisiSayisi + Demo.Sayi(-2, 2)),
+            ["blok_kat"] = k.BlokKat, ["butce_kalem_id"] = Bk(pid, k.ButceKod),
+            ["is_tanimi"] = k.IsTanimi, ["miktar"] = miktar, ["birim"] = k.Birim,
           });
         }
 
         // One near-miss and one inspection record are fixed to set days, so the incident views
         // always have data.
-        var olayTuru = (pid == _p2 && ay == 6) ? "ramak_kala" : ((pid == _p1 && ay == 11) ? "denetim_tutanagi" : "yok");
+        var olayTuru = (pid == _p2 && gunOnce == 6) ? "ramak_kala" : ((pid == _p1 && gunOnce == 11) ? "denetim_tutanagi" : "yok");
 
         _app.Kaydet("gunluk_rapor", new Kayit
         {
@@ -955,7 +954,7 @@ internal sealed class YkDemoYukleyici
           ["olay_aciklama"] = olayTuru == "ramak_kala" ? "Kule vinç yük indirmesinde sapan kayması; çalışma durduruldu, sapanlar yenilendi."
             : (olayTuru == "denetim_tutanagi" ? "Yapı denetim A blok 4. kat sıva öncesi kontrolü yaptı; uygun." : null),
           ["ziyaretci"] = olayTuru == "denetim_tutanagi" ? "Bursa Güven Yapı Denetim — Müh. Aylin Er" : null,
-          ["onay_durumu"] = ay >= 2 ? "onaylandi" : "gonderildi",
+          ["onay_durumu"] = gunOnce >= 2 ? "onaylandi" : "gonderildi",
         }, kalemler: kalems);
 
         var puantajKalems = new List<Kayit>();
@@ -974,7 +973,7 @@ internal sealed class YkDemoYukleyici
           ["proje_id"] = pid, ["tarih"] = tarih, ["giren"] = pid == _p1 ? _u["sef"] : null,
         }, kalemler: puantajKalems);
         // Attendance is approved only from three days back, through a second save after creation.
-        if (ay >= 3)
+        if (gunOnce >= 3)
         {
           _app.Kaydet("puantaj", new Kayit { ["onay_durumu"] = "onaylandi" }, puantajId);
         }
@@ -982,18 +981,18 @@ internal sealed class YkDemoYukleyici
     }
 
     // Personel ödemeleri: bakiyesi 1.000 TL'yi aşanlara bakiyenin %80'i, yüzlüğe yuvarlanarak ödenir.
-    foreach (var pt in personel1.Concat(personel2))
+    foreach (var personelId in personel1.Concat(personel2))
     {
       // The balance is read after the attendance above is stored, so this loop must run after it.
-      var bakiye = CashFlow.PersonelBakiye(_app, pt);
+      var bakiye = CashFlow.PersonelBakiye(_app, personelId);
       if (bakiye > 1000)
       {
         // First-project staff are paid in cash from the site till, and the rest by transfer from
         // Garanti.
-        var nakit = personel1.Contains(pt);
+        var nakit = personel1.Contains(personelId);
         _app.Kaydet("kasa_hareket", new Kayit
         {
-          ["tarih"] = Gun(-2), ["tur"] = "personel", ["personel_id"] = pt,
+          ["tarih"] = Gun(-2), ["tur"] = "personel", ["personel_id"] = personelId,
           ["hesap_id"] = nakit ? _h["santiye"] : _h["garanti"], ["odeme_sekli"] = nakit ? "nakit" : "havale_eft",
           ["tutar"] = Math.Floor(bakiye * 0.8m / 100m) * 100m, ["proje_id"] = nakit ? _p1 : _p2, ["aciklama"] = "Haftalık ücret / avans ödemesi",
         }, sessiz: Sessiz);
@@ -1056,7 +1055,7 @@ internal sealed class YkDemoYukleyici
   private void ResmiBelgeler()
   {
     // Süresi dolmuş ya da dolmak üzere olan belgeler de var; hatırlatma günü belge başına.
-    foreach (var (tip, pid, no, ver, begun, gun, ovaly) in new[]
+    foreach (var (tip, pid, no, verenKurum, duzenlemeGun, gun, hatirlatmaGun) in new[]
     {
       ("yambis_yetki_belgesi", (long?)null, "YB-16-2024-00873", "Çevre, Şehircilik ve İklim Değişikliği Bakanlığı", -520, 210, 60),
       ("yapi_ruhsati", (long?)_p1, "2025/1187", "Nilüfer Belediyesi", -330, 1500, 90),
@@ -1073,8 +1072,8 @@ internal sealed class YkDemoYukleyici
     {
       _app.Kaydet("resmi_belge", new Kayit
       {
-        ["belge_turu"] = tip, ["proje_id"] = pid, ["belge_numarasi"] = no, ["veren_kurum"] = ver,
-        ["duzenleme_tarihi"] = Gun(begun), ["gecerlilik_bitis"] = Gun(gun), ["hatirlatma_gun"] = ovaly,
+        ["belge_turu"] = tip, ["proje_id"] = pid, ["belge_numarasi"] = no, ["veren_kurum"] = verenKurum,
+        ["duzenleme_tarihi"] = Gun(duzenlemeGun), ["gecerlilik_bitis"] = Gun(gun), ["hatirlatma_gun"] = hatirlatmaGun,
         ["sorumlu"] = _u["muhasebe"],
       }, sessiz: Sessiz);
     }
