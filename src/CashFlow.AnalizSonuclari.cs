@@ -55,7 +55,7 @@ public static partial class CashFlow
         public decimal TanimsizGider { get; set; }
     }
 
-    public sealed partial record ProjeOzeti(
+    public sealed record ProjeOzeti(
         decimal Butce, decimal Gerceklesen, decimal GerceklesenArsaHaric,
         decimal Tahmini, decimal Ilerleme, decimal ButceKullanim,
         decimal Alan, decimal M2Maliyet, decimal M2MaliyetArsaHaric, decimal M2Tahmini,

@@ -4,10 +4,6 @@ namespace YapiKasa;
 
 public static partial class CashFlow
 {
-    public sealed partial record ProjeOzeti
-    {
-    }
-
     public sealed record PayKontrolu(
         decimal ToplamM2,
         decimal ArsaM2,

@@ -10,7 +10,7 @@ namespace YapiKasa;
 
 public static partial class CashFlow
 {
-    public sealed partial record SablonSatiri(
+    public sealed record SablonSatiri(
         string Kod,
         string Ad,
         string Grup,
